@@ -1,0 +1,4 @@
+using System.Windows;
+using Microsoft.Win32;
+
+namespace ObreVia.Foundation;

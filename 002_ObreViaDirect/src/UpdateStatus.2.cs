@@ -1,0 +1,9 @@
+namespace ObreVia.Direct;
+
+public enum UpdateStatus
+{
+	UpToDate,
+	Available,
+	Offline,
+	Failed,
+}
