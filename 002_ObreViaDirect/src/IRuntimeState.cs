@@ -1,23 +1,11 @@
 namespace ObreVia.Direct;
 
 /// <summary>
-/// The settings the program reads and writes for its installation, its review and its install count.
+/// The settings the program reads and writes for its review.
 /// </summary>
-public interface IInstallationSettings
-{
-	string Install { get; set; }
-}
-
 public interface IReviewSettings : IInstallationSettings
 {
 	bool ReviewSent { get; set; }
 
 	ReviewDraft? Draft { get; set; }
-}
-
-public interface IInstallCountSettings : IInstallationSettings
-{
-	bool Enabled { get; set; }
-
-	string LastSentDay { get; set; }
 }

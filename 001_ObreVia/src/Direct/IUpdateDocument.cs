@@ -7,7 +7,7 @@ public interface IUpdateDocument
 {
     bool IsBusy { get; }
 
-    string FilePath { get; }
+    string? FilePath { get; }
 
     bool AskToSave();
 }

@@ -1,12 +1,3 @@
-global using System;
-global using System.Windows;
-global using System.Windows.Media;
-global using System.Windows.Shapes;
-global using System.Windows.Controls;
-global using System.Windows.Input;
-global using ObreVia.Foundation;
-global using ObreVia.Resources;
-
 namespace ObreVia.Sign;
 
 using System.IO;

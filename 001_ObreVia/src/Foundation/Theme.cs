@@ -1,4 +1,0 @@
-using System.Windows;
-using Microsoft.Win32;
-
-namespace ObreVia.Foundation;

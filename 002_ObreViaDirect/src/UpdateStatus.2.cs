@@ -1,9 +1,0 @@
-namespace ObreVia.Direct;
-
-public enum UpdateStatus
-{
-	UpToDate,
-	Available,
-	Offline,
-	Failed,
-}
