@@ -63,7 +63,12 @@ public sealed partial class PdfDocument : IDisposable
     {
         get
         {
-            lock (Pdfium.Pdfium.Gate) return (Native.FPDF_GetDocPermissions(Handle).Value & 0x4) != 0;
+            lock (Pdfium.Pdfium.Gate)
+            {
+                // A new document has no security handler and PDFium then reports no permissions.
+                return Native.FPDF_GetSecurityHandlerRevision(Handle) < 0
+                    || (Native.FPDF_GetDocPermissions(Handle).Value & 0x4) != 0;
+            }
         }
     }
 

@@ -27,6 +27,7 @@ internal static partial class Native
     [DllImport(Library)] public static extern void FPDF_CloseDocument(IntPtr document);
     [DllImport(Library)] public static extern int FPDF_GetPageCount(IntPtr document);
     [DllImport(Library)] public static extern CULong FPDF_GetDocPermissions(IntPtr document);
+    [DllImport(Library)] public static extern int FPDF_GetSecurityHandlerRevision(IntPtr document);
     [DllImport(Library)] public static extern IntPtr FPDF_LoadPage(IntPtr document, int index);
     [DllImport(Library)] public static extern void FPDF_ClosePage(IntPtr page);
     [DllImport(Library)] public static extern int FPDF_GetPageBoundingBox(IntPtr page, out RectF rect);
