@@ -4,6 +4,4 @@ namespace ObreVia.Engine;
 public readonly record struct CharRange(int Start, int Length)
 {
     public bool IsEmpty => Length <= 0;
-
-    public int End => Start + Length;
 }

@@ -107,6 +107,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             if (_handle == 0) return;
             ForgetPages();
+            Closing();
             Native.FPDF_CloseDocument(_handle);
             _handle = 0;
             if (_bytes != 0) Marshal.FreeHGlobal(_bytes);
@@ -160,7 +161,9 @@ public sealed partial class PdfDocument : IDisposable
         _pages.Clear();
     }
 
-    // For a form session kept in another part: told of each page loaded and before each is closed.
+    // For a form session kept in another part: told of each page loaded, before each is closed, and
+    // before the document closes (PDFium wants the form environment gone first).
     partial void PageLoaded(IntPtr page);
     partial void PageClosing(IntPtr page);
+    partial void Closing();
 }
