@@ -71,6 +71,7 @@ public partial class App : Application
         AppLanguage.Apply(Option(e.Args, "--language"));
         AppWindows.Offscreen = e.Args.Contains("--offscreen", StringComparer.OrdinalIgnoreCase);
         ApplyAppearance();
+        SettingsSyncService.Start(Preferences.Shared);
         DispatcherUnhandledException += OnUnhandledException;
         AppIcons.Start();
 
@@ -232,6 +233,7 @@ public partial class App : Application
         _listening?.Cancel();
         _instance?.Dispose();
         DirectApp.Stop();
+        SettingsSyncService.Stop();
 
         // A queued restart is carried out only after everything else has been released.
         if (s_restartWith is not null && Environment.ProcessPath is { } app)

@@ -173,11 +173,11 @@ internal static class SettingsSyncSection
                 string.Format(Strings.SettingsSync_AskTitle, Strings.App_Name),
                 Strings.SettingsSync_Note,
                 [Strings.SettingsSync_UseFolder, Strings.SettingsSync_UseThis]);
-            // The first button passes keepThis true and the second false; any other return, such
-            // as the dialog being closed, stops before the engine is enabled.
+            // The first button takes the folder's settings and the second keeps this PC's; any
+            // other return, such as the dialog being closed, stops before the engine is enabled.
             if (choice is not (0 or 1))
                 return false;
-            keepThis = choice == 0;
+            keepThis = choice == 1;
         }
         engine.Enable(folder, keepThis);
         return true;
