@@ -379,7 +379,7 @@ public partial class DocumentWindow
                 FillSwatches(DocumentEditor.CanRecolor(annotation) ? annotation.Markup?.Color : null,
                     Editor.RecolorSelectedAnnotation, DocumentEditor.CanRecolor(annotation));
                 LineWidthBox.Visibility = FontSizeBox.Visibility = Visibility.Collapsed;
-                OptionsHint.Text = annotation.Markup?.Type == Markup.Kind.FreeText ? Strings.Options_DoubleClickText
+                OptionsHint.Text = annotation.Markup?.Type == Markup.Kind.Text ? Strings.Options_DoubleClickText
                     : annotation.IsNote ? Strings.Options_DoubleClickNote : "";
                 OptionsDelete.Visibility = Visibility.Visible;
                 OptionsDelete.IsEnabled = !annotation.IsLocked;

@@ -1072,7 +1072,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
                 LineWidthBox.Visibility = FontSizeBox.Visibility = Visibility.Collapsed;
                 // The hint tells how to edit further: double-click for editable text or for a
                 // note, and nothing for any other annotation.
-                OptionsHint.Text = annotation.Markup?.Type == Markup.Kind.Editable
+                OptionsHint.Text = annotation.Markup?.Type == Markup.Kind.Text
                     ? ObreVia.Resources.Strings.Options_DoubleClickText
                     : annotation.IsNote ? ObreVia.Resources.Strings.Options_DoubleClickNote : "";
                 OptionsDelete.Visibility = Visibility.Visible;

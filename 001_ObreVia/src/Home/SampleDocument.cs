@@ -165,7 +165,7 @@ public static class SampleDocument
         foreach ((string step, Markup.Kind kind) in new[]
         {
             ("Sample_Step2", Markup.Kind.Highlight),
-            ("Sample_Step3", Markup.Kind.StrikeOut),
+            ("Sample_Step3", Markup.Kind.Strikeout),
             ("Sample_Step7", Markup.Kind.Underline)
         })
         {
@@ -181,7 +181,7 @@ public static class SampleDocument
                 double angle = i / 48.0 * 2 * Math.PI;
                 return new PdfPoint(box.MidX + box.Width / 2 * Math.Cos(angle), box.MidY + box.Height / 2 * Math.Sin(angle));
             }).ToList();
-            editor.Add(new Markup(Markup.Kind.Ellipse, Palette.Ink) { LineWidth = 2, Strokes = [path] });
+            editor.Add(new Markup(Markup.Kind.Oval, Palette.Ink) { LineWidth = 2, Strokes = [path] });
         }
         var sample_arrow = RectsOf("Sample_Step8").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
         if (!sample_arrow.IsNull)
@@ -206,7 +206,7 @@ public static class SampleDocument
             double ascent = TextStamp.Family.Baseline * fontSize;
             double height = TextStamp.Family.LineSpacing * fontSize;
             var rect = geometry.ToPage(new PdfRect(x, start.Y - ascent, width, height));
-            var markup = new Markup(Markup.Kind.FreeText, Palette.Black) { Text = content, FontSize = fontSize, Rects = [rect] };
+            var markup = new Markup(Markup.Kind.Text, Palette.Black) { Text = content, FontSize = fontSize, Rects = [rect] };
             editor.Add(markup, 0, TextStamp.Content(content, [new StampContent.Line(content, start)]));
         }
         editor.Add(new Markup(Markup.Kind.Note, Palette.Yellow) { Text = "A note", Rects = [geometry.ToPage(new PdfRect(520, 140, 22, 22))] });

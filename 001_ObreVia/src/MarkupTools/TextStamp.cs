@@ -97,7 +97,7 @@ public static class TextStamp
     }
 
     /// <summary>WPF geometry standing on a PDF page.</summary>
-    public static VectorPath PathOf(Geometry geometry, bool flipY)
+    public static VectorPath PathOf(Geometry geometry, bool flipY = false, bool filled = true)
     {
         // Only y is negated. An outline point 700 units above the baseline has WPF y −700 and
         // lands at +700 on the page.
@@ -158,8 +158,8 @@ public static class TextStamp
             }
             if (figure.IsClosed) elements.Add(PathElement.ClosePath);
         }
-        // Every path is marked filled, so glyph figures are painted as solid shapes.
-        return new() { Elements = elements, Filled = true };
+        // Glyph figures are painted as solid shapes unless the caller asks for outlines.
+        return new() { Elements = elements, Filled = filled };
     }
 
     /// <summary>A quadratic curve as the cubic PDF draws — same two endpoints, controls two thirds of the way along.</summary>

@@ -541,7 +541,7 @@ public sealed partial class PagesCanvas : FrameworkElement, System.Windows.Contr
             }
             // An existing Note keeps its colour and rectangle and only its text changes. Anything
             // else becomes a new Note with an 18-unit square offset by 1 from the display point.
-            Markup markup = existing?.Markup is { Kind: Markup.Kind.Note } old
+            Markup markup = existing?.Markup is { Type: Markup.Kind.Note } old
                 ? old with { Text = reply }
                 : new Markup(Markup.Kind.Note, ToolStyles.Style(Tool.Note).Color) { Text = reply, Rects = [new PdfRect(display.X - 1, display.Y - 1, 18, 18)] };
             if (existing is not null)

@@ -135,7 +135,7 @@ partial class PagesCanvas
         // The three marking items are enabled only when the selection contains words, and each
         // passes its own markup kind.
         Add("Подчеркнуть", null, Selection.Words.Count > 0, () => { Editor.MarkSelectedText(Markup.Kind.Underline); });
-        Add("Зачеркнуть", null, Selection.Words.Count > 0, () => { Editor.MarkSelectedText(Markup.Kind.StrikeOut); });
+        Add("Зачеркнуть", null, Selection.Words.Count > 0, () => { Editor.MarkSelectedText(Markup.Kind.Strikeout); });
         Add("Пометить", null, Selection.Words.Count > 0, () => { Editor.MarkSelectedText(Markup.Kind.Highlight); });
         menu.IsOpen = true;
     }
