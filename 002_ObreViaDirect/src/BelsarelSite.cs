@@ -6,7 +6,7 @@ namespace ObreVia.Direct;
 /// page link is built from a string scattered around the program.</summary>
 public static class BelsarelSite
 {
-    public static readonly Uri Home = new Uri("https://belsarel.example/");
+    public static readonly Uri Home = Served("https://belsarel.example/");
 
     public const string ProductPage = "pdf";
 
@@ -41,6 +41,12 @@ public static class BelsarelSite
         var folder = Folder(culture);
         return new Uri(Home, folder != null ? $"{folder}/{page}" : page);
     }
+
+    /// <summary>The address itself, or the same path on the stand-in site that the
+    /// OBREVIA_SITE environment variable names (for tests and runs on a machine of our own).</summary>
+    internal static Uri Served(string address) =>
+        Environment.GetEnvironmentVariable("OBREVIA_SITE") is { Length: > 0 } site
+            ? new Uri(new Uri(site), new Uri(address).PathAndQuery) : new Uri(address);
 
     private static readonly string[] Folders =
         ["de", "fr", "es", "it", "ja", "ko", "pt-br", "zh-hans", "zh-hant"];
