@@ -87,9 +87,9 @@ public partial class App : Application
 
         // Checking runs never update themselves.
         DirectApp.Start(
-            offscreen: AppWindows.Offscreen,
-            allowUpdate: !checking,
-            installNow: e.Args.Contains("--install-update-now", StringComparer.OrdinalIgnoreCase));
+            automated: checking,
+            countInstallation: !checking,
+            installUpdateNow: e.Args.Contains("--install-update-now", StringComparer.OrdinalIgnoreCase));
 
         // Reopen whichever documents were open when a self-update last restarted the app, so an
         // unattended update does not silently close the user's work.
