@@ -6,7 +6,7 @@ namespace ObreVia.Direct;
 /// page link is built from a string scattered around the program.</summary>
 public static class BelsarelSite
 {
-    public static readonly Uri Home = Served("https://belsarel.example/");
+    public static Uri Home => Served("https://belsarel.example/");
 
     public const string ProductPage = "pdf";
 

@@ -9,7 +9,7 @@ namespace ObreVia.Direct;
 /// and only when the user has allowed it.</summary>
 public sealed class InstallCounter
 {
-    public static readonly Uri Address = BelsarelSite.Served("https://belsarel.example/api/v1/installs");
+    public static Uri Address => BelsarelSite.Served("https://belsarel.example/api/v1/installs");
 
     public const string Product = "pdf";
 

@@ -9,7 +9,7 @@ namespace ObreVia.Direct;
 /// <summary>Sends a review to the site and tells what the site made of it.</summary>
 public sealed class ReviewSender(HttpClient http)
 {
-    private static readonly Uri Address = BelsarelSite.Served("https://belsarel.example/api/v1/reviews");
+    private static Uri Address => BelsarelSite.Served("https://belsarel.example/api/v1/reviews");
 
     public static HttpClient CreateClient() =>
         new(InstallCounter.CreateHandler()) { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 64L * 1024 };

@@ -14,7 +14,7 @@ namespace ObreVia.Direct;
 
 public sealed class UpdateChecker(HttpClient http)
 {
-    private static readonly Uri Address = new(BelsarelSite.Home, "pdf/update.json");
+    private static Uri Address => new(BelsarelSite.Home, "pdf/update.json");
 
     /// <param name="windows">Sent along, so the site can answer for this Windows.</param>
     public async Task<UpdateCheck> CheckAsync(Version current, Version windows, CancellationToken cancel)
