@@ -299,7 +299,7 @@ public sealed class UpdateNotifier(UpdateChecker checker)
         actions.Children.Add(checkNow);
         actions.Children.Add(updateNow);
         var row = SettingsWindow.Row(versionText(), actions);
-        var status = (TextBlock)((StackPanel)((DockPanel)row).Children[^1]).Children[0];
+        var status = (TextBlock)((StackPanel)row.Children[^1]).Children[0];
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
         AutomationProperties.SetName(checkNow, Strings.Update_CheckNow);
         AutomationProperties.SetName(updateNow, Strings.Update_Now);

@@ -24,7 +24,7 @@ public static class PrintJob
         editor.CommitFormInput();
         if (!editor.Pdf.AllowsPrinting)
         {
-            MessageDialog.Show(owner, Strings.Error_PrintProtected, icon: MessageBoxImage.Warning);
+            MessageDialog.Show(owner, Strings.Error_PrintProtected, image: MessageBoxImage.Warning);
             return;
         }
         int pages = editor.PageCount;
@@ -58,7 +58,7 @@ public static class PrintJob
             InvalidOperationException or PdfException)
         {
             if (ex is not PrintingCanceledException)
-                MessageDialog.Show(owner, Strings.Error_PrintFailed, ex.Message, icon: MessageBoxImage.Warning);
+                MessageDialog.Show(owner, Strings.Error_PrintFailed, ex.Message, image: MessageBoxImage.Warning);
         }
     }
 

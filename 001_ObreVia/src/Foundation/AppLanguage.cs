@@ -12,7 +12,7 @@ namespace ObreVia.Foundation;
 
 public static class AppLanguage
 {
-    public static readonly IReadOnlyList<(string code, string name)> Languages =
+    public static readonly IReadOnlyList<(string Culture, string Name)> Languages =
     [
         ("en", "English"),
         ("de", "Deutsch"),

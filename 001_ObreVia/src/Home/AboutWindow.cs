@@ -75,7 +75,7 @@ public sealed class AboutWindow : Window {
     }
 
     /// <summary>The bundled licence texts, shown in a read-only window. </summary>
-    static void ShowAcknowledgements(Window owner) {
+    internal static void ShowAcknowledgements(Window owner) {
         string text = "";
         foreach (string file in new[] { "Acknowledgements-PDFium.txt", "Acknowledgements-Liberation.txt" }) {
             string path = Path.Combine(AppContext.BaseDirectory, file);
