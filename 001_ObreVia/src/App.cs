@@ -71,6 +71,11 @@ public partial class App : Application
         AppLanguage.Apply(Option(e.Args, "--language"));
         AppWindows.Offscreen = e.Args.Contains("--offscreen", StringComparer.OrdinalIgnoreCase);
         ApplyAppearance();
+        AppAccent.Install(this);
+        MenuPlacement.UseStandardAlignment();
+        // Every scroll viewer, template ones too, keeps its content clear of the bars drawn over it.
+        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.ScrollViewer), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((viewer, _) => ScrollRoom.SetKeepsRoom((DependencyObject)viewer, true)));
         DispatcherUnhandledException += OnUnhandledException;
         AppIcons.Start();
 
