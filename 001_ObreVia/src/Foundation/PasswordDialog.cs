@@ -17,7 +17,7 @@ public static class PasswordDialog
 
     /// <summary>The password of the certificate file <paramref name="fileName"/>, or null when cancelled.</summary>
     public static string? AskForCertificate(Window owner, string fileName, bool wrong)
-        => Show(owner, string.Format(Strings.CertificatePassword_Prompt, fileName), Strings.CertificatePassword_Detail, wrong);
+        => Show(owner, Strings.CertificatePassword_Prompt, fileName + Environment.NewLine + Strings.CertificatePassword_Detail, wrong);
 
     static string? Show(Window owner, string prompt, string? detail, bool wrong)
     {

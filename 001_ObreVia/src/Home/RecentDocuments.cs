@@ -36,5 +36,9 @@ public static class RecentDocuments
         ];
     }
 
+    /// <summary>Takes one file off the list, as when it can no longer be found.</summary>
+    internal static void Remove(string path)
+        => Preferences.RecentFiles = [.. Preferences.RecentFiles.Where(other => !string.Equals(other, path, StringComparison.OrdinalIgnoreCase))];
+
     public static void Clear() => Preferences.RecentFiles = [];
 }

@@ -119,10 +119,31 @@ public sealed class StartWindow : Window
                 Content = text, ToolTip = path,
                 HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
                 Background = Brushes.Transparent, BorderThickness = new Thickness(0),
-                Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 0, 0, 2),
+                Padding = new Thickness(8, 6, 8, 6),
             };
-            open.Click += (_, _) => DocumentOpener.Open([path]);
-            _recent.Children.Add(open);
+            open.Click += (_, _) =>
+            {
+                // A file that is gone is named in a note by the opener and leaves the list.
+                if (!File.Exists(path))
+                {
+                    RecentDocuments.Remove(path);
+                    FillRecent();
+                }
+                DocumentOpener.Open([path]);
+            };
+            Button remove = new()
+            {
+                Content = "\uE711", ToolTip = Strings.Start_RemoveTooltip,
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0), VerticalAlignment = VerticalAlignment.Center,
+            };
+            remove.SetResourceReference(FontFamilyProperty, "IconFont");
+            System.Windows.Automation.AutomationProperties.SetName(remove, Strings.Start_Remove);
+            remove.Click += (_, _) => { RecentDocuments.Remove(path); FillRecent(); };
+            DockPanel line = new() { Margin = new Thickness(0, 0, 0, 2) };
+            DockPanel.SetDock(remove, Dock.Right);
+            line.Children.Add(remove);
+            line.Children.Add(open);
+            _recent.Children.Add(line);
         }
     }
 
