@@ -80,7 +80,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     /// <summary>Changes whenever something on the page changes, so a thumbnail knows it's stale.</summary>
     public long PageStamp(int page) => _stamps.TryGetValue(page, out long stamp) ? stamp : 0;
 
-    public IReadOnlyList<OutlineItem> Outline => _outline ??= Pdf.Outline();
+    public IReadOnlyList<OutlineItem> Outline => _outline ??= Pdf.Outline;
 
     /// <summary>The pages picked in the sidebar.</summary>
     public IReadOnlySet<int> SelectedPages
@@ -133,10 +133,9 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     public void Rotate(int[] pages, int quarterTurns)
     {
         if (pages.Length == 0) return;
-        Edit(quarterTurns < 0 ? Strings.Action_RotateLeft : Strings.Action_RotateRight, document =>
-        {
-            foreach (int page in pages) document.Rotate(page, quarterTurns);
-        }); // the page sizes change with it, so the pages are laid out anew
+        // The page sizes change with it, so the pages are laid out anew.
+        Edit(quarterTurns < 0 ? Strings.Action_RotateLeft : Strings.Action_RotateRight,
+            document => document.RotatePages(pages, quarterTurns));
     }
 
     /// <summary>Moves pages, in their order, to stand before <paramref name="index"/> (counted before the move).</summary>
@@ -145,7 +144,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         pages = pages.Where(page => page >= 0 && page < PageCount).Distinct().Order().ToArray();
         int to = index - pages.Count(page => page < index); // where the first lands once they're out
         if (pages.Length == 0 || pages.Select((page, i) => page == to + i).All(same => same)) return;
-        if (Edit(Strings.Action_MovePages, document => document.MovePages(pages, to)))
+        if (Edit(Strings.Action_MovePages, document => document.MovePages(pages, index)))
             SelectedPages = Enumerable.Range(to, pages.Length).ToHashSet();
     }
 
@@ -159,10 +158,8 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
             ErrorRaised?.Invoke(Strings.Error_NeedsOnePage, null);
             return;
         }
-        if (Edit(pages.Length == 1 ? Strings.Action_DeletePage : Strings.Action_DeletePages, document =>
-        {
-            foreach (int page in pages) document.DeletePage(page);
-        }))
+        if (Edit(pages.Length == 1 ? Strings.Action_DeletePage : Strings.Action_DeletePages,
+            document => document.DeletePages(pages)))
             SelectedPages = new HashSet<int>();
     }
 
@@ -172,11 +169,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         pages = pages.Where(page => page >= 0 && page < PageCount).Distinct().Order().ToArray();
         if (pages.Length == 0) return;
         int at = pages[^1] + 1;
-        if (Edit(Strings.Action_DuplicatePages, document =>
-        {
-            using var copy = document.Extract(pages);
-            document.ImportPages(copy, null, at);
-        }))
+        if (Edit(Strings.Action_DuplicatePages, document => document.CopyPages(pages, at)))
             SelectedPages = Enumerable.Range(at, pages.Length).ToHashSet();
     }
 
