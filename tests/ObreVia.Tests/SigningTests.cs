@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using ObreVia.Engine;
+using ObreVia.Engine.Signing;
+
+namespace ObreVia.Tests;
+
+public class SigningTests(SigningTests.Authority authority) : IClassFixture<SigningTests.Authority>
+{
+    static readonly X509Certificate2 Anna = PdfSigner.MakeSelfSignedCertificate("Anna Muster", "", "BelsaRel", "Engineering", 1);
+
+    /// <summary>A one-page PDF with a classic cross-reference table.</summary>
+    static byte[] OnePage()
+    {
+        var objects = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 595 842] >>",
+            "<< /Type /Page /Parent 2 0 R /Contents 4 0 R >>",
+            "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 720 Td (Hi) Tj ET\nendstream",
+        };
+        var pdf = new StringBuilder("%PDF-1.7\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f\r\n");
+        offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n\r\n"));
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>The stand-in timestamp authority (stubs/tsa), started on a free port for these tests.</summary>
+    public sealed class Authority : IDisposable
+    {
+        readonly Process _process;
+
+        public Authority()
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "ObreVia.sln")))
+            {
+                root = Path.GetDirectoryName(root)!;
+            }
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _process = Process.Start(new ProcessStartInfo("dotnet",
+                ["run", "--project", Path.Combine(root, "stubs", "tsa"), "--", port.ToString()])
+            {
+                RedirectStandardOutput = true,
+            })!;
+            while (_process.StandardOutput.ReadLine() is { } line)
+            {
+                if (line.StartsWith("listening on ", StringComparison.Ordinal))
+                {
+                    Url = line["listening on ".Length..];
+                    return;
+                }
+            }
+
+            throw new InvalidOperationException("The stand-in timestamp authority did not start.");
+        }
+
+        public string Url { get; } = "";
+
+        public byte[] Answer(byte[] request)
+        {
+            using var client = new HttpClient();
+            var content = new ByteArrayContent(request);
+            content.Headers.ContentType = new("application/timestamp-query");
+            using var response = client.PostAsync(Url, content).Result.EnsureSuccessStatusCode();
+            return response.Content.ReadAsByteArrayAsync().Result;
+        }
+
+        public void Dispose() => _process.Kill(entireProcessTree: true);
+    }
+
+    static byte[] Sign(byte[] pdf, Func<byte[], byte[]>? timestamp = null) =>
+        PdfSigner.Sign(pdf, Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
+            DateTimeOffset.Now, timestamp);
+
+    [Fact]
+    public void SignedDocumentVerifiesWithTheSignersName()
+    {
+        var signature = Assert.Single(SignatureInfo.Read(Sign(OnePage())));
+
+        Assert.True(signature.Intact);
+        Assert.Equal("Anna Muster", signature.SignerName);
+        Assert.False(signature.ModifiedAfterSigning);
+    }
+
+    [Fact]
+    public void ChangedByteBreaksTheSignature()
+    {
+        var signed = Sign(OnePage());
+        var at = Encoding.ASCII.GetString(signed).IndexOf("(Hi)", StringComparison.Ordinal);
+        signed[at + 1] = (byte)'h';
+
+        Assert.False(Assert.Single(SignatureInfo.Read(signed)).Intact);
+    }
+
+    [Fact]
+    public void SecondSignatureLeavesTheFirstValid()
+    {
+        var twice = Sign(Sign(OnePage()));
+
+        var signatures = SignatureInfo.Read(twice);
+        Assert.Equal(2, signatures.Count);
+        Assert.All(signatures, signature => Assert.True(signature.Intact));
+        Assert.True(signatures[0].ModifiedAfterSigning);
+        Assert.False(signatures[1].ModifiedAfterSigning);
+    }
+
+    [Fact]
+    public void TimestampFromTheAuthorityMatches()
+    {
+        var signature = Assert.Single(SignatureInfo.Read(Sign(OnePage(), authority.Answer)));
+
+        Assert.True(signature.Intact);
+        Assert.True(signature.TimestampMatches);
+        Assert.InRange(signature.Timestamp!.Value, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddMinutes(5));
+        Assert.Equal("ObreVia test timestamp authority",
+            signature.TimestampCertificates[0].GetNameInfo(X509NameType.SimpleName, false));
+    }
+}
