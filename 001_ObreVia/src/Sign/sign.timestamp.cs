@@ -31,7 +31,8 @@ public static class Timestamps
 
 	public static string ServerUrl
 	{
-		get => Servers.FirstOrDefault(s => s.Url == Preferences.Shared.TimestampServer)?.Url ?? Servers[0].Url;
+		// OBREVIA_TSA names a stand-in authority on this machine (stubs/tsa).
+		get => Environment.GetEnvironmentVariable("OBREVIA_TSA") ?? Servers.FirstOrDefault(s => s.Url == Preferences.Shared.TimestampServer)?.Url ?? Servers[0].Url;
 		set => Preferences.Shared.TimestampServer = value;
 	}
 
