@@ -298,7 +298,7 @@ public sealed class DirectTests(StandInSite standIn) : IClassFixture<StandInSite
         (string, DateTimeOffset) shown(string version, double hoursAgo) => (version, now.AddHours(-hoursAgo));
         Assert.False(UpdateAnnouncement.ShouldAnnounce("1.2.0", true, "1.2.0", shown("1.2.0", 1), false, now));
         Assert.True(UpdateAnnouncement.ShouldAnnounce("1.2.0", true, "1.2.0", shown("1.2.0", 1), true, now));
-        Assert.True(UpdateAnnouncement.ShouldAnnounce("1.2.0", true, "1.2.0", shown("1.2.0", 25), false, now));
+        Assert.True(UpdateAnnouncement.ShouldAnnounce("1.2.0", true, "1.2.0", shown("1.2.0", 13), false, now));
         Assert.True(UpdateAnnouncement.ShouldAnnounce("1.2.0", true, "1.2.0", shown("1.1.0", 1), false, now));
         Assert.True(UpdateAnnouncement.RemindsUnanswered(UpdateStatus.Failed, true, checkedSinceLaunch: true));
     }

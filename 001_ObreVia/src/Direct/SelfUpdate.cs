@@ -124,7 +124,6 @@ public sealed class SelfUpdate
         });
         panel.Children.Add(status);
         panel.Children.Add(bar);
-        panel.Children.Add(new TextBlock { Text = Strings.Update_Restart, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(stop);
         var window = new Window
         {
