@@ -71,6 +71,12 @@ public partial class App : Application
         AppLanguage.Apply(Option(e.Args, "--language"));
         AppWindows.Offscreen = e.Args.Contains("--offscreen", StringComparer.OrdinalIgnoreCase);
         ApplyAppearance();
+        SettingsSyncService.Start(Preferences.Shared);
+        AppAccent.Install(this);
+        MenuPlacement.UseStandardAlignment();
+        // Every scroll viewer, template ones too, keeps its content clear of the bars drawn over it.
+        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.ScrollViewer), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((viewer, _) => ScrollRoom.SetKeepsRoom((DependencyObject)viewer, true)));
         DispatcherUnhandledException += OnUnhandledException;
         AppIcons.Start();
 
@@ -232,6 +238,7 @@ public partial class App : Application
         _listening?.Cancel();
         _instance?.Dispose();
         DirectApp.Stop();
+        SettingsSyncService.Stop();
 
         // A queued restart is carried out only after everything else has been released.
         if (s_restartWith is not null && Environment.ProcessPath is { } app)
