@@ -49,11 +49,11 @@ public sealed class SelfUpdate
         catch (Exception e)
         {
             Log.Write(e);
-            _progress?.Close();
+            // Asked over the progress window, which keeps the app open until it closes.
             var failed = new AlertDialog(Strings.Update_FailedTitle, Strings.Update_FailedText,
                 [Strings.Update_Download, Strings.Common_Close], 1, 0);
-            if (await failed.Present(AppWindows.Latest) == 0)
-                DirectApp.Open((_offer ?? update).Download);
+            if (await failed.Present(_progress ?? AppWindows.Latest) == 0)
+                DirectApp.Open(_offer!.Download);
         }
         finally
         {
