@@ -1,0 +1,23 @@
+using ObreVia.Direct;
+using ObreVia.Foundation;
+
+namespace ObreVia.Tests;
+
+// Kept out of the build (see the project file) until SelfUpdate compiles: it waits for AppWindows,
+// which waits for DocumentWindow.
+public sealed class SelfUpdateTests
+{
+    [Fact]
+    public void DocumentsToReopenAreTakenOnce()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "obrevia-" + Guid.NewGuid().ToString("N"));
+        Preferences.UseFolder(folder);
+        Preferences.Shared.ReopenAfterUpdate = new(["/docs/a.pdf", "/docs/b.pdf"], DateTimeOffset.UtcNow);
+
+        Assert.Equal(["/docs/a.pdf", "/docs/b.pdf"], SelfUpdate.TakeDocumentsToReopen());
+        // Read back from the file: taking them was saved.
+        Preferences.UseFolder(folder);
+        Assert.Empty(SelfUpdate.TakeDocumentsToReopen());
+        Directory.Delete(folder, true);
+    }
+}
