@@ -6,11 +6,12 @@ namespace ObreVia.Direct;
 
 public sealed class Reviewer(ReviewSender sender, IReviewSettings settings, string product, Func<string> machine)
 {
-    /// <summary>What has been entered so far, kept between openings of the form.</summary>
+    /// <summary>What has been entered so far, kept between openings of the form; a form
+    /// left empty keeps nothing.</summary>
     public ReviewDraft Draft
     {
         get => settings.Draft ?? ReviewDraft.Empty;
-        set => settings.Draft = value;
+        set => settings.Draft = value.IsEmpty ? null : value;
     }
 
     public bool IsSent => settings.ReviewSent;
