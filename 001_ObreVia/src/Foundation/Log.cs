@@ -6,12 +6,8 @@ namespace ObreVia.Foundation;
 
 public static class Log
 {
-    /// <summary>
-    /// The machine-local folder, the same one Preferences.LocalFolder names: a log belongs to this
-    /// PC and is not synced with the settings.
-    /// </summary>
-    static readonly string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObreVia", "ObreVia.log");
+    // In the machine-local folder: a log belongs to this PC and is not synced with the settings.
+    static readonly string FilePath = Path.Combine(Preferences.LocalFolder, "ObreVia.log");
 
     // Once the log is this long it starts again, so it cannot grow without end.
     const long MaxLength = 1024 * 1024;

@@ -95,10 +95,11 @@ public sealed class StartWindow : Window
             e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
             e.Handled = true;
         };
+        // Opened once the drop is over, since opening a document closes this window.
         Drop += (_, e) =>
         {
             if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
-                DocumentOpener.Open(files);
+                Dispatcher.BeginInvoke(() => DocumentOpener.Open(files));
         };
         // The list may have changed while a document was open beside this window.
         Activated += (_, _) => FillRecent();

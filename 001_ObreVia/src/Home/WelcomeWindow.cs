@@ -23,7 +23,7 @@ public sealed class WelcomeWindow : Window
         {
             s_shown = new WelcomeWindow();
             s_shown.Closed += (_, _) => s_shown = null;
-            if (AppWindows.Latest is { IsVisible: true } owner && owner != s_shown)
+            if (AppWindows.Latest is { IsVisible: true } owner)
             {
                 s_shown.Owner = owner;
                 s_shown.WindowStartupLocation = WindowStartupLocation.CenterOwner;
