@@ -102,6 +102,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             if (_handle == 0) return;
             ForgetPages();
+            CloseForm();
             Native.FPDF_CloseDocument(_handle);
             _handle = 0;
             if (_bytes != 0) Marshal.FreeHGlobal(_bytes);
