@@ -12,9 +12,9 @@ namespace ObreVia.Engine;
 // and redaction marks get a small appearance stream of paths.
 public sealed partial class PdfDocument
 {
-    // Our own key, for the kinds a subtype alone doesn't tell: a line or arrow drawn as ink, a text box drawn
-    // as a stamp.
-    private const string KindKey = "ObreViaKind";
+    // Our own keys: the kind where a subtype alone doesn't tell it (a line or arrow drawn as ink, a text box
+    // drawn as a stamp), and the colour, which PDFium reads from /C only while an annotation has no appearance.
+    private const string KindKey = "ObreViaKind", ColorKey = "ObreViaColor";
 
     /// <summary>The annotations of a page a person can select, bottom to top; links, fields and popups are left out.</summary>
     public IReadOnlyList<PageAnnotation> Annotations(int page)
@@ -58,12 +58,12 @@ public sealed partial class PdfDocument
                 Markup.Kind.Highlight => Native.AnnotHighlight,
                 Markup.Kind.Underline => Native.AnnotUnderline,
                 Markup.Kind.Strikeout => Native.AnnotStrikeOut,
-                Markup.Kind.Rectangle => Native.AnnotSquare,
+                // PDFium makes no redact annotations; a redaction mark is a square of ours.
+                Markup.Kind.Rectangle or Markup.Kind.Redact => Native.AnnotSquare,
                 Markup.Kind.Oval => Native.AnnotCircle,
                 Markup.Kind.Ink or Markup.Kind.Line or Markup.Kind.Arrow => Native.AnnotInk,
                 Markup.Kind.Text => Native.AnnotStamp,
-                Markup.Kind.Note => Native.AnnotText,
-                _ => Native.AnnotRedact,
+                _ => Native.AnnotText,
             });
             if (annot == 0) throw new PdfException(PdfError.UnsupportedFeature, $"PDFium made no {markup.Type} annotation.");
             int index = Native.FPDFPage_GetAnnotIndex(handle, annot);
@@ -110,17 +110,27 @@ public sealed partial class PdfDocument
             try
             {
                 var (r, g, b, a) = color.Bytes;
-                Native.FPDFAnnot_SetColor(annot, Native.ColorStroke, r, g, b, a);
-                for (int i = 0, count = Native.FPDFAnnot_GetObjectCount(annot); i < count; i++)
+                SetColor(annot, color);
+                if (annotation.Subtype is Native.AnnotInk or Native.AnnotStamp)
                 {
-                    var pageObject = Native.FPDFAnnot_GetObject(annot, i);
-                    Native.FPDFPageObj_SetStrokeColor(pageObject, r, g, b, a);
-                    Native.FPDFPageObj_SetFillColor(pageObject, r, g, b, a);
-                    Native.FPDFAnnot_UpdateObject(annot, pageObject);
+                    // Their drawing is page objects of ours: each takes the colour and the appearance is written anew.
+                    for (int i = 0, count = Native.FPDFAnnot_GetObjectCount(annot); i < count; i++)
+                    {
+                        var pageObject = Native.FPDFAnnot_GetObject(annot, i);
+                        Native.FPDFPageObj_SetStrokeColor(pageObject, r, g, b, a);
+                        Native.FPDFPageObj_SetFillColor(pageObject, r, g, b, a);
+                        Native.FPDFAnnot_UpdateObject(annot, pageObject);
+                    }
                 }
-                if (annotation.Subtype == Native.AnnotText) Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, NoteAppearance(annotation.Rect, color));
-                if (annotation.Subtype == Native.AnnotRedact)
-                    Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, RedactAppearance(annotation.Markup?.Rects ?? [annotation.Rect], color));
+                else
+                {
+                    // PDFium sets /C only on an annotation without appearance; the appearance is then made again.
+                    Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, null);
+                    Native.FPDFAnnot_SetColor(annot, Native.ColorStroke, r, g, b, a);
+                    if (annotation.Subtype == Native.AnnotText) Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, NoteAppearance(annotation.Rect, color));
+                    if (annotation.Markup?.Type == Markup.Kind.Redact)
+                        Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, RedactAppearance([annotation.Rect], color));
+                }
             }
             finally
             {
@@ -148,8 +158,7 @@ public sealed partial class PdfDocument
 
     private void Draw(int page, IntPtr annot, Markup markup, StampContent? content)
     {
-        var (r, g, b, a) = markup.Color.Bytes;
-        Native.FPDFAnnot_SetColor(annot, Native.ColorStroke, r, g, b, a);
+        SetColor(annot, markup.Color);
         Native.FPDFAnnot_SetFlags(annot, Native.AnnotFlagPrint);
         var points = markup.Strokes.SelectMany(stroke => stroke).ToList();
         var box = markup.Rects.Count > 0 ? markup.Rects.Aggregate(PdfRect.Null, (union, rect) => union.Union(rect)) : PdfRect.Bounds(points);
@@ -170,15 +179,15 @@ public sealed partial class PdfDocument
         case Markup.Kind.Text:
             DrawText(page, annot, markup, box, content);
             break;
-        case Markup.Kind.Note:
+        case Markup.Kind.Redact:
             SetRect(annot, box);
-            Native.FPDFAnnot_SetStringValue(annot, "Contents", markup.Text ?? "");
-            Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, NoteAppearance(box, markup.Color));
+            Native.FPDFAnnot_SetStringValue(annot, KindKey, nameof(Markup.Kind.Redact));
+            Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, RedactAppearance(markup.Rects.Count > 0 ? markup.Rects : [box], markup.Color));
             break;
         default:
             SetRect(annot, box);
-            foreach (var rect in markup.Rects) Native.FPDFAnnot_AppendAttachmentPoints(annot, Quad(rect));
-            Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, RedactAppearance(markup.Rects.Count > 0 ? markup.Rects : [box], markup.Color));
+            Native.FPDFAnnot_SetStringValue(annot, "Contents", markup.Text ?? "");
+            Native.FPDFAnnot_SetAP(annot, Native.AppearanceNormal, NoteAppearance(box, markup.Color));
             break;
         }
     }
@@ -362,7 +371,9 @@ public sealed partial class PdfDocument
         Native.FPDFAnnot_GetRect(annot, out var r);
         var rect = PdfRect.Bounds([new(r.Left, r.Bottom), new(r.Right, r.Top)]);
         string contents = String(annot, "Contents"), kind = String(annot, KindKey);
-        var color = Native.FPDFAnnot_GetColor(annot, Native.ColorStroke, out var red, out var green, out var blue, out var alpha) != 0
+        var color = Regex.Match(String(annot, ColorKey), "^#([0-9A-F]{8})$") is { Success: true } hex
+            ? Rgba.FromBytes(Convert.ToUInt32(hex.Value[1..3], 16), Convert.ToUInt32(hex.Value[3..5], 16), Convert.ToUInt32(hex.Value[5..7], 16), Convert.ToUInt32(hex.Value[7..9], 16))
+            : Native.FPDFAnnot_GetColor(annot, Native.ColorStroke, out var red, out var green, out var blue, out var alpha) != 0
             ? Rgba.FromBytes(red, green, blue, alpha) : Rgba.Black;
         double width = Native.FPDFAnnot_GetBorder(annot, out _, out _, out var border) != 0 ? border : 1;
         Markup? markup = subtype switch
@@ -370,6 +381,7 @@ public sealed partial class PdfDocument
             Native.AnnotHighlight => new(Markup.Kind.Highlight, color) { Rects = Quads(annot) },
             Native.AnnotUnderline => new(Markup.Kind.Underline, color) { Rects = Quads(annot) },
             Native.AnnotStrikeOut => new(Markup.Kind.Strikeout, color) { Rects = Quads(annot) },
+            Native.AnnotSquare when kind == nameof(Markup.Kind.Redact) => new(Markup.Kind.Redact, color) { Rects = [rect] },
             Native.AnnotSquare => new(Markup.Kind.Rectangle, color) { Rects = [rect], LineWidth = width },
             Native.AnnotCircle => new(Markup.Kind.Oval, color) { Rects = [rect], LineWidth = width },
             Native.AnnotInk => new(Enum.TryParse<Markup.Kind>(kind, out var drawn) && drawn is Markup.Kind.Line or Markup.Kind.Arrow ? drawn : Markup.Kind.Ink, color)
@@ -379,7 +391,6 @@ public sealed partial class PdfDocument
             Native.AnnotStamp when kind == nameof(Markup.Kind.Text) => new(Markup.Kind.Text, color)
                 { Text = contents, Rects = [rect], FontSize = FontSize(String(annot, "DA")) },
             Native.AnnotText => new(Markup.Kind.Note, color) { Text = contents, Rects = [rect] },
-            Native.AnnotRedact => new(Markup.Kind.Redact, color) { Rects = Quads(annot) is { Count: > 0 } quads ? quads : [rect] },
             _ => null,
         };
         bool locked = (Native.FPDFAnnot_GetFlags(annot) & (Native.AnnotFlagLocked | Native.AnnotFlagReadOnly)) != 0;
@@ -411,6 +422,14 @@ public sealed partial class PdfDocument
         for (int index = 0; index < count; index++)
             if (Matches(index)) return index;
         throw new PdfException(PdfError.UnsupportedFeature, "The annotation is no longer on the page.");
+    }
+
+    /// <summary>The colour as /C, for any reader, and under our key, where it can still be read once the annotation has a look.</summary>
+    private static void SetColor(IntPtr annot, Rgba color)
+    {
+        var (r, g, b, a) = color.Bytes;
+        Native.FPDFAnnot_SetColor(annot, Native.ColorStroke, r, g, b, a);
+        Native.FPDFAnnot_SetStringValue(annot, ColorKey, $"#{r:X2}{g:X2}{b:X2}{a:X2}");
     }
 
     private static void SetRect(IntPtr annot, PdfRect rect) =>

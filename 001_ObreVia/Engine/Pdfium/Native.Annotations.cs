@@ -7,7 +7,7 @@ internal static partial class Native
 {
     // fpdf_annot.h
     public const int AnnotText = 1, AnnotLine = 4, AnnotSquare = 5, AnnotCircle = 6, AnnotHighlight = 9, AnnotUnderline = 10,
-        AnnotStrikeOut = 12, AnnotStamp = 13, AnnotInk = 15, AnnotPopup = 16, AnnotWidget = 20, AnnotRedact = 28, AnnotLink = 2;
+        AnnotStrikeOut = 12, AnnotStamp = 13, AnnotInk = 15, AnnotPopup = 16, AnnotWidget = 20, AnnotLink = 2;
     public const int AnnotFlagPrint = 1 << 2, AnnotFlagReadOnly = 1 << 6, AnnotFlagLocked = 1 << 7;
     public const int ColorStroke = 0, AppearanceNormal = 0;
 
@@ -39,7 +39,7 @@ internal static partial class Native
     [DllImport(Library)] public static extern int FPDFAnnot_GetBorder(IntPtr annot, out float horizontalRadius, out float verticalRadius, out float width);
     [DllImport(Library)] public static extern int FPDFAnnot_SetStringValue(IntPtr annot, [MarshalAs(UnmanagedType.LPStr)] string key, [MarshalAs(UnmanagedType.LPWStr)] string value);
     [DllImport(Library)] public static extern CULong FPDFAnnot_GetStringValue(IntPtr annot, [MarshalAs(UnmanagedType.LPStr)] string key, byte[]? buffer, CULong length);
-    [DllImport(Library)] public static extern int FPDFAnnot_SetAP(IntPtr annot, int mode, [MarshalAs(UnmanagedType.LPWStr)] string value);
+    [DllImport(Library)] public static extern int FPDFAnnot_SetAP(IntPtr annot, int mode, [MarshalAs(UnmanagedType.LPWStr)] string? value);
     [DllImport(Library)] public static extern int FPDFAnnot_GetFlags(IntPtr annot);
     [DllImport(Library)] public static extern int FPDFAnnot_SetFlags(IntPtr annot, int flags);
     [DllImport(Library)] public static extern int FPDFAnnot_AppendObject(IntPtr annot, IntPtr pageObject);
