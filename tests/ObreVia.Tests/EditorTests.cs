@@ -1,0 +1,137 @@
+using ObreVia.Document;
+using ObreVia.Engine;
+
+namespace ObreVia.Tests;
+
+public class EditorTests
+{
+    /// <summary>A document with one A4 page per text, each page carrying its text.</summary>
+    static PdfDocument Pages(params string[] texts)
+    {
+        using var builder = new PdfDocument();
+        for (int page = 0; page < texts.Length; page++)
+        {
+            builder.InsertBlankPage(page, PdfSize.A4);
+            builder.Draw(page, [new PdfDocument.TextLine(texts[page], new PdfPoint(72, 700), 14, false)]);
+        }
+        return new PdfDocument(builder.Data());
+    }
+
+    static bool Shows(PdfDocument document, int page, string text) => document.Search(text, page, true, false).Any();
+
+    [Fact]
+    public void RotateUndoRedo()
+    {
+        using var editor = new DocumentEditor(Pages("one", "two"));
+        editor.Rotate([0], 1);
+        Assert.Equal(842, editor.PageSizes[0].Width, 0);
+        Assert.True(editor.CanUndo);
+        editor.Undo();
+        Assert.Equal(595, editor.PageSizes[0].Width, 0);
+        Assert.True(editor.CanRedo);
+        editor.Redo();
+        Assert.Equal(842, editor.PageSizes[0].Width, 0);
+        Assert.Equal(595, editor.PageSizes[1].Width, 0);
+    }
+
+    [Fact]
+    public void MovePages()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second", "third"));
+        editor.Move([2], 0);
+        Assert.True(Shows(editor.Pdf, 0, "third"));
+        Assert.True(Shows(editor.Pdf, 1, "first"));
+        Assert.Equal([0], editor.TargetPages);
+    }
+
+    [Fact]
+    public void DeleteKeepsOnePage()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second"));
+        string? error = null;
+        editor.ErrorRaised += (message, _) => error = message ?? "";
+        editor.Delete([0, 1]);
+        Assert.Equal(2, editor.PageCount);
+        Assert.NotNull(error);
+        editor.Delete([0]);
+        Assert.Equal(1, editor.PageCount);
+        Assert.True(Shows(editor.Pdf, 0, "second"));
+    }
+
+    [Fact]
+    public void InsertPdfAtIndex()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+        using (var inserted = Pages("inserted"))
+            File.WriteAllBytes(file, inserted.Data());
+        try
+        {
+            using var editor = new DocumentEditor(Pages("first", "second"));
+            editor.InsertFiles([file], 1, (_, _) => null);
+            Assert.Equal(3, editor.PageCount);
+            Assert.True(Shows(editor.Pdf, 1, "inserted"));
+            Assert.True(Shows(editor.Pdf, 2, "second"));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void ExtractPages()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second", "third"));
+        using var extracted = editor.Extract([1, 2]);
+        Assert.NotNull(extracted);
+        Assert.Equal(2, extracted.PageCount);
+        Assert.True(Shows(extracted, 0, "second"));
+        Assert.Equal(3, editor.PageCount);
+    }
+
+    [Fact]
+    public void HighlightTextSelection()
+    {
+        using var editor = new DocumentEditor(Pages("highlight me"));
+        editor.SelectAllText(0);
+        Assert.Equal("highlight me", editor.SelectedText?.Trim());
+        editor.MarkSelectedText(Markup.Kind.Highlight);
+        Assert.Null(editor.TextSelection);
+        var highlight = Assert.Single(editor.Pdf.Annotations(0)).Markup!;
+        Assert.Equal(Markup.Kind.Highlight, highlight.Type);
+        Assert.True(editor.CanUndo);
+    }
+
+    [Fact]
+    public async Task SearchFollowsEdit()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second", "needle"));
+        editor.Search.Run("needle", false);
+        await Settled(editor);
+        Assert.Equal(2, Assert.Single(editor.Search.Hits).Page);
+        editor.Move([2], 0);
+        await Settled(editor);
+        Assert.Equal(0, Assert.Single(editor.Search.Hits).Page);
+    }
+
+    static async Task Settled(DocumentEditor editor)
+    {
+        for (int wait = 0; wait < 200 && editor.Search.IsSearching; wait++) await Task.Delay(25);
+        Assert.False(editor.Search.IsSearching);
+    }
+
+    [Fact]
+    public void EditedUntilSaved()
+    {
+        var document = Pages("first");
+        byte[] data = document.Data();
+        using var editor = new DocumentEditor(document, data);
+        int flips = 0;
+        editor.EditedChanged += () => flips++;
+        Assert.False(editor.IsEdited);
+        Assert.Same(data, editor.FileData(true));
+        editor.InsertBlankPage(1);
+        Assert.True(editor.IsEdited);
+        editor.MarkSaved();
+        Assert.False(editor.IsEdited);
+        Assert.Equal(2, flips);
+        Assert.Equal(2, new PdfDocument(editor.FileData(true)).PageCount);
+    }
+}
