@@ -72,6 +72,11 @@ public partial class App : Application
         AppWindows.Offscreen = e.Args.Contains("--offscreen", StringComparer.OrdinalIgnoreCase);
         ApplyAppearance();
         SettingsSyncService.Start(Preferences.Shared);
+        AppAccent.Install(this);
+        MenuPlacement.UseStandardAlignment();
+        // Every scroll viewer, template ones too, keeps its content clear of the bars drawn over it.
+        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.ScrollViewer), FrameworkElement.LoadedEvent,
+            new RoutedEventHandler((viewer, _) => ScrollRoom.SetKeepsRoom((DependencyObject)viewer, true)));
         DispatcherUnhandledException += OnUnhandledException;
         AppIcons.Start();
 
