@@ -1,9 +1,10 @@
+using System.Globalization;
 using ObreVia.Foundation;
 using ObreVia.Home;
 
 namespace ObreVia.Tests;
 
-/// <summary>The shell's plain rules: the recent-documents list.</summary>
+/// <summary>The shell's plain rules: the recent-documents list and the language shown.</summary>
 public sealed class ShellTests : IDisposable
 {
     // Each test keeps its list in preferences of its own, which are never saved. The list keeps
@@ -46,5 +47,13 @@ public sealed class ShellTests : IDisposable
 
         RecentDocuments.Clear();
         Assert.Empty(RecentDocuments.Paths);
+    }
+
+    [Fact]
+    public void TheLanguageShownIsTheNearestOneOffered()
+    {
+        Assert.Equal("de", AppLanguage.Shown(CultureInfo.GetCultureInfo("de-AT")));
+        Assert.Equal("pt-BR", AppLanguage.Shown(CultureInfo.GetCultureInfo("pt-BR")));
+        Assert.Equal("en", AppLanguage.Shown(CultureInfo.GetCultureInfo("sv-SE")));
     }
 }
