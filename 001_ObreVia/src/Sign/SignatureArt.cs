@@ -44,7 +44,7 @@ public static class SignatureArt
 
   /// <summary>The picture recoloured to the ink, its paper made transparent, and cropped to the
   /// strokes. Null when no ink is found.</summary>
-  public static BitmapSource Clean(BitmapSource image, Rgba ink)
+  public static BitmapSource? Clean(BitmapSource image, Rgba ink)
   {
     // Larger pictures are scaled down to 1600 pixels on their longer side.
     var scale = Math.Min(1, 1600.0 / Math.Max(image.PixelWidth, image.PixelHeight));
