@@ -87,6 +87,49 @@ public class EditorTests
     }
 
     [Fact]
+    public void LockedUntilTheRightPassword()
+    {
+        using var editor = new DocumentEditor(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Files", "secret.pdf")));
+        Assert.Equal(DocumentEditor.EditorState.Locked, editor.State);
+        Assert.False(editor.Unlock("guess"));
+        Assert.True(editor.WrongPassword);
+        Assert.Equal(DocumentEditor.EditorState.Locked, editor.State);
+        Assert.True(editor.Unlock("open"));
+        Assert.Equal(DocumentEditor.EditorState.Ready, editor.State);
+        Assert.False(editor.WrongPassword);
+        Assert.True(Shows(editor.Pdf, 0, "Secret"));
+    }
+
+    [Fact]
+    public void MarkupAddRecolorReplaceRemove()
+    {
+        using var editor = new DocumentEditor(Pages("first"));
+        var rect = new PdfRect(100, 100, 80, 40);
+        editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [rect] }, 0);
+        var added = editor.Annotation(0, new PdfPoint(101, 101));
+        Assert.NotNull(added);
+
+        editor.SelectedAnnotation = new AnnotationSelection(0, added);
+        editor.RecolorSelectedAnnotation(Palette.Blue);
+        Assert.True(Palette.Matches(editor.SelectedAnnotation!.Annotation.Markup!.Color, Palette.Blue));
+
+        var moved = new PdfRect(300, 300, 80, 40);
+        editor.ReplaceAnnotation(editor.SelectedAnnotation.Annotation, 0,
+            editor.SelectedAnnotation.Annotation.Markup! with { Rects = [moved] });
+        Assert.Null(editor.Annotation(0, new PdfPoint(101, 101)));
+        Assert.NotNull(editor.Annotation(0, new PdfPoint(301, 301)));
+
+        editor.Add(new Markup(Markup.Kind.Note, Palette.Yellow) { Text = "note", Rects = [new PdfRect(50, 50, 18, 18)] }, 0);
+        editor.SelectedAnnotation = new AnnotationSelection(0, editor.Annotation(0, new PdfPoint(55, 55))!);
+        editor.RemoveSelectedAnnotation();
+
+        using var reopened = new PdfDocument(editor.FileData(true));
+        var markup = Assert.Single(reopened.Annotations(0)).Markup!;
+        Assert.Equal(Markup.Kind.Rectangle, markup.Type);
+        Assert.True(Palette.Matches(markup.Color, Palette.Blue));
+    }
+
+    [Fact]
     public void HighlightTextSelection()
     {
         using var editor = new DocumentEditor(Pages("highlight me"));
