@@ -78,15 +78,17 @@ public sealed partial class DocumentEditor
     /// <summary>Puts a markup on a page; a text box or a stamp comes with what it draws.</summary>
     public void Add(Markup markup, int page = 0, StampContent? content = null)
     {
-        if (!Edit(Tools.ActionName(markup.Type), document => document.AddAnnotation(page, markup, content), [page]))
-            ErrorRaised?.Invoke(Strings.Error_AnnotationNotAdded, null);
+        Edit(Tools.ActionName(markup.Type), document => document.AddAnnotation(page, markup, content), [page],
+            Strings.Error_AnnotationNotAdded);
     }
 
     /// <summary>Puts <paramref name="replacement"/> where <paramref name="original"/> was; null removes it.</summary>
     public void ReplaceAnnotation(PageAnnotation original, int page, Markup? replacement, StampContent? content = null)
     {
         string name = replacement is null ? Strings.Action_DeleteAnnotation
-            : original.Markup is { } before && !before.Rects.SequenceEqual(replacement.Rects) ? Strings.Action_MoveAnnotation
+            : original.Markup is { } before && (!before.Rects.SequenceEqual(replacement.Rects)
+                || !before.Strokes.SelectMany(stroke => stroke).SequenceEqual(replacement.Strokes.SelectMany(stroke => stroke)))
+                ? Strings.Action_MoveAnnotation
             : Tools.ActionName(replacement.Type);
         bool selected = _selectedAnnotation is { } selection && selection.Page == page && selection.Annotation == original;
         SelectedAnnotation = null; // the page's annotations are read afresh after the change
@@ -109,8 +111,8 @@ public sealed partial class DocumentEditor
     {
         if (_selectedAnnotation is not { } selection || !CanRecolor(selection.Annotation)) return;
         var annotation = selection.Annotation;
-        bool done = Edit(Strings.Action_ChangeColor, document => document.Recolor(selection.Page, annotation, color), [selection.Page]);
-        if (!done) ErrorRaised?.Invoke(Strings.Error_ColorNotChanged, null);
+        Edit(Strings.Action_ChangeColor, document => document.Recolor(selection.Page, annotation, color), [selection.Page],
+            Strings.Error_ColorNotChanged);
         // The recoloured annotation is read from the page again, so the options bar shows its colour.
         SelectedAnnotation = Pdf.Annotations(selection.Page).FirstOrDefault(other => other.Rect == annotation.Rect) is { } again
             ? new AnnotationSelection(selection.Page, again) : null;
@@ -126,9 +128,13 @@ public sealed partial class DocumentEditor
 
     /// <summary>What the options bar calls a selected annotation.</summary>
     public static string Title(PageAnnotation annotation) =>
-        annotation.Markup is { } markup ? Tools.Title(Tools.ForMarkup(markup.Type))
-        : annotation.IsNote ? Tools.Title(Tool.Note)
-        : Strings.Annotation_Other;
+        annotation.Markup?.Type switch
+        {
+            Markup.Kind.Ink => Strings.Annotation_Drawing,
+            Markup.Kind.Text => Strings.Annotation_TextBox,
+            { } kind => Tools.Title(Tools.ForMarkup(kind)),
+            null => annotation.IsNote ? Tools.Title(Tool.Note) : Strings.Annotation_Other,
+        };
 
     /// <summary>Whether the colour swatches apply: a markup of ours that isn't locked or a redaction.</summary>
     public static bool CanRecolor(PageAnnotation annotation) =>

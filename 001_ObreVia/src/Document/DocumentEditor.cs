@@ -293,9 +293,9 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Makes one undoable change. <paramref name="pages"/> names the pages it touched when the page
     /// set itself stays (markup); without it the pages are rebuilt. A change that fails is taken
-    /// back whole and reported. True when it went in.
+    /// back whole and reported as <paramref name="failed"/>. True when it went in.
     /// </summary>
-    private bool Edit(string name, Action<PdfDocument> change, IReadOnlyCollection<int>? pages = null)
+    private bool Edit(string name, Action<PdfDocument> change, IReadOnlyCollection<int>? pages = null, string? failed = null)
     {
         if (State != EditorState.Ready) return false;
         CommitFormInput();
@@ -309,7 +309,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         {
             if (pages is not null) Canvas?.EditorWillChange();
             Replace(Open(before));
-            ErrorRaised?.Invoke(Strings.Error_OperationFailed, ex.Message);
+            ErrorRaised?.Invoke(failed ?? Strings.Error_OperationFailed, ex.Message);
             return false;
         }
         _undo.Push(new Step(name, before));
