@@ -107,7 +107,7 @@ public sealed partial class PdfDocument : IDisposable
         {
             if (_handle == 0) return;
             ForgetPages();
-            Closing();
+            CloseForm();
             Native.FPDF_CloseDocument(_handle);
             _handle = 0;
             if (_bytes != 0) Marshal.FreeHGlobal(_bytes);
@@ -161,9 +161,7 @@ public sealed partial class PdfDocument : IDisposable
         _pages.Clear();
     }
 
-    // For a form session kept in another part: told of each page loaded, before each is closed, and
-    // before the document closes (PDFium wants the form environment gone first).
+    // For a form session kept in another part: told of each page loaded and before each is closed.
     partial void PageLoaded(IntPtr page);
     partial void PageClosing(IntPtr page);
-    partial void Closing();
 }
