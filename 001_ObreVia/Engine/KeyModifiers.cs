@@ -4,6 +4,7 @@ namespace ObreVia.Engine;
 [Flags]
 public enum KeyModifiers
 {
+    None = 0,
     Shift = 1 << 0,
     Control = 1 << 1,
     Alt = 1 << 2,
