@@ -63,6 +63,7 @@ public class MarkupTests
         Assert.True(Palette.Matches(annotation.Markup!.Color, Palette.Blue));
         // The rectangle holds the marked box and reaches no further than the stroke around it.
         Assert.True(annotation.Rect.Inset(-0.5, -0.5).Contains(Box) && Box.Inset(-8, -8).Contains(annotation.Rect), $"{annotation.Rect}");
+        if (kind is Markup.Kind.Text or Markup.Kind.Note) Assert.Equal(("Marked words", 20.0), (annotation.Contents, kind == Markup.Kind.Text ? annotation.Markup.FontSize : 20));
         Assert.NotEqual(blank, Ink(Rendered(reopened)));
         Assert.NotNull(reopened.AnnotationAt(0, new PdfPoint(Box.MidX, Box.MidY)));
     }
@@ -94,25 +95,35 @@ public class MarkupTests
     }
 
     [Fact]
-    public void AnAnnotationIsReplacedRecolouredAndRemoved()
+    public void AnAnnotationIsMovedRecolouredAndRemoved()
     {
         using var document = Page();
-        var original = document.AddAnnotation(0, Sample(Markup.Kind.Rectangle), null);
-        var moved = new PdfRect(300, 300, 50, 50);
+        var arrow = document.AddAnnotation(0, Sample(Markup.Kind.Arrow), null);
+        var moved = arrow.Rect.Offset(50, -300);
 
-        document.RemoveAnnotation(0, original);
-        var replacement = document.AddAnnotation(0, original.Markup! with { Rects = [moved] }, null);
-        Assert.Equal(moved, Assert.Single(document.Annotations(0)).Rect);
+        document.RemoveAnnotation(0, arrow);
+        document.AddAnnotation(0, arrow.Markup! with { Rects = [moved] }, null);
+        arrow = Assert.Single(document.Annotations(0));
+        Assert.True(Near(moved, arrow.Rect), $"{arrow.Rect}");
+        Assert.True(Near(new PdfRect(Box.MinX + 50, Box.MinY - 300, 0, 0), new PdfRect(arrow.Markup!.Strokes[0][0].X, arrow.Markup.Strokes[0][0].Y, 0, 0)));
 
-        document.Recolor(0, replacement, Palette.Red);
-        var recoloured = Assert.Single(document.Annotations(0));
-        Assert.True(Palette.Matches(recoloured.Markup!.Color, Palette.Red));
-        var edge = document.Render(0, new PdfRect(300, 842 - 350, 50, 50), 1);
-        Assert.True(edge.Data[25 * edge.Stride + 6] > 200 && edge.Data[25 * edge.Stride + 5] < 100, "the edge is drawn red");
+        var rectangle = document.AddAnnotation(0, Sample(Markup.Kind.Rectangle), null);
+        document.Recolor(0, arrow, Palette.Red);
+        document.Recolor(0, rectangle, Palette.Red);
+        Assert.All(document.Annotations(0), annotation => Assert.True(Palette.Matches(annotation.Markup!.Color, Palette.Red)));
+        var geometry = document.Geometry(0)!.Value;
+        Assert.True(Red(document.Render(0, geometry.ToDisplay(moved), 1)) > 20 && Red(document.Render(0, geometry.ToDisplay(Box), 1)) > 20);
 
-        document.RemoveAnnotation(0, recoloured);
+        foreach (var annotation in document.Annotations(0)) document.RemoveAnnotation(0, annotation);
         Assert.Empty(document.Annotations(0));
     }
+
+    private static bool Near(PdfRect a, PdfRect b) =>
+        Math.Abs(a.X - b.X) < 0.01 && Math.Abs(a.Y - b.Y) < 0.01 && Math.Abs(a.Width - b.Width) < 0.01 && Math.Abs(a.Height - b.Height) < 0.01;
+
+    private static int Red(PixelBuffer pixels) =>
+        Enumerable.Range(0, pixels.Height).Sum(y => Enumerable.Range(0, pixels.Width).Count(x =>
+            pixels.Data[y * pixels.Stride + x * 4 + 2] > 180 && pixels.Data[y * pixels.Stride + x * 4 + 1] < 110));
 
     [Fact]
     public void FlatteningKeepsTheLookAndLeavesNoAnnotation()

@@ -33,7 +33,7 @@ internal static partial class Native
     [DllImport(Library)] public static extern int FPDFAnnot_GetAttachmentPoints(IntPtr annot, nuint index, out QuadPointsF quad);
     [DllImport(Library)] public static extern int FPDFAnnot_AddInkStroke(IntPtr annot, PointF[] points, nuint count);
     [DllImport(Library)] public static extern CULong FPDFAnnot_GetInkListCount(IntPtr annot);
-    [DllImport(Library)] public static extern CULong FPDFAnnot_GetInkListPath(IntPtr annot, CULong index, PointF[]? buffer, CULong length);
+    [DllImport(Library)] public static extern CULong FPDFAnnot_GetInkListPath(IntPtr annot, CULong index, [In, Out] PointF[]? buffer, CULong length);
     [DllImport(Library)] public static extern int FPDFAnnot_GetLine(IntPtr annot, out PointF start, out PointF end);
     [DllImport(Library)] public static extern int FPDFAnnot_SetBorder(IntPtr annot, float horizontalRadius, float verticalRadius, float width);
     [DllImport(Library)] public static extern int FPDFAnnot_GetBorder(IntPtr annot, out float horizontalRadius, out float verticalRadius, out float width);
