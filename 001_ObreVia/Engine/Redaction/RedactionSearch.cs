@@ -43,7 +43,7 @@ public static partial class RedactionSearch
             {
                 SensitiveKind.Email => (Email(), (Func<string, bool>?)null),
                 SensitiveKind.PhoneNumber => (Phone(), IsPhone),
-                SensitiveKind.WebAddress => (Web(), s => !s.Contains('@')),
+                SensitiveKind.WebAddress => (Web(), null),
                 SensitiveKind.Iban => (Iban(), IsIban),
                 SensitiveKind.CardNumber => (Card(), IsCard),
                 _ => (null, null),
@@ -54,9 +54,14 @@ public static partial class RedactionSearch
                 if (valid == null || valid(match.Value))
                     found.Add((match.Index, match.Length, kind));
         }
-        // A card number is also a run of digits a phone pattern takes; the card wins.
-        found.RemoveAll(f => f.Kind == SensitiveKind.PhoneNumber && found.Any(c =>
-            c.Kind == SensitiveKind.CardNumber && c.Start < f.Start + f.Length && f.Start < c.Start + c.Length));
+        // Runs of digits in an account or card number look like phone numbers too; they aren't, valid or not.
+        var numbers = Iban().Matches(text).Concat(Card().Matches(text)).ToList();
+        found.RemoveAll(f => f.Kind == SensitiveKind.PhoneNumber
+            && numbers.Any(n => n.Index < f.Start + f.Length && f.Start < n.Index + n.Length));
+        // The domain of an e-mail address is no web address of its own.
+        var mails = Email().Matches(text);
+        found.RemoveAll(f => f.Kind == SensitiveKind.WebAddress
+            && mails.Any(m => m.Index < f.Start + f.Length && f.Start < m.Index + m.Length));
         return found.OrderBy(f => f.Start).ToList();
     }
 
@@ -65,7 +70,7 @@ public static partial class RedactionSearch
     private static bool IsPhone(string text)
     {
         var digits = Digits(text).Length;
-        return digits is >= 7 and <= 15 && !IsCard(text);
+        return digits is >= 7 and <= 15;
     }
 
     /// <summary>The ISO 13616 check: the country and check digits moved to the end, letters as

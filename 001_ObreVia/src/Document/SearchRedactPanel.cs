@@ -246,11 +246,14 @@ public sealed class SearchRedactPanel : Border
     /// </summary>
     public static void PlaceBeside(SearchRedactPanel panel, FrameworkElement pages)
     {
-        // The cast throws unless the pages sit in a DockPanel; inserting just before the pages
-        // keeps them later in child order, so if they are the filling last child they stay so.
-        var host = (DockPanel)pages.Parent;
+        // The pages may sit in a grid of their own (with the password panel over them): the panel
+        // goes beside the child of the dock panel that holds them. Inserting just before it keeps
+        // it later in child order, so if it is the filling last child it stays so.
+        var beside = pages;
+        while (beside.Parent is not DockPanel) beside = (FrameworkElement)beside.Parent;
+        var host = (DockPanel)beside.Parent;
         DockPanel.SetDock(panel, Dock.Right);
-        host.Children.Insert(host.Children.IndexOf(pages), panel);
+        host.Children.Insert(host.Children.IndexOf(beside), panel);
     }
 
     public static string Title => AssetStrings.Redact_Search.TrimEnd('.', '…', ' ');
