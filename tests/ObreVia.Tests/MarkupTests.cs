@@ -1,6 +1,7 @@
 using System.Text;
 using ObreVia.Engine;
 using ObreVia.Engine.Fonts;
+using ObreVia.MarkupTools;
 
 namespace ObreVia.Tests;
 
@@ -39,20 +40,15 @@ public class MarkupTests
         _ => new(kind, Palette.Blue) { Rects = [Box], Text = "Marked words", FontSize = 20 },
     };
 
+    /// <summary>Every tool that makes a markup.</summary>
+    public static TheoryData<Tool> DrawingTools => [.. Tools.All.Where(tool => tool.MarkupKind() is not null)];
+
     [Theory]
-    [InlineData(Markup.Kind.Highlight)]
-    [InlineData(Markup.Kind.Underline)]
-    [InlineData(Markup.Kind.Strikeout)]
-    [InlineData(Markup.Kind.Ink)]
-    [InlineData(Markup.Kind.Rectangle)]
-    [InlineData(Markup.Kind.Oval)]
-    [InlineData(Markup.Kind.Line)]
-    [InlineData(Markup.Kind.Arrow)]
-    [InlineData(Markup.Kind.Text)]
-    [InlineData(Markup.Kind.Note)]
-    [InlineData(Markup.Kind.Redact)]
-    public void EachMarkupIsSavedAndReadBackWithItsKindColourAndPlace(Markup.Kind kind)
+    [MemberData(nameof(DrawingTools))]
+    public void EachToolsMarkupIsSavedAndReadBackWithItsKindColourAndPlace(Tool tool)
     {
+        var kind = tool.MarkupKind()!.Value;
+        Assert.Equal(tool, Tools.ForMarkup(kind));
         var document = Page();
         var blank = Ink(Rendered(document));
         document.AddAnnotation(0, Sample(kind), null);
