@@ -1,10 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ObreVia.Engine;
 using ObreVia.Engine.Signing;
+using ObreVia.Resources;
+using ObreVia.Sign;
 
 namespace ObreVia.Tests;
 
@@ -85,8 +88,8 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
         public void Dispose() => _process.Kill(entireProcessTree: true);
     }
 
-    static byte[] Sign(byte[] pdf, Func<byte[], byte[]>? timestamp = null) =>
-        PdfSigner.Sign(pdf, Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
+    static byte[] Sign(byte[] pdf, Func<byte[], byte[]>? timestamp = null, X509Certificate2? signer = null) =>
+        PdfSigner.Sign(pdf, signer ?? Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
             DateTimeOffset.Now, timestamp);
 
     [Fact]
@@ -131,5 +134,45 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
         Assert.InRange(signature.Timestamp!.Value, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddMinutes(5));
         Assert.Equal("ObreVia test timestamp authority",
             signature.TimestampCertificates[0].GetNameInfo(X509NameType.SimpleName, false));
+        Assert.False(SignatureTrust.Evaluate(signature).TimestampIsTrusted);
+    }
+
+    [Fact]
+    public void SelfSignedSignerIsNotTrusted()
+    {
+        var trust = SignatureTrust.Evaluate(SignatureInfo.Read(Sign(OnePage())).Single());
+
+        Assert.False(trust.SignerIsTrusted);
+        Assert.Equal(Strings.Trust_SelfSigned, trust.Why);
+    }
+
+    [Fact]
+    public void SignerFromAnUnknownAuthorityIsNotTrusted()
+    {
+        using var authorityKey = RSA.Create(2048);
+        var authorityRequest = new CertificateRequest("CN=Unknown Authority", authorityKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        authorityRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var unknown = authorityRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var key = RSA.Create(2048);
+        using var issued = new CertificateRequest("CN=Bob", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .Create(unknown, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddMonths(1), [1, 2, 3, 4]);
+
+        var trust = SignatureTrust.Evaluate(SignatureInfo.Read(Sign(OnePage(), signer: issued.CopyWithPrivateKey(key))).Single());
+
+        Assert.False(trust.SignerIsTrusted);
+        Assert.Equal(Strings.Trust_UnknownAuthority, trust.Why);
+    }
+
+    [Fact]
+    public void MangledSignatureHasNoCertificateToTrust()
+    {
+        var signed = Sign(OnePage());
+        var contents = Encoding.ASCII.GetString(signed).IndexOf("/Contents <", StringComparison.Ordinal) + 11;
+        Encoding.ASCII.GetBytes("0000").CopyTo(signed, contents);
+
+        var signature = SignatureInfo.Read(signed).Single();
+
+        Assert.False(signature.Intact);
+        Assert.Equal(Strings.Trust_NoCertificate, SignatureTrust.Evaluate(signature).Why);
     }
 }
