@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ObreVia.Engine;
@@ -174,5 +175,22 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
 
         Assert.False(signature.Intact);
         Assert.Equal(Strings.Trust_NoCertificate, SignatureTrust.Evaluate(signature).Why);
+    }
+
+    [Fact]
+    public void TimestampOverPlainHttpFromAnUntrustedAuthorityIsRefused()
+    {
+        Environment.SetEnvironmentVariable("OBREVIA_TSA", authority.Url);
+        try
+        {
+            var request = Rfc3161TimestampRequest.CreateFromHash(new byte[32], HashAlgorithmName.SHA256, requestSignerCertificates: true);
+
+            var refused = Assert.Throws<InvalidOperationException>(() => Timestamps.Answer(request.Encode()));
+            Assert.Equal(string.Format(Strings.Timestamp_NotTrusted, "127.0.0.1"), refused.Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OBREVIA_TSA", null);
+        }
     }
 }
