@@ -2,10 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ObreVia.Engine;
+using ObreVia.Document;
 using ObreVia.Engine.Signing;
 using ObreVia.Resources;
 using ObreVia.Sign;
@@ -93,11 +93,27 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
         PdfSigner.Sign(pdf, signer ?? Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
             DateTimeOffset.Now, timestamp);
 
-    [Fact]
-    public void SignedDocumentVerifiesWithTheSignersName()
-    {
-        var signature = Assert.Single(SignatureInfo.Read(Sign(OnePage())));
+    static CertificateSignJob Invisible(bool timestamp = false) => new(new SigningIdentity(Anna, SigningIdentity.Source.Own),
+        CertificateSignJob.Look.Invisible, null, "", "Approved", "Zurich", timestamp);
 
+    static IReadOnlyList<SignatureInfo> Checked(DocumentEditor editor)
+    {
+        Assert.True(editor.IsSigned);
+        Assert.True(SpinWait.SpinUntil(() => !editor.IsCheckingSignatures, 10_000));
+        return editor.Signatures;
+    }
+
+    [Fact]
+    public void SignedDocumentReopensVerifiedWithTheSignersName()
+    {
+        var pdf = OnePage();
+        using var editor = new DocumentEditor(new PdfDocument(pdf), pdf);
+        editor.SignWithCertificate(Invisible(), 0, null);
+        editor.SigningFinished.Wait();
+
+        var saved = editor.FileData(false);
+        using var reopened = new DocumentEditor(new PdfDocument(saved), saved);
+        var signature = Assert.Single(Checked(reopened));
         Assert.True(signature.Intact);
         Assert.Equal("Anna Muster", signature.SignerName);
         Assert.False(signature.ModifiedAfterSigning);
@@ -178,15 +194,20 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
     }
 
     [Fact]
-    public void TimestampOverPlainHttpFromAnUntrustedAuthorityIsRefused()
+    public void UntrustedAnswerOverPlainHttpLeavesTheSignatureWithoutTimestamp()
     {
         Environment.SetEnvironmentVariable("OBREVIA_TSA", authority.Url);
         try
         {
-            var request = Rfc3161TimestampRequest.CreateFromHash(new byte[32], HashAlgorithmName.SHA256, requestSignerCertificates: true);
+            var pdf = OnePage();
+            using var editor = new DocumentEditor(new PdfDocument(pdf), pdf);
+            string? caution = null;
+            editor.CautionRaised += message => caution = message;
+            editor.SignWithCertificate(Invisible(timestamp: true), 0, null);
+            editor.SigningFinished.Wait();
 
-            var refused = Assert.Throws<InvalidOperationException>(() => Timestamps.Answer(request.Encode()));
-            Assert.Equal(string.Format(Strings.Timestamp_NotTrusted, "127.0.0.1"), refused.Message);
+            Assert.Equal(Strings.CertificateSign_SignedWithoutTimestamp, caution);
+            Assert.Null(Assert.Single(Checked(editor)).Timestamp);
         }
         finally
         {
