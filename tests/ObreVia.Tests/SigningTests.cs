@@ -214,4 +214,24 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
             Environment.SetEnvironmentVariable("OBREVIA_TSA", null);
         }
     }
+
+    [Fact]
+    public void PlacedDrawnSignatureLeavesInkOnThePage()
+    {
+        var document = new PdfDocument();
+        document.InsertBlankPage(0, PdfSize.A4);
+        using var editor = new DocumentEditor(document);
+        var box = new PdfRect(100, 100, 200, 50);
+        editor.Placement = new Signature
+        {
+            Art = new VectorArt(new PdfSize(40, 10), [VectorPath.Smooth([new(0, 5), new(20, 2), new(40, 5)]) with { LineWidth = 3 }]),
+            Color = Palette.Black,
+        };
+
+        editor.PlaceSignature(0, box);
+
+        var pixels = editor.Pdf.Render(0, editor.Pdf.Geometry(0)!.Value.ToDisplay(box), 1);
+        Assert.Contains(pixels.Data, value => value < 100);
+        Assert.Null(editor.Placement);
+    }
 }

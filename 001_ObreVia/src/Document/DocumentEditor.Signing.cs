@@ -2,7 +2,8 @@
  * Signing and checking signatures. A certificate signature is appended to the file's bytes as an
  * incremental update off the UI thread; the signed bytes then become the file itself, so saving writes
  * them byte for byte. The signatures a file holds are read and checked off the UI thread too, the
- * first time anyone asks about them and again after each signing.
+ * first time anyone asks about them and again after each signing. A drawn signature or initials go
+ * into the page's own content.
  */
 using System.Security.Cryptography;
 using ObreVia.Engine;
@@ -112,6 +113,42 @@ public sealed partial class DocumentEditor
             }
             Raise(nameof(IsSigning));
         }, Scheduler());
+    }
+
+    /// <summary>
+    /// Puts the signature waiting in <see cref="Placement"/> on the page as part of its content, as large
+    /// as fits in <paramref name="rect"/> (page space) and centred there.
+    /// </summary>
+    public void PlaceSignature(int page, PdfRect rect)
+    {
+        if (Placement is not { } signature || page < 0 || page >= PageCount) return;
+        Placement = null;
+        if (signature.Art is { IsEmpty: false } art)
+        {
+            // The art is y down from its box's top; the page is y up.
+            var paths = art.Fitted(new PdfRect(rect.MinX, 0, rect.Width, rect.Height))
+                .Select(path => path.Mapped(p => new PdfPoint(p.X, rect.MaxY - p.Y))).ToList();
+            Edit(Strings.Action_Sign, document => document.DrawPaths(page, paths, signature.Color), [page]);
+        }
+        else if (signature.ImagePng is { } png)
+        {
+            var pixels = Pixels(png);
+            var scale = Math.Min(rect.Width / pixels.Width, rect.Height / pixels.Height);
+            double width = pixels.Width * scale, height = pixels.Height * scale;
+            var box = new PdfRect(rect.MidX - width / 2, rect.MidY - height / 2, width, height);
+            Edit(Strings.Action_Sign, document => document.DrawImage(page, box, pixels), [page]);
+        }
+    }
+
+    /// <summary>A picture signature's PNG as BGRA pixels.</summary>
+    private static PixelBuffer Pixels(byte[] png)
+    {
+        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(new MemoryStream(png),
+            System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+        var bgra = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+        var pixels = new PixelBuffer(bgra.PixelWidth, bgra.PixelHeight);
+        bgra.CopyPixels(pixels.Data, pixels.Stride, 0);
+        return pixels;
     }
 
     /// <summary>The signed bytes are the file now: shown, saved as they are, and checked.</summary>

@@ -1,0 +1,76 @@
+using ObreVia.Engine.Pdfium;
+
+namespace ObreVia.Engine;
+
+// Vector art and pictures drawn into a page's own content, such as a handwritten signature put on a page.
+public sealed partial class PdfDocument
+{
+    /// <summary>Draws paths given in page space in one colour: filled paths filled, the others stroked with round ends.</summary>
+    public void DrawPaths(int page, IEnumerable<VectorPath> paths, Rgba color)
+    {
+        var (r, g, b, a) = color.Bytes;
+        lock (Pdfium.Pdfium.Gate)
+        {
+            var handle = Page(page);
+            try
+            {
+                foreach (var path in paths.Where(p => p.Elements.Count > 0))
+                {
+                    var drawn = PathObject(path);
+                    if (path.Filled)
+                    {
+                        Native.FPDFPageObj_SetFillColor(drawn, r, g, b, a);
+                        Native.FPDFPath_SetDrawMode(drawn, Native.FillWinding, 0);
+                    }
+                    else
+                    {
+                        Native.FPDFPageObj_SetStrokeColor(drawn, r, g, b, a);
+                        Native.FPDFPageObj_SetStrokeWidth(drawn, (float)path.LineWidth);
+                        Native.FPDFPageObj_SetLineCap(drawn, Native.LineCapRound);
+                        Native.FPDFPageObj_SetLineJoin(drawn, Native.LineJoinRound);
+                        Native.FPDFPath_SetDrawMode(drawn, 0, 1);
+                    }
+                    Native.FPDFPage_InsertObject(handle, drawn);
+                }
+                Native.FPDFPage_GenerateContent(handle);
+            }
+            finally
+            {
+                ForgetPages();
+            }
+        }
+    }
+
+    /// <summary>Draws the BGRA pixels, transparency kept, stretched over <paramref name="rect" /> in page space.</summary>
+    public unsafe void DrawImage(int page, PdfRect rect, PixelBuffer pixels)
+    {
+        lock (Pdfium.Pdfium.Gate)
+        {
+            var handle = Page(page);
+            try
+            {
+                var image = Native.FPDFPageObj_NewImageObj(Handle);
+                bool loaded;
+                fixed (byte* data = pixels.Data)
+                {
+                    var bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, Native.BitmapBgra, (IntPtr)data, pixels.Stride);
+                    loaded = bitmap != 0 && Native.FPDFImageObj_SetBitmap(&handle, 1, image, bitmap) != 0;
+                    if (bitmap != 0) Native.FPDFBitmap_Destroy(bitmap);
+                }
+                if (!loaded)
+                {
+                    Native.FPDFPageObj_Destroy(image);
+                    throw new PdfException(PdfError.PictureNotRead);
+                }
+                // An image is drawn into the unit square; the matrix stretches it over the rectangle.
+                Native.FPDFImageObj_SetMatrix(image, rect.Width, 0, 0, rect.Height, rect.MinX, rect.MinY);
+                Native.FPDFPage_InsertObject(handle, image);
+                Native.FPDFPage_GenerateContent(handle);
+            }
+            finally
+            {
+                ForgetPages();
+            }
+        }
+    }
+}
