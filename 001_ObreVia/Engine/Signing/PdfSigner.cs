@@ -58,6 +58,7 @@ public static class PdfSigner
     /// <param name="chain">Certificates to embed besides the signer's, to help build its path.</param>
     /// <param name="page">Zero-based index of the page the field belongs to.</param>
     /// <param name="rect">Where the field shows, in page space (PDF units, y up).</param>
+    /// <param name="appearance">What the field shows, sized as the rectangle is shown (turned with the page).</param>
     /// <param name="timestamp">Given an RFC 3161 request, returns the authority's response; null for no timestamp.</param>
     public static byte[] Sign(byte[] pdf, X509Certificate2 certificate, IReadOnlyList<X509Certificate2> chain,
         int page, PdfRect? rect, SignatureAppearance? appearance, string reason, string location,
@@ -148,6 +149,14 @@ public static class PdfSigner
                     ["Type"] = new Name("XObject"),
                     ["Subtype"] = new Name("Form"),
                     ["BBox"] = new List<object?> { 0L, 0L, appearance.Size.Width, appearance.Size.Height },
+                    // On a turned page the appearance turns back, so it reads upright as the page is shown.
+                    ["Matrix"] = (Rotation(reader, pageRef) switch
+                    {
+                        1 => new long[] { 0, 1, -1, 0, 0, 0 },
+                        2 => [-1, 0, 0, -1, 0, 0],
+                        3 => [0, -1, 1, 0, 0, 0],
+                        _ => [1, 0, 0, 1, 0, 0],
+                    }).Cast<object?>().ToList(),
                     ["Resources"] = new Dictionary<string, object?>
                     {
                         ["Font"] = new Dictionary<string, object?>
@@ -321,6 +330,20 @@ public static class PdfSigner
         }
 
         return "Signature" + number;
+    }
+
+    /// <summary>The page's quarter turns clockwise as shown, inherited from the page tree where the page has none.</summary>
+    static int Rotation(PdfObjectReader reader, Ref page)
+    {
+        for (var node = reader.Dictionary(page); node is not null; node = reader.Dictionary(node.GetValueOrDefault("Parent")))
+        {
+            if (reader.Resolve(node.GetValueOrDefault("Rotate")) is long degrees)
+            {
+                return (int)(degrees / 90 % 4 + 4) % 4;
+            }
+        }
+
+        return 0;
     }
 
     static List<object?> Appended(object? array, Ref item) => [.. array as List<object?> ?? [], item];

@@ -76,12 +76,14 @@ public sealed partial class DocumentEditor
     {
         if (!CanSignWithCertificate) return;
         CertificatePlacement = null;
+        page = Math.Clamp(page, 0, PageCount - 1);
         var now = DateTimeOffset.Now;
         PdfRect? box = job.Appearance == CertificateSignJob.Look.Invisible ? null : rect;
-        var appearance = box is { } shown ? SignatureAppearanceBuilder.Make(job, shown.Size, now) : null;
+        // The appearance is laid out as the box is shown, the page's turn applied.
+        var appearance = box is { } shown
+            ? SignatureAppearanceBuilder.Make(job, (Pdf.Geometry(page)?.ToDisplay(shown) ?? shown).Size, now) : null;
         byte[] data = FileData(false);
         var chain = job.Identity.Chain();
-        page = Math.Clamp(page, 0, PageCount - 1);
         IsSigning = true;
         SigningAs = job.Identity.Name;
         Raise(nameof(SigningAs));
