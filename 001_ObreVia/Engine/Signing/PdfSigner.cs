@@ -65,6 +65,12 @@ public static class PdfSigner
         DateTimeOffset time, Func<byte[], byte[]>? timestamp)
     {
         var reader = new PdfObjectReader(pdf);
+        if (reader.Trailer.ContainsKey("Encrypt"))
+        {
+            // The update's strings would have to be encrypted with the file's key, which this writer can't.
+            throw new PdfException(PdfError.UnsupportedSecurity, "An encrypted document can't be signed.");
+        }
+
         var output = new MemoryStream();
         output.Write(pdf);
         if (pdf.Length > 0 && pdf[^1] is not (10 or 13))
@@ -430,7 +436,8 @@ public static class PdfSigner
                 Ascii(output, Convert.ToString(value, CultureInfo.InvariantCulture)!);
                 break;
             case double number:
-                Ascii(output, N(number));
+                // Numbers copied from the file keep their precision.
+                Ascii(output, number.ToString("0.##########", CultureInfo.InvariantCulture));
                 break;
             case Name name:
                 Ascii(output, "/" + string.Concat(name.Value.Select(c =>
