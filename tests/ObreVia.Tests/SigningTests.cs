@@ -1,10 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ObreVia.Engine;
+using ObreVia.Document;
 using ObreVia.Engine.Signing;
+using ObreVia.Resources;
+using ObreVia.Sign;
 
 namespace ObreVia.Tests;
 
@@ -85,15 +89,31 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
         public void Dispose() => _process.Kill(entireProcessTree: true);
     }
 
-    static byte[] Sign(byte[] pdf, Func<byte[], byte[]>? timestamp = null) =>
-        PdfSigner.Sign(pdf, Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
+    static byte[] Sign(byte[] pdf, Func<byte[], byte[]>? timestamp = null, X509Certificate2? signer = null) =>
+        PdfSigner.Sign(pdf, signer ?? Anna, [], 0, new PdfRect(330, 690, 220, 60), null, "Approved", "Zurich",
             DateTimeOffset.Now, timestamp);
 
-    [Fact]
-    public void SignedDocumentVerifiesWithTheSignersName()
-    {
-        var signature = Assert.Single(SignatureInfo.Read(Sign(OnePage())));
+    static CertificateSignJob Invisible(bool timestamp = false) => new(new SigningIdentity(Anna, SigningIdentity.Source.Own),
+        CertificateSignJob.Look.Invisible, null, "", "Approved", "Zurich", timestamp);
 
+    static IReadOnlyList<SignatureInfo> Checked(DocumentEditor editor)
+    {
+        Assert.True(editor.IsSigned);
+        Assert.True(SpinWait.SpinUntil(() => !editor.IsCheckingSignatures, 10_000));
+        return editor.Signatures;
+    }
+
+    [Fact]
+    public void SignedDocumentReopensVerifiedWithTheSignersName()
+    {
+        var pdf = OnePage();
+        using var editor = new DocumentEditor(new PdfDocument(pdf), pdf);
+        editor.SignWithCertificate(Invisible(), 0, null);
+        editor.SigningFinished.Wait();
+
+        var saved = editor.FileData(false);
+        using var reopened = new DocumentEditor(new PdfDocument(saved), saved);
+        var signature = Assert.Single(Checked(reopened));
         Assert.True(signature.Intact);
         Assert.Equal("Anna Muster", signature.SignerName);
         Assert.False(signature.ModifiedAfterSigning);
@@ -131,5 +151,87 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
         Assert.InRange(signature.Timestamp!.Value, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddMinutes(5));
         Assert.Equal("ObreVia test timestamp authority",
             signature.TimestampCertificates[0].GetNameInfo(X509NameType.SimpleName, false));
+        Assert.False(SignatureTrust.Evaluate(signature).TimestampIsTrusted);
+    }
+
+    [Fact]
+    public void SelfSignedSignerIsNotTrusted()
+    {
+        var trust = SignatureTrust.Evaluate(SignatureInfo.Read(Sign(OnePage())).Single());
+
+        Assert.False(trust.SignerIsTrusted);
+        Assert.Equal(Strings.Trust_SelfSigned, trust.Why);
+    }
+
+    [Fact]
+    public void SignerFromAnUnknownAuthorityIsNotTrusted()
+    {
+        using var authorityKey = RSA.Create(2048);
+        var authorityRequest = new CertificateRequest("CN=Unknown Authority", authorityKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        authorityRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var unknown = authorityRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var key = RSA.Create(2048);
+        using var issued = new CertificateRequest("CN=Bob", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .Create(unknown, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddMonths(1), [1, 2, 3, 4]);
+
+        var trust = SignatureTrust.Evaluate(SignatureInfo.Read(Sign(OnePage(), signer: issued.CopyWithPrivateKey(key))).Single());
+
+        Assert.False(trust.SignerIsTrusted);
+        Assert.Equal(Strings.Trust_UnknownAuthority, trust.Why);
+    }
+
+    [Fact]
+    public void MangledSignatureHasNoCertificateToTrust()
+    {
+        var signed = Sign(OnePage());
+        var contents = Encoding.ASCII.GetString(signed).IndexOf("/Contents <", StringComparison.Ordinal) + 11;
+        Encoding.ASCII.GetBytes("0000").CopyTo(signed, contents);
+
+        var signature = SignatureInfo.Read(signed).Single();
+
+        Assert.False(signature.Intact);
+        Assert.Equal(Strings.Trust_NoCertificate, SignatureTrust.Evaluate(signature).Why);
+    }
+
+    [Fact]
+    public void UntrustedAnswerOverPlainHttpLeavesTheSignatureWithoutTimestamp()
+    {
+        Environment.SetEnvironmentVariable("OBREVIA_TSA", authority.Url);
+        try
+        {
+            var pdf = OnePage();
+            using var editor = new DocumentEditor(new PdfDocument(pdf), pdf);
+            string? caution = null;
+            editor.CautionRaised += message => caution = message;
+            editor.SignWithCertificate(Invisible(timestamp: true), 0, null);
+            editor.SigningFinished.Wait();
+
+            Assert.Equal(Strings.CertificateSign_SignedWithoutTimestamp, caution);
+            Assert.Null(Assert.Single(Checked(editor)).Timestamp);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OBREVIA_TSA", null);
+        }
+    }
+
+    [Fact]
+    public void PlacedDrawnSignatureLeavesInkOnThePage()
+    {
+        var document = new PdfDocument();
+        document.InsertBlankPage(0, PdfSize.A4);
+        using var editor = new DocumentEditor(document);
+        var box = new PdfRect(100, 100, 200, 50);
+        editor.Placement = new Signature
+        {
+            Art = new VectorArt(new PdfSize(40, 10), [VectorPath.Smooth([new(0, 5), new(20, 2), new(40, 5)]) with { LineWidth = 3 }]),
+            Color = Palette.Black,
+        };
+
+        editor.PlaceSignature(0, box);
+
+        var pixels = editor.Pdf.Render(0, editor.Pdf.Geometry(0)!.Value.ToDisplay(box), 1);
+        Assert.Contains(pixels.Data, value => value < 100);
+        Assert.Null(editor.Placement);
     }
 }

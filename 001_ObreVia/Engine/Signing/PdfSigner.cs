@@ -58,12 +58,19 @@ public static class PdfSigner
     /// <param name="chain">Certificates to embed besides the signer's, to help build its path.</param>
     /// <param name="page">Zero-based index of the page the field belongs to.</param>
     /// <param name="rect">Where the field shows, in page space (PDF units, y up).</param>
+    /// <param name="appearance">What the field shows, sized as the rectangle is shown (turned with the page).</param>
     /// <param name="timestamp">Given an RFC 3161 request, returns the authority's response; null for no timestamp.</param>
     public static byte[] Sign(byte[] pdf, X509Certificate2 certificate, IReadOnlyList<X509Certificate2> chain,
         int page, PdfRect? rect, SignatureAppearance? appearance, string reason, string location,
         DateTimeOffset time, Func<byte[], byte[]>? timestamp)
     {
         var reader = new PdfObjectReader(pdf);
+        if (reader.Trailer.ContainsKey("Encrypt"))
+        {
+            // The update's strings would have to be encrypted with the file's key, which this writer can't.
+            throw new PdfException(PdfError.UnsupportedSecurity, "An encrypted document can't be signed.");
+        }
+
         var output = new MemoryStream();
         output.Write(pdf);
         if (pdf.Length > 0 && pdf[^1] is not (10 or 13))
@@ -148,6 +155,14 @@ public static class PdfSigner
                     ["Type"] = new Name("XObject"),
                     ["Subtype"] = new Name("Form"),
                     ["BBox"] = new List<object?> { 0L, 0L, appearance.Size.Width, appearance.Size.Height },
+                    // On a turned page the appearance turns back, so it reads upright as the page is shown.
+                    ["Matrix"] = (Rotation(reader, pageRef) switch
+                    {
+                        1 => new long[] { 0, 1, -1, 0, 0, 0 },
+                        2 => [-1, 0, 0, -1, 0, 0],
+                        3 => [0, -1, 1, 0, 0, 0],
+                        _ => [1, 0, 0, 1, 0, 0],
+                    }).Cast<object?>().ToList(),
                     ["Resources"] = new Dictionary<string, object?>
                     {
                         ["Font"] = new Dictionary<string, object?>
@@ -323,6 +338,20 @@ public static class PdfSigner
         return "Signature" + number;
     }
 
+    /// <summary>The page's quarter turns clockwise as shown, inherited from the page tree where the page has none.</summary>
+    static int Rotation(PdfObjectReader reader, Ref page)
+    {
+        for (var node = reader.Dictionary(page); node is not null; node = reader.Dictionary(node.GetValueOrDefault("Parent")))
+        {
+            if (reader.Resolve(node.GetValueOrDefault("Rotate")) is long degrees)
+            {
+                return (int)(degrees / 90 % 4 + 4) % 4;
+            }
+        }
+
+        return 0;
+    }
+
     static List<object?> Appended(object? array, Ref item) => [.. array as List<object?> ?? [], item];
 
     /// <summary>The appearance's drawing, then its lines in Helvetica or its outlined text; the
@@ -407,7 +436,8 @@ public static class PdfSigner
                 Ascii(output, Convert.ToString(value, CultureInfo.InvariantCulture)!);
                 break;
             case double number:
-                Ascii(output, N(number));
+                // Numbers copied from the file keep their precision.
+                Ascii(output, number.ToString("0.##########", CultureInfo.InvariantCulture));
                 break;
             case Name name:
                 Ascii(output, "/" + string.Concat(name.Value.Select(c =>
