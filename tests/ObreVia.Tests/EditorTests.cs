@@ -1,5 +1,6 @@
 using ObreVia.Document;
 using ObreVia.Engine;
+using ObreVia.Resources;
 
 namespace ObreVia.Tests;
 
@@ -25,13 +26,25 @@ public class EditorTests
         using var editor = new DocumentEditor(Pages("one", "two"));
         editor.Rotate([0], 1);
         Assert.Equal(842, editor.PageSizes[0].Width, 0);
-        Assert.True(editor.CanUndo);
+        Assert.Equal(Strings.Action_RotateRight, editor.UndoName);
         editor.Undo();
         Assert.Equal(595, editor.PageSizes[0].Width, 0);
-        Assert.True(editor.CanRedo);
+        Assert.Equal(Strings.Action_RotateRight, editor.RedoName);
+        Assert.False(editor.CanUndo);
         editor.Redo();
         Assert.Equal(842, editor.PageSizes[0].Width, 0);
         Assert.Equal(595, editor.PageSizes[1].Width, 0);
+    }
+
+    [Fact]
+    public void ShowPageClamps()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second"));
+        editor.ShowPage(5);
+        Assert.Equal(1, editor.CurrentPage);
+        editor.ShowPage(-1);
+        Assert.Equal(0, editor.CurrentPage);
+        Assert.Equal([0], editor.TargetPages);
     }
 
     [Fact]

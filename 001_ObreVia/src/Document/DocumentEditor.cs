@@ -144,8 +144,8 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         pages = pages.Where(page => page >= 0 && page < PageCount).Distinct().Order().ToArray();
         int to = index - pages.Count(page => page < index); // where the first lands once they're out
         if (pages.Length == 0 || pages.Select((page, i) => page == to + i).All(same => same)) return;
-        if (Edit(Strings.Action_MovePages, document => document.MovePages(pages, index)))
-            SelectedPages = Enumerable.Range(to, pages.Length).ToHashSet();
+        Edit(Strings.Action_MovePages, document => document.MovePages(pages, index),
+            select: Enumerable.Range(to, pages.Length).ToHashSet());
     }
 
     /// <summary>Deletes pages, but never all of them: a document keeps at least one page.</summary>
@@ -158,9 +158,8 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
             ErrorRaised?.Invoke(Strings.Error_NeedsOnePage, null);
             return;
         }
-        if (Edit(pages.Length == 1 ? Strings.Action_DeletePage : Strings.Action_DeletePages,
-            document => document.DeletePages(pages)))
-            SelectedPages = new HashSet<int>();
+        Edit(pages.Length == 1 ? Strings.Action_DeletePage : Strings.Action_DeletePages,
+            document => document.DeletePages(pages), select: new HashSet<int>());
     }
 
     /// <summary>Copies the pages, in order, after the last of them.</summary>
@@ -169,8 +168,8 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         pages = pages.Where(page => page >= 0 && page < PageCount).Distinct().Order().ToArray();
         if (pages.Length == 0) return;
         int at = pages[^1] + 1;
-        if (Edit(Strings.Action_DuplicatePages, document => document.CopyPages(pages, at)))
-            SelectedPages = Enumerable.Range(at, pages.Length).ToHashSet();
+        Edit(Strings.Action_DuplicatePages, document => document.CopyPages(pages, at),
+            select: Enumerable.Range(at, pages.Length).ToHashSet());
     }
 
     /// <summary>A blank page the size of the one before it (the standard paper size at the front).</summary>
@@ -178,8 +177,8 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     {
         index = Math.Clamp(index, 0, PageCount);
         PdfSize size = index > 0 ? Pdf.DisplaySize(index - 1) : PaperSize.Standard;
-        if (Edit(Strings.Action_InsertBlankPage, document => document.InsertBlankPage(index, size)))
-            SelectedPages = new HashSet<int> { index };
+        Edit(Strings.Action_InsertBlankPage, document => document.InsertBlankPage(index, size),
+            select: new HashSet<int> { index });
     }
 
     /// <summary>
@@ -205,12 +204,13 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
                 }
             }
             if (sources.Count == 0) return;
-            int at = index;
-            if (Edit(Strings.Action_InsertPages, document =>
+            var inserted = new HashSet<int>();
+            Edit(Strings.Action_InsertPages, document =>
             {
+                int at = index;
                 foreach (var source in sources) at += source.Insert(document, at);
-            }))
-                SelectedPages = Enumerable.Range(index, at - index).ToHashSet();
+                inserted.UnionWith(Enumerable.Range(index, at - index));
+            }, select: inserted);
         }
         finally
         {
@@ -293,9 +293,11 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Makes one undoable change. <paramref name="pages"/> names the pages it touched when the page
     /// set itself stays (markup); without it the pages are rebuilt. A change that fails is taken
-    /// back whole and reported as <paramref name="failed"/>. True when it went in.
+    /// back whole and reported as <paramref name="failed"/>. <paramref name="select"/> is the sidebar's pick
+    /// afterwards, set before the views rebuild so they show it. True when it went in.
     /// </summary>
-    private bool Edit(string name, Action<PdfDocument> change, IReadOnlyCollection<int>? pages = null, string? failed = null)
+    private bool Edit(string name, Action<PdfDocument> change, IReadOnlyCollection<int>? pages = null,
+        string? failed = null, IReadOnlySet<int>? select = null)
     {
         if (State != EditorState.Ready) return false;
         CommitFormInput();
@@ -314,6 +316,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         }
         _undo.Push(new Step(name, before));
         _redo.Clear();
+        if (select is not null) _selectedPages = select;
         if (pages is null)
             Rebuilt();
         else
