@@ -255,11 +255,11 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
 
     // -- saving -------------------------------------------------------------------------------
 
-    /// <summary>The document as file bytes: the file it came from while nothing has changed.</summary>
+    /// <summary>The document as file bytes: the file it came from while nothing has changed, or while it's locked.</summary>
     public byte[] FileData(bool embedFonts)
     {
         CommitFormInput();
-        return !_changed && _data is not null && State == EditorState.Ready ? _data : Pdf.Data();
+        return _data is not null && (!_changed || State == EditorState.Locked) ? _data : Pdf.Data();
     }
 
     /// <summary>Counts the document as changed, so closing asks to save it.</summary>
