@@ -190,4 +190,29 @@ public class EditorTests
         Assert.Equal(2, flips);
         Assert.Equal(2, new PdfDocument(editor.FileData(true)).PageCount);
     }
+
+    /// <summary>Writes down what the editor tells the page view.</summary>
+    sealed class Recorder : IEditorCanvas
+    {
+        public List<string> Calls { get; } = [];
+        public void EditorWillChange() => Calls.Add("will change");
+        public void EditorReloaded() => Calls.Add("reloaded");
+        public void EditorNeedsDisplay(IReadOnlyCollection<int> pages) => Calls.Add("redraw " + string.Join(",", pages));
+        public void EditorNeedsDisplay(int page, PdfRect rect) => Calls.Add("redraw " + page);
+        public void EditorShow(int page, PdfRect? rect) => Calls.Add("show " + page);
+        public void EditorOverlayChanged() { }
+        public void EditorCursorChanged(int kind) { }
+    }
+
+    [Fact]
+    public void CanvasHearsOfChanges()
+    {
+        var canvas = new Recorder();
+        using var editor = new DocumentEditor(Pages("first", "second")) { Canvas = canvas };
+        editor.Delete([0]);
+        Assert.Equal(["will change", "reloaded"], canvas.Calls);
+        canvas.Calls.Clear();
+        editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] }, 0);
+        Assert.Equal(["redraw 0"], canvas.Calls);
+    }
 }
