@@ -27,7 +27,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     private long _lastStamp;
     // The bytes the file was opened from; handed back unchanged while nothing has changed, so an
     // untouched file (a signed one especially) saves byte for byte.
-    private byte[]? _data;
+    private readonly byte[]? _data;
     private bool _changed;
     private IReadOnlySet<int> _selectedPages = new HashSet<int>();
     private IReadOnlyList<OutlineItem>? _outline;
@@ -72,7 +72,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     public int CurrentPage { get; private set; }
 
     /// <summary>Each page's size as shown, rotation applied.</summary>
-    public IReadOnlyList<PdfSize> PageSizes => Enumerable.Range(0, PageCount).Select(Pdf.DisplaySize).ToList();
+    public IReadOnlyList<PdfSize> PageSizes => Pdf.DisplaySizes;
 
     /// <summary>Counts rebuilds of the page set: views holding pages by index drop them when it moves.</summary>
     public int Generation { get; private set; }
