@@ -27,7 +27,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     private long _lastStamp;
     // The bytes the file was opened from; handed back unchanged while nothing has changed, so an
     // untouched file (a signed one especially) saves byte for byte.
-    private readonly byte[]? _data;
+    private byte[]? _data;
     private bool _changed;
     private IReadOnlySet<int> _selectedPages = new HashSet<int>();
     private IReadOnlyList<OutlineItem>? _outline;
