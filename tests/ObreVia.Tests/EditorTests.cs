@@ -80,10 +80,15 @@ public class EditorTests
         try
         {
             using var editor = new DocumentEditor(Pages("first", "second"));
-            editor.InsertFiles([file], 1, (_, _) => null);
-            Assert.Equal(3, editor.PageCount);
+            var asked = new List<string>();
+            editor.InsertFiles([file, Path.Combine(AppContext.BaseDirectory, "Files", "secret.pdf")], 1,
+                (name, _) => { asked.Add(name); return "open"; });
+            Assert.Equal(["secret.pdf"], asked);
+            Assert.Equal(4, editor.PageCount);
             Assert.True(Shows(editor.Pdf, 1, "inserted"));
-            Assert.True(Shows(editor.Pdf, 2, "second"));
+            Assert.True(Shows(editor.Pdf, 2, "Secret"));
+            Assert.True(Shows(editor.Pdf, 3, "second"));
+            Assert.Equal([1, 2], editor.TargetPages);
         }
         finally { File.Delete(file); }
     }
