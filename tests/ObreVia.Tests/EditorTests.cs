@@ -105,6 +105,28 @@ public class EditorTests
     }
 
     [Fact]
+    public void DuplicatePages()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second", "third"));
+        editor.Duplicate([0, 1]);
+        Assert.Equal(5, editor.PageCount);
+        Assert.True(Shows(editor.Pdf, 2, "first"));
+        Assert.True(Shows(editor.Pdf, 3, "second"));
+        Assert.True(Shows(editor.Pdf, 4, "third"));
+    }
+
+    [Fact]
+    public void FlattenUndoes()
+    {
+        using var editor = new DocumentEditor(Pages("first"));
+        editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] }, 0);
+        editor.Flatten();
+        Assert.Empty(editor.Pdf.Annotations(0));
+        editor.Undo();
+        Assert.Single(editor.Pdf.Annotations(0));
+    }
+
+    [Fact]
     public void LockedUntilTheRightPassword()
     {
         using var editor = new DocumentEditor(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Files", "secret.pdf")));
