@@ -93,7 +93,9 @@ public sealed class SearchState : INotifyPropertyChanged
                 ShowCurrent();
             }
         }
-        catch (OperationCanceledException)
+        // A scan the document changed under is cancelled, and whatever its page threw (a page
+        // gone, the document replaced) goes with it.
+        catch (Exception) when (cancel.IsCancellationRequested)
         {
             return;
         }
