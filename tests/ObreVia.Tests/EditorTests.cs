@@ -1,5 +1,6 @@
 using ObreVia.Document;
 using ObreVia.Engine;
+using ObreVia.Resources;
 
 namespace ObreVia.Tests;
 
@@ -25,13 +26,25 @@ public class EditorTests
         using var editor = new DocumentEditor(Pages("one", "two"));
         editor.Rotate([0], 1);
         Assert.Equal(842, editor.PageSizes[0].Width, 0);
-        Assert.True(editor.CanUndo);
+        Assert.Equal(Strings.Action_RotateRight, editor.UndoName);
         editor.Undo();
         Assert.Equal(595, editor.PageSizes[0].Width, 0);
-        Assert.True(editor.CanRedo);
+        Assert.Equal(Strings.Action_RotateRight, editor.RedoName);
+        Assert.False(editor.CanUndo);
         editor.Redo();
         Assert.Equal(842, editor.PageSizes[0].Width, 0);
         Assert.Equal(595, editor.PageSizes[1].Width, 0);
+    }
+
+    [Fact]
+    public void ShowPageClamps()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second"));
+        editor.ShowPage(5);
+        Assert.Equal(1, editor.CurrentPage);
+        editor.ShowPage(-1);
+        Assert.Equal(0, editor.CurrentPage);
+        Assert.Equal([0], editor.TargetPages);
     }
 
     [Fact]
@@ -67,10 +80,15 @@ public class EditorTests
         try
         {
             using var editor = new DocumentEditor(Pages("first", "second"));
-            editor.InsertFiles([file], 1, (_, _) => null);
-            Assert.Equal(3, editor.PageCount);
+            var asked = new List<string>();
+            editor.InsertFiles([file, Path.Combine(AppContext.BaseDirectory, "Files", "secret.pdf")], 1,
+                (name, _) => { asked.Add(name); return "open"; });
+            Assert.Equal(["secret.pdf"], asked);
+            Assert.Equal(4, editor.PageCount);
             Assert.True(Shows(editor.Pdf, 1, "inserted"));
-            Assert.True(Shows(editor.Pdf, 2, "second"));
+            Assert.True(Shows(editor.Pdf, 2, "Secret"));
+            Assert.True(Shows(editor.Pdf, 3, "second"));
+            Assert.Equal([1, 2], editor.TargetPages);
         }
         finally { File.Delete(file); }
     }
@@ -84,6 +102,28 @@ public class EditorTests
         Assert.Equal(2, extracted.PageCount);
         Assert.True(Shows(extracted, 0, "second"));
         Assert.Equal(3, editor.PageCount);
+    }
+
+    [Fact]
+    public void DuplicatePages()
+    {
+        using var editor = new DocumentEditor(Pages("first", "second", "third"));
+        editor.Duplicate([0, 1]);
+        Assert.Equal(5, editor.PageCount);
+        Assert.True(Shows(editor.Pdf, 2, "first"));
+        Assert.True(Shows(editor.Pdf, 3, "second"));
+        Assert.True(Shows(editor.Pdf, 4, "third"));
+    }
+
+    [Fact]
+    public void FlattenUndoes()
+    {
+        using var editor = new DocumentEditor(Pages("first"));
+        editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] }, 0);
+        editor.Flatten();
+        Assert.Empty(editor.Pdf.Annotations(0));
+        editor.Undo();
+        Assert.Single(editor.Pdf.Annotations(0));
     }
 
     [Fact]
@@ -176,5 +216,30 @@ public class EditorTests
         Assert.False(editor.IsEdited);
         Assert.Equal(2, flips);
         Assert.Equal(2, new PdfDocument(editor.FileData(true)).PageCount);
+    }
+
+    /// <summary>Writes down what the editor tells the page view.</summary>
+    sealed class Recorder : IEditorCanvas
+    {
+        public List<string> Calls { get; } = [];
+        public void EditorWillChange() => Calls.Add("will change");
+        public void EditorReloaded() => Calls.Add("reloaded");
+        public void EditorNeedsDisplay(IReadOnlyCollection<int> pages) => Calls.Add("redraw " + string.Join(",", pages));
+        public void EditorNeedsDisplay(int page, PdfRect rect) => Calls.Add("redraw " + page);
+        public void EditorShow(int page, PdfRect? rect) => Calls.Add("show " + page);
+        public void EditorOverlayChanged() { }
+        public void EditorCursorChanged(int kind) { }
+    }
+
+    [Fact]
+    public void CanvasHearsOfChanges()
+    {
+        var canvas = new Recorder();
+        using var editor = new DocumentEditor(Pages("first", "second")) { Canvas = canvas };
+        editor.Delete([0]);
+        Assert.Equal(["will change", "reloaded"], canvas.Calls);
+        canvas.Calls.Clear();
+        editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] }, 0);
+        Assert.Equal(["redraw 0"], canvas.Calls);
     }
 }
