@@ -1,0 +1,4 @@
+namespace ObreVia.Engine.Reduce;
+
+/// <summary>Pages done out of all of them.</summary>
+public sealed record ReduceProgress(int Done, int Total);
