@@ -90,7 +90,7 @@ public sealed partial class ReduceWindow : Window
     {
         // Ask returns null when nothing was saved and the bytes saved otherwise; an owner that is
         // not shown leaves the window unowned with the default placement.
-        var window = new ReduceWindow(editor.FileData(true), editor.DocumentPassword, editor.HasSignatures, displayName, filePath);
+        var window = new ReduceWindow(editor.FileData(true), editor.DocumentPassword, editor.IsSigned, displayName, filePath);
         if (owner is { IsVisible: true })
         {
             window.Owner = owner;
