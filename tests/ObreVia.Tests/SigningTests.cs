@@ -120,6 +120,19 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
     }
 
     [Fact]
+    public void VisibleSignatureShowsItsAppearance()
+    {
+        var box = new PdfRect(330, 690, 220, 60);
+        var look = new SignatureAppearance(box.Size, [], Palette.Ink,
+            [new AppearanceLine("Signed by Anna Muster", new PdfPoint(10, 35), 14)], Rgba.Black, []);
+
+        using var signed = new PdfDocument(PdfSigner.Sign(OnePage(), Anna, [], 0, box, look, "", "", DateTimeOffset.Now, null));
+
+        var pixels = signed.Render(0, signed.Geometry(0)!.Value.ToDisplay(box), 1, withForms: true);
+        Assert.Contains(pixels.Data, value => value < 100);
+    }
+
+    [Fact]
     public void ChangedByteBreaksTheSignature()
     {
         var signed = Sign(OnePage());
