@@ -59,11 +59,13 @@ static X509Certificate2 Authority()
 // TimeStampResp { status PKIStatusInfo (granted), timeStampToken }.
 static byte[] Answer(Rfc3161TimestampRequest request, X509Certificate2 certificate)
 {
+    var serial = RandomNumberGenerator.GetBytes(8);
+    serial[0] = (byte)(serial[0] & 0x7F | 0x01); // positive, as the serial number must be
     var info = new Rfc3161TimestampTokenInfo(
         request.RequestedPolicyId ?? new Oid("2.999.3161"), // a test policy
         request.HashAlgorithmId,
         request.GetMessageHash(),
-        RandomNumberGenerator.GetBytes(8),
+        serial,
         DateTimeOffset.UtcNow,
         accuracyInMicroseconds: 1_000_000,
         nonce: request.GetNonce());
