@@ -223,7 +223,8 @@ public sealed partial class PdfDocument
         var bounds = PdfRect.Bounds(paths.SelectMany(p => p.Path.Elements).Where(e => e.Type != PathElement.Kind.ClosePath)
             .SelectMany(e => e.Type == PathElement.Kind.CurveTo ? new[] { e.P1, e.P2, e.P3 } : [e.P1]));
         var rect = bounds.Inset(-markup.LineWidth - 1, -markup.LineWidth - 1);
-        // A drawing moved by its rectangle takes its strokes along.
+        // A drawing given a rectangle is moved there, strokes and all; read back, it has none, so moving its
+        // strokes moves it too.
         if (markup.Rects.Count > 0)
         {
             double dx = markup.Rects[0].X - rect.X, dy = markup.Rects[0].Y - rect.Y;
@@ -395,7 +396,7 @@ public sealed partial class PdfDocument
             Native.AnnotSquare => new(Markup.Kind.Rectangle, color) { Rects = [rect], LineWidth = width },
             Native.AnnotCircle => new(Markup.Kind.Oval, color) { Rects = [rect], LineWidth = width },
             Native.AnnotInk => new(Enum.TryParse<Markup.Kind>(kind, out var drawn) && drawn is Markup.Kind.Line or Markup.Kind.Arrow ? drawn : Markup.Kind.Ink, color)
-                { Strokes = InkList(annot), Rects = [rect], LineWidth = width },
+                { Strokes = InkList(annot), LineWidth = width },
             Native.AnnotLine when Native.FPDFAnnot_GetLine(annot, out var start, out var end) != 0 =>
                 new(Markup.Kind.Line, color) { Strokes = [[new(start.X, start.Y), new(end.X, end.Y)]], LineWidth = width },
             Native.AnnotStamp when kind == nameof(Markup.Kind.Text) => new(Markup.Kind.Text, color)
