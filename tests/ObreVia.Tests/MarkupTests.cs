@@ -141,6 +141,7 @@ public class MarkupTests
     [Fact]
     public void AValueTypedIntoAFieldIsSavedWithTheDocument()
     {
+        using (var plain = Page()) Assert.Null(plain.Form);
         using var document = new PdfDocument(FormPdf());
         var form = Assert.IsType<PdfForm>(document.Form);
         var field = new PdfPoint(150, 710);
