@@ -154,7 +154,7 @@ public sealed class Site : IDisposable
         var name = review["name"]?.GetValueKind() == JsonValueKind.String ? (string?)review["name"] : null;
         var text = review["text"]?.GetValueKind() == JsonValueKind.String ? (string?)review["text"] : null;
         var field =
-            review["rating"]?.GetValueKind() != JsonValueKind.Number || (int)review["rating"]! is < 1 or > 5 ? "rating"
+            review["rating"] is not JsonValue value || !value.TryGetValue<int>(out var rating) || rating is < 1 or > 5 ? "rating"
             : name == null || Runes(name) is < 2 or > 60 || !Printable(name) ? "name"
             : text == null || Runes(text) is < 20 or > 800 ? "text"
             : !Guid.TryParseExact(install, "D", out _) ? "install"
