@@ -2109,7 +2109,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         var name = pages.Length == 1
             ? string.Format(ObreVia.Resources.Strings.Name_ExtractedPage, System.IO.Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1)
             : string.Format(ObreVia.Resources.Strings.Name_ExtractedPages, System.IO.Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1, pages[^1] + 1);
-        // The extracted pages open as a new, unsaved document with everything selected.
+        // The extracted pages open as a new, unsaved document.
         DocumentOpener.OpenNew(extracted, name, true);
     }
 
