@@ -531,6 +531,11 @@ public sealed partial class PagesCanvas : FrameworkElement, System.Windows.Contr
         popup.Closed += (_, _) =>
         {
             string reply = text.Text.Trim();
+            // The page may have gone while the note was open.
+            if (Geometry(index) is not { } geometry)
+            {
+                return;
+            }
             if (reply.Length == 0)
             {
                 if (existing is not null)
@@ -540,10 +545,11 @@ public sealed partial class PagesCanvas : FrameworkElement, System.Windows.Contr
                 return;
             }
             // An existing Note keeps its colour and rectangle and only its text changes. Anything
-            // else becomes a new Note with an 18-unit square offset by 1 from the display point.
+            // else becomes a new Note with an 18-unit square offset by 1 from the display point,
+            // stored in page space like every markup.
             Markup markup = existing?.Markup is { Type: Markup.Kind.Note } old
                 ? old with { Text = reply }
-                : new Markup(Markup.Kind.Note, ToolStyles.Style(Tool.Note).Color) { Text = reply, Rects = [new PdfRect(display.X - 1, display.Y - 1, 18, 18)] };
+                : new Markup(Markup.Kind.Note, ToolStyles.Style(Tool.Note).Color) { Text = reply, Rects = [geometry.ToPage(new PdfRect(display.X - 1, display.Y - 1, 18, 18))] };
             if (existing is not null)
             {
                 Editor.ReplaceAnnotation(existing, index, markup, StampContent.Empty);
