@@ -60,6 +60,9 @@ public sealed partial class PagesCanvas
         Focusable = true;
         FocusVisualStyle = null;
         ClipToBounds = true;
+        // The right-click menu opens only on an element that has one; OnContextMenuOpening builds
+        // the real one each time.
+        ContextMenu = new ContextMenu();
         editor.Canvas = this;
         // Placement, the tool and the like change the overlay; they tell the window, not the canvas.
         editor.PropertyChanged += (_, _) => InvalidateVisual();
