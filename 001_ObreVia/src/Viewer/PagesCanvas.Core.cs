@@ -97,7 +97,7 @@ public sealed partial class PagesCanvas
     {
         bool ready = Editor.State == DocumentEditor.EditorState.Ready;
         PdfSize[] sizes = ready ? Editor.Pdf.DisplaySizes : [];
-        _geometries = [.. Enumerable.Range(0, sizes.Length).Select(Editor.Pdf.Geometry)];
+        _geometries = new PageGeometry?[sizes.Length];
         double widest = sizes.Length == 0 ? 0 : sizes.Max(size => size.Width);
         double y = PageMargin;
         _frames = new PdfRect[sizes.Length];
@@ -113,7 +113,9 @@ public sealed partial class PagesCanvas
     /// <summary>How far the pages sit from the view's left edge when they are narrower than the view.</summary>
     private double Shift => Math.Max(0, (_viewport.Width - _docWidth * Scale) / 2);
 
-    private PageGeometry? Geometry(int page) => page >= 0 && page < _geometries.Length ? _geometries[page] : null;
+    /// <summary>A page's geometry, read once a page set (reading it loads the page).</summary>
+    private PageGeometry? Geometry(int page) =>
+        page >= 0 && page < _geometries.Length ? _geometries[page] ??= Editor.Pdf.Geometry(page) : null;
 
     private Rect ViewRect(PdfRect canvas) =>
         new(canvas.X * Scale - _offset.X + Shift, canvas.Y * Scale - _offset.Y, canvas.Width * Scale, canvas.Height * Scale);
