@@ -46,8 +46,8 @@ internal static class CompareSample
         // Both sides are filled before the window is returned. Only the right letter gets the
         // extra page.
         var window = CompareWindow.Open();
-        window.Use(CompareSide.Left, new CompareWindow.ChosenDocument("Letter v1.pdf", null, Make(First, false)));
-        window.Use(CompareSide.Right, new CompareWindow.ChosenDocument("Letter v2.pdf", null, Make(Second, true)));
+        window.Use(CompareSide.Original, new CompareWindow.ChosenDocument("Letter v1.pdf", null, Make(First, false)));
+        window.Use(CompareSide.Revised, new CompareWindow.ChosenDocument("Letter v2.pdf", null, Make(Second, true)));
         return window;
     }
 

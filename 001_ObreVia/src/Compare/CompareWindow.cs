@@ -122,7 +122,7 @@ public partial class CompareWindow : System.Windows.Window
         }
         // Builds the legend once, one coloured swatch and name per kind in this fixed order, using
         // the non-visual names.
-        foreach (ChangeKind kind in new[] { ChangeKind.Addition, ChangeKind.Deletion, ChangeKind.Replacement, ChangeKind.Move })
+        foreach (ChangeKind kind in new[] { ChangeKind.Added, ChangeKind.Removed, ChangeKind.Changed, ChangeKind.Moved })
         {
             StackPanel item = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 0, 14, 4) };
             item.Children.Add(new System.Windows.Controls.Border
@@ -267,7 +267,7 @@ public partial class CompareWindow : System.Windows.Window
             {
                 document = new PdfDocument(bytes);
             }
-            catch (PdfException exception) when (exception.Error == PdfError.Password)
+            catch (PdfException exception) when (exception.Error == PdfError.PasswordRequired)
             {
                 // False for the first prompt and true after any failed attempt; the flag is passed
                 // to the dialog on later prompts.
@@ -545,7 +545,7 @@ public partial class CompareWindow : System.Windows.Window
         PdfRect? right = Area(_rightPane, change.Right);
         // A deletion is revealed relative to the original, every other kind relative to the
         // revised.
-        CompareSide target = change.Kind == ChangeKind.Deletion ? CompareSide.Original : CompareSide.Revised;
+        CompareSide target = change.Kind == ChangeKind.Removed ? CompareSide.Original : CompareSide.Revised;
         double zoom = _leftPane.Scale;
         // Offsets and sizes are divided by the left pane's Scale into layout units and multiplied
         // back afterwards; the viewport is kept at least 1 unit high even when the pane has no
@@ -839,11 +839,11 @@ public partial class CompareWindow : System.Windows.Window
     /// Название вида изменения; при visual замена называется измененной областью.
     /// </summary>
     internal static string KindName(ChangeKind kind, bool visual)
-        => visual && kind == ChangeKind.Replacement ? Strings.Compare_ChangedArea : kind switch
+        => visual && kind == ChangeKind.Changed ? Strings.Compare_ChangedArea : kind switch
         {
-            ChangeKind.Addition => Strings.Compare_Added,
-            ChangeKind.Deletion => Strings.Compare_Removed,
-            ChangeKind.Move => Strings.Compare_Moved,
+            ChangeKind.Added => Strings.Compare_Added,
+            ChangeKind.Removed => Strings.Compare_Removed,
+            ChangeKind.Moved => Strings.Compare_Moved,
             _ => Strings.Compare_Changed,
         };
 }
