@@ -13,6 +13,8 @@ public static class Comparer
     // At and To are where it sits in each version's word list (the first word it holds, or the next one).
     private sealed record Hunk(int At, int Removed, int To, int Added);
 
+    private const int MaxEdits = 6000;
+
     // Below this share of a cell's pixels changing, a scan is taken to be the same (noise, compression).
     private const double PixelTolerance = 0.02;
 
@@ -50,12 +52,13 @@ public static class Comparer
         progress.Report(0.8);
 
         var rows = Rows(script, leftWords, rightWords, leftPages, rightPages);
+        HashSet<int> leftText = [.. leftWords.Select(w => w.Page)], rightText = [.. rightWords.Select(w => w.Page)];
         // Text changes keep their order; those of scans go in at the row of their pages.
         var ordered = changes.Select(c => (c.Change, Row: RowOf(rows, c.Change), c.Order)).ToList();
         for (int row = 0; row < rows.Count; row++)
         {
             token.ThrowIfCancellationRequested();
-            if (Visual(left, right, rows[row], leftWords, rightWords) is { } change) ordered.Add((change, row, int.MaxValue));
+            if (Visual(left, right, rows[row], leftText, rightText) is { } change) ordered.Add((change, row, int.MaxValue));
             progress.Report(0.8 + 0.2 * (row + 1) / rows.Count);
         }
         progress.Report(1);
@@ -87,10 +90,29 @@ public static class Comparer
     }
 
     /// <summary>
-    /// The shortest edit script from a to b (Myers' greedy algorithm), as pairs of indices: (i, j) both set for
-    /// a word kept, (i, -1) for one removed, (-1, j) for one added, in order.
+    /// The edit script from a to b, as pairs of indices: (i, j) both set for a word kept, (i, -1) for one
+    /// removed, (-1, j) for one added, in order.
     /// </summary>
     private static List<(int A, int B)> Diff(string[] a, string[] b, CancellationToken token)
+    {
+        // The words both ends keep need no search: most revisions change little.
+        int head = 0, tail = 0;
+        while (head < a.Length && head < b.Length && a[head] == b[head]) head++;
+        while (tail < a.Length - head && tail < b.Length - head && a[^(tail + 1)] == b[^(tail + 1)]) tail++;
+        var script = new List<(int A, int B)>();
+        for (int i = 0; i < head; i++) script.Add((i, i));
+        foreach (var (i, j) in Shortest(a[head..^tail], b[head..^tail], token))
+            script.Add((i < 0 ? -1 : i + head, j < 0 ? -1 : j + head));
+        for (int i = tail; i > 0; i--) script.Add((a.Length - i, b.Length - i));
+        return script;
+    }
+
+    /// <summary>
+    /// The shortest edit script (Myers' greedy algorithm). Past <see cref="MaxEdits" /> the versions are taken
+    /// as rewritten, all of a removed and all of b added, as the search's memory grows with the square of the
+    /// edits.
+    /// </summary>
+    private static List<(int A, int B)> Shortest(string[] a, string[] b, CancellationToken token)
     {
         int n = a.Length, m = b.Length, max = n + m;
         // v[k + offset] is the furthest x reached on diagonal k; trace keeps v as it was before each step d.
@@ -100,6 +122,7 @@ public static class Comparer
         for (int d = 0; d <= max; d++)
         {
             token.ThrowIfCancellationRequested();
+            if (d > MaxEdits) return [.. Enumerable.Range(0, n).Select(i => (i, -1)), .. Enumerable.Range(0, m).Select(j => (-1, j))];
             trace.Add(v[(offset - d - 1)..(offset + d + 2)]);
             bool done = false;
             for (int k = -d; k <= d && !done; k += 2)
@@ -156,13 +179,13 @@ public static class Comparer
     }
 
     /// <summary>
-    /// Text removed in one place and added, word for word, in another has moved. Both hunks map to the pair:
-    /// the earlier one, where the move is listed, to (gone, come); the later one to null, as it is dropped.
+    /// Text removed in one place and added, word for word, in another has moved: the hunk where it now is maps
+    /// to the pair (the move is listed there, in the revised version's order), the one where it was to null.
     /// </summary>
     private static Dictionary<Hunk, (Hunk Gone, Hunk Come)?> Moves(List<Hunk> hunks, List<Word> leftWords, List<Word> rightWords)
     {
         var moves = new Dictionary<Hunk, (Hunk, Hunk)?>();
-        string Text(List<Word> words, int at, int count) => string.Join(" ", words.Skip(at).Take(count).Select(w => w.Text));
+        string Text(List<Word> words, int at, int count) => string.Join(" ", words.GetRange(at, count).Select(w => w.Text));
         // A single word coming and going is too common to call a move.
         foreach (var gone in hunks.Where(h => h.Added == 0 && h.Removed > 1))
         {
@@ -170,9 +193,8 @@ public static class Comparer
             var come = hunks.FirstOrDefault(h => h.Removed == 0 && h.Added == gone.Removed && !moves.ContainsKey(h)
                 && Text(rightWords, h.To, h.Added) == text);
             if (come == null) continue;
-            bool goneFirst = hunks.IndexOf(gone) < hunks.IndexOf(come);
-            moves[goneFirst ? gone : come] = (gone, come);
-            moves[goneFirst ? come : gone] = null;
+            moves[come] = (gone, come);
+            moves[gone] = null;
         }
         return moves;
     }
@@ -180,7 +202,7 @@ public static class Comparer
     /// <summary>One version's side of a change: the words from <paramref name="at" />, marked line by line on their pages.</summary>
     private static ChangeSide Side(PdfDocument document, List<Word> words, int at, int count)
     {
-        var run = words.Skip(at).Take(count).ToList();
+        var run = words.GetRange(at, count);
         var marks = new List<ChangeMark>();
         foreach (var page in run.GroupBy(w => w.Page))
         {
@@ -252,10 +274,10 @@ public static class Comparer
     /// A row's pages compared by look when one has no text: two scans that differ give a changed area over
     /// where they differ; a scan with no scan beside it was added or removed as a whole.
     /// </summary>
-    private static Change? Visual(PdfDocument left, PdfDocument right, PageRow row, List<Word> leftWords, List<Word> rightWords)
+    private static Change? Visual(PdfDocument left, PdfDocument right, PageRow row, HashSet<int> leftText, HashSet<int> rightText)
     {
-        bool leftScan = row.Left is { } l && !leftWords.Any(w => w.Page == l);
-        bool rightScan = row.Right is { } r && !rightWords.Any(w => w.Page == r);
+        bool leftScan = row.Left is { } l && !leftText.Contains(l);
+        bool rightScan = row.Right is { } r && !rightText.Contains(r);
         ChangeSide Whole(PdfDocument document, int page)
         {
             var size = document.DisplaySize(page);
