@@ -222,7 +222,18 @@ public sealed partial class PdfDocument
         // The rectangle holds every point the drawing reaches, and the caps round past the ends.
         var bounds = PdfRect.Bounds(paths.SelectMany(p => p.Path.Elements).Where(e => e.Type != PathElement.Kind.ClosePath)
             .SelectMany(e => e.Type == PathElement.Kind.CurveTo ? new[] { e.P1, e.P2, e.P3 } : [e.P1]));
-        SetRect(annot, bounds.Inset(-markup.LineWidth - 1, -markup.LineWidth - 1));
+        var rect = bounds.Inset(-markup.LineWidth - 1, -markup.LineWidth - 1);
+        // A drawing given a rectangle is moved there, strokes and all; read back, it has none, so moving its
+        // strokes moves it too.
+        if (markup.Rects.Count > 0)
+        {
+            double dx = markup.Rects[0].X - rect.X, dy = markup.Rects[0].Y - rect.Y;
+            PdfPoint Move(PdfPoint p) => new(p.X + dx, p.Y + dy);
+            strokes = [.. strokes.Select(stroke => (IReadOnlyList<PdfPoint>)[.. stroke.Select(Move)])];
+            paths = [.. paths.Select(p => (p.Path.Mapped(Move), p.Filled))];
+            rect = rect.Offset(dx, dy);
+        }
+        SetRect(annot, rect);
         Native.FPDFAnnot_SetBorder(annot, 0, 0, (float)markup.LineWidth);
         foreach (var stroke in strokes)
         {
