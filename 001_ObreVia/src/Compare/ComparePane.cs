@@ -159,7 +159,12 @@ public sealed class ComparePane : FrameworkElement, IDisposable
         var jobs = new List<RenderJob>();
         foreach (var (page, place) in _layout.Pages(Side))
         {
-            if (_document == null || !place.Intersects(view)) continue;
+            // Bitmaps of pages out of reach are let go, so a long document doesn't pile them up.
+            if (_document == null || !place.Intersects(view))
+            {
+                _bitmaps.Remove(page);
+                continue;
+            }
             var rect = Pixels(place);
             dc.DrawRectangle(Brushes.White, PageBorder, rect);
             double wanted = Math.Min(scale, MaxPixels / Math.Max(place.Width, place.Height));
