@@ -79,6 +79,22 @@ public class CompareTests
         Assert.Equal([new PageRow(0, 0), new PageRow(1, 1)], comparison.Rows);
     }
 
+    [Fact]
+    public void AnInsertedPageGetsARowOfItsOwnAndTheRestStayBesideTheirMatch()
+    {
+        using var original = Written(["First page words here"], ["Second page words here"]);
+        using var revised = Written(["First page words here"], ["A page put in between"], ["Second page words here"]);
+        var rows = Compare(original, revised).Rows;
+        Assert.Equal([new PageRow(0, 0), new PageRow(null, 1), new PageRow(1, 2)], rows);
+
+        var layout = new CompareLayout(rows, original.DisplaySizes, revised.DisplaySizes);
+        var left = layout.Pages(CompareSide.Original)[1];
+        Assert.Equal(left.Y, layout.Pages(CompareSide.Revised)[2].Y);
+        // A place out of view is centred; one in view leaves the view where it is.
+        Assert.Equal(left.MidY - 200, layout.Reveal(left.Inset(0, 371), null, 400, 0, CompareSide.Original), 3);
+        Assert.Equal(left.Y - 10, layout.Reveal(left.Inset(0, 371), null, 800, left.Y - 10, CompareSide.Original));
+    }
+
     // A white page of 100 by 141 pixels with a black square where asked.
     private static PdfDocument Scan(int x, int y)
     {
