@@ -13,6 +13,7 @@ public static class Comparer
     // At and To are where it sits in each version's word list (the first word it holds, or the next one).
     private sealed record Hunk(int At, int Removed, int To, int Added);
 
+    // Past this many edits the versions count as rewritten (see Shortest).
     private const int MaxEdits = 6000;
 
     // Below this share of a cell's pixels changing, a scan is taken to be the same (noise, compression).
