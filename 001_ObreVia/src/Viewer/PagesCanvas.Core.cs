@@ -368,23 +368,20 @@ public sealed partial class PagesCanvas
         if (_reportingPage || page < 0 || page >= _frames.Length)
             return;
         var frame = _frames[page];
+        // The page shown is the current page, whatever page the middle of the view falls on.
+        _reportingPage = true;
         if (rect is { } area && Geometry(page) is { } geometry)
         {
             var shown = geometry.ToDisplay(area).Offset(frame.X, frame.Y);
             var view = ViewRect(shown);
             if (view.Left < 0 || view.Top < 0 || view.Right > _viewport.Width || view.Bottom > _viewport.Height)
-            {
-                _reportingPage = true;
                 ScrollTo(shown.MidX * Scale - _viewport.Width / 2, shown.MidY * Scale - _viewport.Height / 2);
-                _reportingPage = false;
-            }
         }
         else
-        {
-            _reportingPage = true;
             ScrollTo(_offset.X, (frame.Y - PageMargin) * Scale);
-            _reportingPage = false;
-        }
+        if (page != Editor.CurrentPage)
+            Editor.ShowPage(page);
+        _reportingPage = false;
         InvalidateVisual();
     }
 

@@ -1,11 +1,12 @@
 /*
  * The canvas's side of the Edit Text tool: the block under the pointer, the paragraph editor laid
  * over the page at the zoom, and its template. Finding a page's blocks and painting them belong to
- * the text-editing part, which fills in EditTextHover and DrawEditTextOverlay.
+ * the text-editing part, which fills in EditTextHover, DrawEditTextOverlay and OpenParagraphEditorAt.
  */
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using ObreVia.Document;
 using ObreVia.Engine;
 using TextBlock = ObreVia.Engine.Text.TextBlock;
 
@@ -26,6 +27,28 @@ public sealed partial class PagesCanvas
 
     /// <summary>Paints the Edit Text tool's marks on one page.</summary>
     partial void DrawEditTextOverlay(DrawingContext dc, int index, PdfRect frame, PageGeometry geometry);
+
+    /// <summary>
+    /// Brings the first place a text occurs into view and opens the paragraph editor there; the
+    /// caller has chosen the Edit Text tool.
+    /// </summary>
+    public void OpenParagraphEditor(string needle)
+    {
+        if (Editor.State != DocumentEditor.EditorState.Ready || needle.Length == 0)
+            return;
+        for (int page = 0; page < Editor.PageCount; page++)
+        {
+            if (Editor.Pdf.Search(needle, page) is not [var found, ..])
+                continue;
+            var area = Editor.Pdf.TextRects(page, found).Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
+            EditorShow(page, area.IsNull ? null : area);
+            OpenParagraphEditorAt(page, area);
+            return;
+        }
+    }
+
+    /// <summary>Opens the paragraph editor on the block over an area of a page (page space).</summary>
+    partial void OpenParagraphEditorAt(int page, PdfRect area);
 
     /// <summary>The paragraph editor's box: a plain border around the document, like the text box's.</summary>
     private static ControlTemplate RichTextTemplate => s_richTextTemplate ??= (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
