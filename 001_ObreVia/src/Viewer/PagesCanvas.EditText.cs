@@ -47,7 +47,7 @@ public sealed partial class PagesCanvas
         }
     }
 
-    /// <summary>Opens the paragraph editor on the block over an area of a page (page space).</summary>
+    /// <summary>Opens the paragraph editor on the block at an area of a page (page space; a click gives an empty one).</summary>
     partial void OpenParagraphEditorAt(int page, PdfRect area);
 
     /// <summary>The paragraph editor's box: a plain border around the document, like the text box's.</summary>
