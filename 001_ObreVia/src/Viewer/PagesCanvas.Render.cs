@@ -68,7 +68,7 @@ public sealed partial class PagesCanvas
                     Math.Min(side, frame.Width - column * side), Math.Min(side, frame.Height - row * side));
                 var entry = _tiles.Get(key);
                 if (entry is not null)
-                    dc.DrawImage(entry.Bitmap, ViewRect(entry.Area.Offset(frame.X, frame.Y)));
+                    dc.DrawImage(entry.Bitmap, Snapped(ViewRect(entry.Area.Offset(frame.X, frame.Y)), entry.Bitmap, pixels / Scale));
                 if (entry is { IsFresh: true })
                     continue;
                 int drawnAt = _tiles.ChangeCount(index);
@@ -88,6 +88,11 @@ public sealed partial class PagesCanvas
             }
         }
     }
+
+    /// <summary>A tile drawn pixel for pixel from a whole device pixel, so its text stays sharp.</summary>
+    private static Rect Snapped(Rect view, System.Windows.Media.Imaging.BitmapSource bitmap, double perDip) =>
+        new(Math.Round(view.X * perDip) / perDip, Math.Round(view.Y * perDip) / perDip,
+            bitmap.PixelWidth / perDip, bitmap.PixelHeight / perDip);
 
     /// <summary>The search hits of a page, the current one stronger.</summary>
     private void DrawHits(DrawingContext dc, int index, PdfRect frame, PageGeometry geometry)
