@@ -23,6 +23,7 @@ public sealed partial class DocumentEditor
             _tool = value;
             SelectedAnnotation = null; // a drawing tool doesn't carry a selection along
             Raise();
+            Raise(nameof(IsEditingText));
         }
     }
 

@@ -9,6 +9,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using ObreVia.Create;
 using ObreVia.Engine;
+using ObreVia.Engine.Text;
 using ObreVia.Resources;
 using ObreVia.Viewer;
 
@@ -307,11 +308,11 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         {
             change(Pdf);
         }
-        catch (PdfException ex)
+        catch (Exception ex) when (ex is PdfException or TextEditException)
         {
             if (pages is not null) Canvas?.EditorWillChange();
             Replace(Open(before));
-            ErrorRaised?.Invoke(failed ?? Strings.Error_OperationFailed, ex.Message);
+            ErrorRaised?.Invoke(failed ?? Strings.Error_OperationFailed, ex is TextEditException text ? Describe(text) : ex.Message);
             return false;
         }
         _undo.Push(new Step(name, before));
