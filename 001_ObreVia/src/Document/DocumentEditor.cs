@@ -353,6 +353,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         Raise(nameof(Generation));
         Raise(nameof(PageCount));
         Raise(nameof(Outline));
+        Raise(nameof(IsScan));
         Search.DocumentChanged();
     }
 
