@@ -10,15 +10,18 @@ public sealed partial class PdfDocument
     public sealed record TextLine(string Text, PdfPoint Origin, double Size, bool Bold = false);
 
     /// <summary>
-    /// Draws the lines in black Helvetica (bold where asked), without wrapping, and straight black rules.
+    /// Draws the lines in black Helvetica (bold where asked), without wrapping, and straight black rules. With
+    /// <paramref name="fonts" /> (a TrueType program, regular or bold) the text is drawn in that font, embedded,
+    /// so it may hold any character the font has.
     /// </summary>
-    public void Draw(int page, IEnumerable<TextLine> lines, (PdfPoint Start, PdfPoint End)[]? rules = null)
+    public void Draw(int page, IEnumerable<TextLine> lines, (PdfPoint Start, PdfPoint End)[]? rules = null,
+        Func<bool, byte[]>? fonts = null)
     {
         lock (Pdfium.Pdfium.Gate)
         {
             var handle = Page(page);
-            var regular = Native.FPDFText_LoadStandardFont(Handle, "Helvetica");
-            var bold = Native.FPDFText_LoadStandardFont(Handle, "Helvetica-Bold");
+            var regular = fonts is null ? Native.FPDFText_LoadStandardFont(Handle, "Helvetica") : LoadFont(fonts(false));
+            var bold = fonts is null ? Native.FPDFText_LoadStandardFont(Handle, "Helvetica-Bold") : LoadFont(fonts(true));
             try
             {
                 foreach (var line in lines)
@@ -48,6 +51,11 @@ public sealed partial class PdfDocument
                 ForgetPages();
             }
         }
+    }
+
+    private unsafe IntPtr LoadFont(byte[] program)
+    {
+        fixed (byte* data = program) return Native.FPDFText_LoadFont(Handle, data, (uint)program.Length, Native.FontTrueType, 1);
     }
 
     public int CharacterCount(int page)

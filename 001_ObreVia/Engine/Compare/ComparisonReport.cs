@@ -21,10 +21,10 @@ public static class ComparisonReport
 
     /// <summary>
     /// The report as PDF bytes: the title, both names and the summary, then each change with its kind, pages
-    /// and text, on pages of <paramref name="paper" /> size. The text is drawn in the standard Helvetica, so
-    /// <paramref name="fonts" /> (the app's font source) is not read.
+    /// and text, on pages of <paramref name="paper" /> size, in the fonts <paramref name="fonts" /> gives (regular
+    /// or bold), else in the standard Helvetica.
     /// </summary>
-    public static byte[] Write(Comparison comparison, PdfDocument left, PdfDocument right, ReportTexts texts, object? fonts,
+    public static byte[] Write(Comparison comparison, PdfDocument left, PdfDocument right, ReportTexts texts, Func<bool, byte[]>? fonts,
         PdfSize paper, IProgress<double> progress, CancellationToken token)
     {
         using var report = new PdfDocument();
@@ -49,7 +49,7 @@ public static class ComparisonReport
         }
         void Flush()
         {
-            if (lines.Count > 0) report.Draw(report.PageCount - 1, lines);
+            if (lines.Count > 0) report.Draw(report.PageCount - 1, lines, null, fonts);
             lines.Clear();
         }
 
