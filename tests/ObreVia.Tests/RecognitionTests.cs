@@ -22,14 +22,16 @@ public class RecognitionTests
     }
 
     [Fact]
-    public void PictureOnlyPageIsAScanAndATextPageIsNot()
+    public async Task PictureOnlyPageIsAScanAndATextPageIsNot()
     {
         using var editor = new DocumentEditor(Document(withText: true));
         Assert.True(editor.Pdf.IsScan(0));
         Assert.False(editor.Pdf.IsScan(1));
-        Assert.True(editor.IsScan);
-        editor.Delete([0]);
+        var known = new TaskCompletionSource();
+        editor.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(DocumentEditor.IsScan)) known.TrySetResult(); };
         Assert.False(editor.IsScan);
+        await known.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(editor.IsScan);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * Text recognition. The pages without text are rendered and read by Windows' own recogniser (WindowsOcr)
- * off the UI thread, from a copy of the document so the pages stay free to view meanwhile; the words found
- * go onto their pages as invisible text in one undoable step, so search, selection and copy find them.
+ * off the UI thread, from a copy of the document, so undo or edits meanwhile don't pull pages from under
+ * it; the words found go onto their pages as invisible text in one undoable step, so search, selection
+ * and copy find them.
  */
 using ObreVia.Engine;
 using ObreVia.Resources;
@@ -15,7 +16,9 @@ public sealed partial class DocumentEditor
 
     private RecognitionProgress? _recognition;
     private volatile bool _recognitionCancelled;
-    private (int Generation, long Stamp, bool Scan)? _scan;
+    // The state of the pages IsScan was last worked out for, and what it came to.
+    private (int Generation, long Stamp)? _scanChecked;
+    private bool _isScan;
 
     /// <summary>The run under way: pages read out of those to read (0 while they're being found); null when none is.</summary>
     public RecognitionProgress? Recognition
@@ -24,17 +27,30 @@ public sealed partial class DocumentEditor
         private set { _recognition = value; Raise(); }
     }
 
-    /// <summary>Some page looks like a scan: pictures and no text.</summary>
+    /// <summary>Some page looks like a scan: pictures and no text. False until the pages have been looked through.</summary>
     public bool IsScan
     {
         get
         {
             if (State != EditorState.Ready) return false;
-            // Worked out again only once the pages have changed.
-            if (_scan is not { } known || known.Generation != Generation || known.Stamp != _lastStamp)
-                _scan = known = (Generation, _lastStamp, Enumerable.Range(0, PageCount).Any(Pdf.IsScan));
-            return known.Scan;
+            if (_scanChecked != (Generation, _lastStamp)) CheckScan();
+            return _isScan;
         }
+    }
+
+    /// <summary>Looks through the pages off the UI thread, as a long document takes a while; IsScan is raised when it changes.</summary>
+    private void CheckScan()
+    {
+        var state = (Generation, _lastStamp);
+        _scanChecked = state;
+        var pdf = Pdf;
+        Task.Run(() => Enumerable.Range(0, pdf.PageCount).Any(pdf.IsScan)).ContinueWith(done =>
+        {
+            // A look overtaken by a change to the pages is dropped: the newer one tells.
+            if (_scanChecked != state || !done.IsCompletedSuccessfully || done.Result == _isScan) return;
+            _isScan = done.Result;
+            Raise(nameof(IsScan));
+        }, Scheduler());
     }
 
     public bool CanRecognizeText => State == EditorState.Ready && PageCount > 0 && Recognition is null;
