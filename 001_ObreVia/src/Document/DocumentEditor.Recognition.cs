@@ -102,8 +102,9 @@ public sealed partial class DocumentEditor
             int page = pages[i];
             var size = document.DisplaySize(page);
             if (document.Geometry(page) is not { } geometry) continue;
-            // The recogniser takes pictures up to a size; a larger page is read at less than print resolution.
-            double scale = Math.Min(RecognitionDpi / 72, WindowsOcr.MaxPixels / Math.Max(size.Width, size.Height));
+            // The recogniser takes pictures up to a size (a pixel is kept spare for rounding up); a larger page
+            // is read at less than print resolution.
+            double scale = Math.Min(RecognitionDpi / 72, (WindowsOcr.MaxPixels - 1) / Math.Max(size.Width, size.Height));
             var pixels = document.Render(page, new PdfRect(0, 0, size.Width, size.Height), scale);
             var words = (await ocr.ReadAsync(pixels)).Select(word => new RecognizedWord(word.Text, geometry.ToPage(
                 new PdfRect(word.Rect.X / scale, word.Rect.Y / scale, word.Rect.Width / scale, word.Rect.Height / scale)))).ToList();
