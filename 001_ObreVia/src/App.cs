@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
+using ObreVia.Compare;
 using ObreVia.Create;
 using ObreVia.Direct;
 using ObreVia.Document;
@@ -174,6 +175,7 @@ public partial class App : Application
             case "settings-signatures": SettingsWindow.ShowSingle(SettingsWindow.Section.Signatures); break;
             case "review": ReviewWindow.ShowSingle(); break;
             case "start": StartWindow.ShowSingle(); break;
+            case "compare": CompareSample.Show(); break;
         }
     }
 
