@@ -21,16 +21,7 @@ public static class PasswordDialog
 
     static string? Show(Window owner, string prompt, string? detail, bool wrong)
     {
-        Window window = new()
-        {
-            Title = Strings.Password_Title,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-        };
-        window.SetResourceReference(FrameworkElement.StyleProperty, typeof(Window));
-        WindowFit.Attach(window);
+        Window window = MessageDialog.Dialog(Strings.Password_Title);
 
         StackPanel body = new() { Margin = new Thickness(24, 22, 24, 16), Width = 360 };
         body.Children.Add(new TextBlock { Text = prompt, FontSize = 16, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
@@ -53,22 +44,7 @@ public static class PasswordDialog
             ok.Style = accent;
         ok.Click += (_, _) => { given = true; window.Close(); };
         Button cancel = new() { Content = Strings.Common_Cancel, MinWidth = 96, IsCancel = true, Margin = new Thickness(8, 0, 0, 0) };
-        StackPanel buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(24, 8, 24, 20) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-
-        StackPanel content = new();
-        content.Children.Add(body);
-        content.Children.Add(buttons);
-        window.Content = content;
-
-        if (owner.IsVisible)
-        {
-            window.Owner = owner;
-            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        }
-        window.Loaded += (_, _) => box.Focus();
-        window.ShowDialog();
+        MessageDialog.ShowForm(window, owner, body, box, ok, cancel);
         return given ? box.Password : null;
     }
 }

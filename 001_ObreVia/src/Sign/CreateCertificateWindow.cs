@@ -12,16 +12,7 @@ public static class CreateCertificateWindow
     /// <summary>The newly created own certificate as a signing identity, or null when cancelled.</summary>
     public static SigningIdentity? Ask(Window owner)
     {
-        Window window = new()
-        {
-            Title = Strings.CreateCertificate_Title,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-        };
-        window.SetResourceReference(FrameworkElement.StyleProperty, typeof(Window));
-        WindowFit.Attach(window);
+        Window window = MessageDialog.Dialog(Strings.CreateCertificate_Title);
 
         StackPanel body = new() { Margin = new Thickness(24, 22, 24, 16), Width = 380 };
         body.Children.Add(new TextBlock { Text = Strings.CreateCertificate_Title, FontSize = 16, FontWeight = FontWeights.SemiBold });
@@ -61,22 +52,7 @@ public static class CreateCertificateWindow
             }
         };
         Button cancel = new() { Content = Strings.Common_Cancel, MinWidth = 96, IsCancel = true, Margin = new Thickness(8, 0, 0, 0) };
-        StackPanel buttons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(24, 8, 24, 20) };
-        buttons.Children.Add(create);
-        buttons.Children.Add(cancel);
-
-        StackPanel content = new();
-        content.Children.Add(body);
-        content.Children.Add(buttons);
-        window.Content = content;
-
-        if (owner.IsVisible)
-        {
-            window.Owner = owner;
-            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        }
-        window.Loaded += (_, _) => name.Focus();
-        window.ShowDialog();
+        MessageDialog.ShowForm(window, owner, body, name, create, cancel);
         return identity;
     }
 }
