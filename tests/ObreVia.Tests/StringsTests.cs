@@ -33,6 +33,7 @@ public class StringsTests
         { nameof(Strings.Name_ExtractedPages), 3 },
         { nameof(Strings.Page_Number), 1 },
         { nameof(Strings.Password_Prompt), 1 },
+        { nameof(Strings.Recognize_DoneMany), 1 },
         { nameof(Strings.Recognize_Progress), 2 },
         { nameof(Strings.Redact_DoneOne), 1 },
         { nameof(Strings.Redact_DoneOther), 1 },
