@@ -9,6 +9,7 @@ using System.IO;
 using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
 using ObreVia.Foundation;
+using TextBlock = ObreVia.Engine.Text.TextBlock;
 
 namespace ObreVia.Viewer;
 

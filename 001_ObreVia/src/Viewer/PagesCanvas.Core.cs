@@ -332,6 +332,7 @@ public sealed partial class PagesCanvas
         // The pages are about to go: nothing may hold one by index, and no render may start on them.
         EndDrag();
         EndTextBox(commit: false);
+        EndParagraphEditor(commit: false);
         _hoverBlock = null;
         _renderer.SetForeground([]);
     }

@@ -1,0 +1,111 @@
+/*
+ * The text-editing part of the canvas: the paragraph under the pointer outlined, the paragraph
+ * editor opened over a paragraph (by a click, or by its text for the checks), and its commit
+ * handed to the editor as one undoable replacement.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using ObreVia.Document;
+using ObreVia.Engine;
+using ObreVia.Engine.Text;
+using ObreVia.MarkupTools;
+using TextBlock = ObreVia.Engine.Text.TextBlock;
+
+namespace ObreVia.Viewer;
+
+public sealed partial class PagesCanvas
+{
+    partial void EditTextHover(Point? view)
+    {
+        (int Page, TextBlock Block)? hover = null;
+        if (view is { } at && PageAt(at) is { } index && PagePoint(at, index) is { } point
+            && Editor.TextBlockAt(index, point) is { } block)
+            hover = (index, block);
+        // The editor hands out the same blocks while the page stays, so a move within one block repaints nothing.
+        if (hover?.Page == _hoverBlock?.Page && ReferenceEquals(hover?.Block, _hoverBlock?.Block))
+            return;
+        _hoverBlock = hover;
+        InvalidateVisual();
+    }
+
+    partial void DrawEditTextOverlay(DrawingContext dc, int index, PdfRect frame, PageGeometry geometry)
+    {
+        if (_paragraph is { } paragraph && paragraph.Page == index)
+        {
+            // The old text stays hidden under the editor, also where the new text is shorter.
+            dc.DrawRectangle(paragraph.Cover, null, ViewRect(paragraph.Covered.Offset(frame.X, frame.Y)));
+            return;
+        }
+        if (Editor.Tool != Tool.EditText || _paragraph is not null || _hoverBlock is not { } hover || hover.Page != index)
+            return;
+        // Text that can be edited is outlined in the accent colour; text that can't, dashed in grey.
+        var pen = hover.Block.Problem is null
+            ? new Pen(AccentBrush, 1)
+            : new Pen(Brushes.Gray, 1) { DashStyle = new DashStyle([3, 2], 0) };
+        dc.DrawRectangle(null, pen, ViewRect(geometry.ToDisplay(hover.Block.Bounds.Inset(-2, -2)).Offset(frame.X, frame.Y)));
+    }
+
+    /// <summary>Opens the paragraph editor on the first paragraph whose text holds <paramref name="needle" />.</summary>
+    public void OpenParagraphEditor(string needle)
+    {
+        for (int page = 0; page < Editor.PageCount; page++)
+            if (Editor.TextBlocks(page).FirstOrDefault(block => block.Text.Contains(needle, StringComparison.OrdinalIgnoreCase)) is { } found)
+            {
+                OpenParagraphEditor(page, found, null);
+                return;
+            }
+    }
+
+    /// <summary>
+    /// Lays the paragraph editor over the block, in the block's own face where the file embeds it, with the
+    /// caret at the click; a block that can't be edited says why instead.
+    /// </summary>
+    private void OpenParagraphEditor(int page, TextBlock block, Point? click)
+    {
+        EndParagraphEditor(commit: true);
+        if (Geometry(page) is not { } geometry)
+            return;
+        if (block.Problem is { } problem)
+        {
+            ToolTip = new ToolTip { Content = DocumentEditor.Describe(new TextEditException(problem)), StaysOpen = false, IsOpen = true };
+            return;
+        }
+        var (family, weight, style) = EditTextFonts.For(block, Editor.Pdf.FontData(page, block));
+        double left = Math.Min(block.LeftEdge, block.Lines[0].Origin.X);
+        double wrapWidth = block.Lines.Max(line => line.Origin.X + line.Width) - left;
+        var editor = new ParagraphEditor(page, block, family, weight, style, Brushes.White, AccentBrush,
+            geometry.ToDisplay(block.Lines[0].Origin), geometry.ToDisplay(block.Bounds.Inset(-2, -2)), wrapWidth);
+        editor.CommitRequested += commit => EndParagraphEditor(commit);
+        _hoverBlock = null;
+        _paragraph = editor;
+        AddVisualChild(editor);
+        AddLogicalChild(editor);
+        InvalidateMeasure();
+        InvalidateVisual();
+        // Focus and the caret wait until the editor has joined the tree and been laid out.
+        Dispatcher.BeginInvoke(() =>
+        {
+            editor.Box.Focus();
+            if (click is { } at)
+                editor.PlaceCaret(TranslatePoint(at, editor.Box));
+        }, DispatcherPriority.Input);
+    }
+
+    /// <summary>Closes the paragraph editor; committing replaces the block's text when it changed.</summary>
+    private void EndParagraphEditor(bool commit)
+    {
+        if (_paragraph is not { } editor)
+            return;
+        string text = editor.Text;
+        _paragraph = null;
+        RemoveVisualChild(editor);
+        RemoveLogicalChild(editor);
+        InvalidateMeasure();
+        InvalidateVisual();
+        if (commit && text != editor.OriginalText)
+            Editor.ReplaceText(editor.Page, editor.Block, text);
+        Focus();
+    }
+}
