@@ -1,6 +1,6 @@
 /*
  * The text-editing part of the canvas: the paragraph under the pointer outlined, the paragraph
- * editor opened over a paragraph (by a click, or by its text for the checks), and its commit
+ * editor opened over the paragraph at a place (a click, or where a text occurs), and its commit
  * handed to the editor as one undoable replacement.
  */
 using System.Windows;
@@ -47,29 +47,35 @@ public sealed partial class PagesCanvas
         dc.DrawRectangle(null, pen, ViewRect(geometry.ToDisplay(hover.Block.Bounds.Inset(-2, -2)).Offset(frame.X, frame.Y)));
     }
 
-    /// <summary>Opens the paragraph editor on the first paragraph whose text holds <paramref name="needle" />.</summary>
-    public void OpenParagraphEditor(string needle)
+    partial void OpenParagraphEditorAt(int page, PdfRect area)
     {
-        for (int page = 0; page < Editor.PageCount; page++)
-            if (Editor.TextBlocks(page).FirstOrDefault(block => block.Text.Contains(needle, StringComparison.OrdinalIgnoreCase)) is { } found)
-            {
-                OpenParagraphEditor(page, found, null);
-                return;
-            }
+        var middle = area.IsNull ? default(PdfPoint?) : new PdfPoint(area.MidX, area.MidY);
+        if (middle is { } point && Editor.TextBlockAt(page, point) is { } block && Geometry(page) is { } geometry)
+        {
+            var display = geometry.ToDisplay(point);
+            OpenParagraphEditor(page, block, ViewPoint(new PdfPoint(_frames[page].X + display.X, _frames[page].Y + display.Y)));
+        }
+        else
+            EndParagraphEditor(commit: true);
     }
 
     /// <summary>
     /// Lays the paragraph editor over the block, in the block's own face where the file embeds it, with the
     /// caret at the click; a block that can't be edited says why instead.
     /// </summary>
-    private void OpenParagraphEditor(int page, TextBlock block, Point? click)
+    private void OpenParagraphEditor(int page, TextBlock block, Point click)
     {
         EndParagraphEditor(commit: true);
         if (Geometry(page) is not { } geometry)
             return;
         if (block.Problem is { } problem)
         {
-            ToolTip = new ToolTip { Content = DocumentEditor.Describe(new TextEditException(problem)), StaysOpen = false, IsOpen = true };
+            // Said by the pointer, and gone at the next click or move away.
+            _ = new ToolTip
+            {
+                Content = DocumentEditor.Describe(new TextEditException(problem)), PlacementTarget = this,
+                Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse, StaysOpen = false, IsOpen = true
+            };
             return;
         }
         var (family, weight, style) = EditTextFonts.For(block, Editor.Pdf.FontData(page, block));
@@ -88,8 +94,7 @@ public sealed partial class PagesCanvas
         Dispatcher.BeginInvoke(() =>
         {
             editor.Box.Focus();
-            if (click is { } at)
-                editor.PlaceCaret(TranslatePoint(at, editor.Box));
+            editor.PlaceCaret(TranslatePoint(click, editor.Box));
         }, DispatcherPriority.Input);
     }
 
