@@ -85,6 +85,19 @@ public class TextEditTests
     }
 
     [Fact]
+    public void ABlockReadBeforeThePageChangedIsRefused()
+    {
+        using var document = Page();
+        var block = Find(document, "quick");
+        document.ReplaceText(0, block, "First change");
+
+        var error = Assert.Throws<TextEditException>(() => document.ReplaceText(0, block, "Second change"));
+
+        Assert.Equal(TextEditProblem.PageChanged, error.Problem);
+        Assert.Equal("First change", Find(document, "change").Text);
+    }
+
+    [Fact]
     public void UndoRestoresTheOldText()
     {
         using var editor = new DocumentEditor(Page());
