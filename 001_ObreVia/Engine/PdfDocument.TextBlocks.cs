@@ -237,11 +237,13 @@ public sealed partial class PdfDocument
         var alignment = TextBlock.TextAlignment.Left;
         if (lines.Count > 1)
         {
-            bool lefts = Even(lines.Skip(1).Select(l => l.Origin.X));
-            bool rights = Even(lines.Select(l => l.Origin.X + l.Width));
-            if (lefts && Even(lines.SkipLast(1).Select(l => l.Origin.X + l.Width)) && !(rights && Even(lines.Select(l => l.Origin.X))))
+            // The first line may be indented where two more lines show the left edge; justified lines but the
+            // last end together, which takes two of them.
+            bool lefts = Even(lines.Select(l => l.Origin.X))
+                || lines.Count > 2 && Even(lines.Skip(1).Select(l => l.Origin.X)) && lines[0].Origin.X > lines[1].Origin.X;
+            if (lefts && lines.Count > 2 && Even(lines.SkipLast(1).Select(l => l.Origin.X + l.Width)))
                 alignment = TextBlock.TextAlignment.Justify;
-            else if (!lefts && rights) alignment = TextBlock.TextAlignment.Right;
+            else if (!lefts && Even(lines.Select(l => l.Origin.X + l.Width))) alignment = TextBlock.TextAlignment.Right;
             else if (!lefts && Even(lines.Select(l => l.Origin.X + l.Width / 2))) alignment = TextBlock.TextAlignment.Center;
         }
         var all = rows.SelectMany(row => row).ToList();

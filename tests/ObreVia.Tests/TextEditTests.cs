@@ -50,6 +50,28 @@ public class TextEditTests
     }
 
     [Fact]
+    public void ACentredParagraphStaysCentred()
+    {
+        // The lines' widths come from a first drawing at the left edge; then each is centred on x = 300.
+        string[] texts = ["A centred title", "over a much longer second line of text", "and a third"];
+        using var measure = new PdfDocument();
+        measure.InsertBlankPage(0, PdfSize.A4);
+        measure.Draw(0, texts.Select((text, i) => new PdfDocument.TextLine(text, new PdfPoint(0, 700 - 100 * i), 12)));
+        var widths = measure.TextBlocks(0).Select(block => block.Lines[0].Width).ToList();
+        using var document = new PdfDocument();
+        document.InsertBlankPage(0, PdfSize.A4);
+        document.Draw(0, texts.Select((text, i) => new PdfDocument.TextLine(text, new PdfPoint(300 - widths[i] / 2, 700 - 14 * i), 12)));
+        var block = Find(document, "centred");
+        Assert.Equal(TextBlock.TextAlignment.Center, block.Alignment);
+
+        document.ReplaceText(0, block, "Short\nA somewhat longer middle line");
+
+        var changed = Find(document, "Short");
+        Assert.Equal(2, changed.Lines.Count);
+        Assert.All(changed.Lines, line => Assert.Equal(300, line.Origin.X + line.Width / 2, 0.5));
+    }
+
+    [Fact]
     public void ACharacterTheFontLacksFallsBackToTheBundledFont()
     {
         using var document = Page();
