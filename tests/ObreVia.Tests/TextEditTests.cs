@@ -25,6 +25,17 @@ public class TextEditTests
         return new PdfDocument(builder.Data());
     }
 
+    /// <summary>A hand-made page whose one line is stroked (render mode 1), not filled.</summary>
+    static PdfDocument Outlined()
+    {
+        const string content = "BT /F1 12 Tf 1 Tr 72 700 Td (Outlined words) Tj ET";
+        var pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\n"
+            + "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\n"
+            + $"5 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R>>\n%%EOF";
+        return new PdfDocument(Encoding.ASCII.GetBytes(pdf));
+    }
+
     static TextBlock Find(PdfDocument document, string text) => document.TextBlocks(0).Single(block => block.Text.Contains(text));
 
     [Fact]
@@ -88,13 +99,7 @@ public class TextEditTests
     [Fact]
     public void TextDrawnAsOutlinesReportsItsProblemAndStays()
     {
-        // A hand-made page whose one line is stroked (render mode 1), not filled.
-        const string content = "BT /F1 12 Tf 1 Tr 72 700 Td (Outlined words) Tj ET";
-        var pdf = $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
-            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\n"
-            + "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\n"
-            + $"5 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R>>\n%%EOF";
-        using var document = new PdfDocument(Encoding.ASCII.GetBytes(pdf));
+        using var document = Outlined();
         var block = Find(document, "Outlined");
         Assert.Equal(TextEditProblem.InGraphic, block.Problem);
 
@@ -132,5 +137,19 @@ public class TextEditTests
 
         Assert.Contains(editor.TextBlocks(0), b => b.Text == string.Join(" ", Paragraph));
         Assert.DoesNotContain(editor.TextBlocks(0), b => b.Text.Contains("Something"));
+    }
+
+    [Fact]
+    public void TheEditorSaysWhyABlockCantBeEdited()
+    {
+        using var editor = new DocumentEditor(Outlined());
+        (string Message, string? Detail)? raised = null;
+        editor.ErrorRaised += (message, detail) => raised = (message, detail);
+
+        Assert.False(editor.ReplaceText(0, editor.TextBlocks(0).Single(), "Changed"));
+
+        Assert.Equal((Strings.EditText_Failed, Strings.EditText_InGraphic), raised);
+        Assert.False(editor.CanUndo);
+        Assert.Equal("Outlined words", editor.TextBlocks(0).Single().Text);
     }
 }

@@ -26,7 +26,7 @@ public static class FontLibrary
     /// The family a PDF font is nearest to, from its name and its descriptor flags (fixed pitch 1, serif 2):
     /// Courier and other fixed-pitch fonts are Mono, Times and other serif fonts Serif, the rest Sans.
     /// </summary>
-    public static Family Nearest(string name, int flags)
+    internal static Family Nearest(string name, int flags)
     {
         if ((flags > 0 && (flags & 1) != 0) || name.Contains("Mono", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Courier", StringComparison.OrdinalIgnoreCase))

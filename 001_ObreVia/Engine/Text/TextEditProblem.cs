@@ -3,8 +3,6 @@ namespace ObreVia.Engine.Text;
 /// <summary>Why a text block can't be edited, or why an edit of it failed.</summary>
 public enum TextEditProblem
 {
-    /// <summary>The edit failed for a reason the engine can't name.</summary>
-    Failed,
     /// <summary>The text is set at an angle.</summary>
     Angled,
     /// <summary>The text is drawn as glyph outlines, not filled.</summary>
@@ -20,7 +18,5 @@ public enum TextEditProblem
     /// <summary>The new text could not be set into the page.</summary>
     NotDrawn,
     /// <summary>The page no longer holds the block as it was read.</summary>
-    PageChanged,
-    /// <summary>The page reads back other text than what was written.</summary>
-    ReadBack
+    PageChanged
 }

@@ -52,7 +52,6 @@ public sealed partial class DocumentEditor
         TextEditProblem.UnsupportedCharacters => Strings.EditText_UnsupportedCharacters,
         TextEditProblem.NotDrawn => Strings.EditText_NotDrawn,
         TextEditProblem.PageChanged => Strings.EditText_PageChanged,
-        TextEditProblem.ReadBack => Strings.EditText_ReadBack,
         _ => Strings.EditText_Failed
     };
 }
