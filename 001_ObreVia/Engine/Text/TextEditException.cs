@@ -1,6 +1,6 @@
 namespace ObreVia.Engine.Text;
 
-/// <summary>A text edit that could not be made; <see cref="Problem" /> says why, and the page is left as it was.</summary>
+/// <summary>A text edit that could not be made; <see cref="Problem" /> says why.</summary>
 public sealed class TextEditException(TextEditProblem problem)
     : Exception($"Text edit failed: {problem}")
 {
