@@ -25,6 +25,17 @@ public class TextEditTests
         return new PdfDocument(builder.Data());
     }
 
+    /// <summary>A hand-made page whose one line is stroked (render mode 1), not filled.</summary>
+    static PdfDocument Outlined()
+    {
+        const string content = "BT /F1 12 Tf 1 Tr 72 700 Td (Outlined words) Tj ET";
+        var pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\n"
+            + "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\n"
+            + $"5 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R>>\n%%EOF";
+        return new PdfDocument(Encoding.ASCII.GetBytes(pdf));
+    }
+
     static TextBlock Find(PdfDocument document, string text) => document.TextBlocks(0).Single(block => block.Text.Contains(text));
 
     [Fact]
@@ -50,6 +61,28 @@ public class TextEditTests
     }
 
     [Fact]
+    public void ACentredParagraphStaysCentred()
+    {
+        // The lines' widths come from a first drawing at the left edge; then each is centred on x = 300.
+        string[] texts = ["A centred title", "over a much longer second line of text", "and a third"];
+        using var measure = new PdfDocument();
+        measure.InsertBlankPage(0, PdfSize.A4);
+        measure.Draw(0, texts.Select((text, i) => new PdfDocument.TextLine(text, new PdfPoint(0, 700 - 100 * i), 12)));
+        var widths = measure.TextBlocks(0).Select(block => block.Lines[0].Width).ToList();
+        using var document = new PdfDocument();
+        document.InsertBlankPage(0, PdfSize.A4);
+        document.Draw(0, texts.Select((text, i) => new PdfDocument.TextLine(text, new PdfPoint(300 - widths[i] / 2, 700 - 14 * i), 12)));
+        var block = Find(document, "centred");
+        Assert.Equal(TextBlock.TextAlignment.Center, block.Alignment);
+
+        document.ReplaceText(0, block, "Short\nA somewhat longer middle line");
+
+        var changed = Find(document, "Short");
+        Assert.Equal(2, changed.Lines.Count);
+        Assert.All(changed.Lines, line => Assert.Equal(300, line.Origin.X + line.Width / 2, 0.5));
+    }
+
+    [Fact]
     public void ACharacterTheFontLacksFallsBackToTheBundledFont()
     {
         using var document = Page();
@@ -66,13 +99,7 @@ public class TextEditTests
     [Fact]
     public void TextDrawnAsOutlinesReportsItsProblemAndStays()
     {
-        // A hand-made page whose one line is stroked (render mode 1), not filled.
-        const string content = "BT /F1 12 Tf 1 Tr 72 700 Td (Outlined words) Tj ET";
-        var pdf = $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
-            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\n"
-            + "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\n"
-            + $"5 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R>>\n%%EOF";
-        using var document = new PdfDocument(Encoding.ASCII.GetBytes(pdf));
+        using var document = Outlined();
         var block = Find(document, "Outlined");
         Assert.Equal(TextEditProblem.InGraphic, block.Problem);
 
@@ -82,6 +109,19 @@ public class TextEditTests
         using var reopened = new PdfDocument(document.Data());
         Assert.Equal(("Outlined words", TextEditProblem.InGraphic), (Find(reopened, "Outlined").Text, Find(reopened, "Outlined").Problem));
         Assert.Equal(Strings.EditText_InGraphic, ErrorText.Describe(error));
+    }
+
+    [Fact]
+    public void ABlockReadBeforeThePageChangedIsRefused()
+    {
+        using var document = Page();
+        var block = Find(document, "quick");
+        document.ReplaceText(0, block, "First change");
+
+        var error = Assert.Throws<TextEditException>(() => document.ReplaceText(0, block, "Second change"));
+
+        Assert.Equal(TextEditProblem.PageChanged, error.Problem);
+        Assert.Equal("First change", Find(document, "change").Text);
     }
 
     [Fact]
@@ -97,5 +137,19 @@ public class TextEditTests
 
         Assert.Contains(editor.TextBlocks(0), b => b.Text == string.Join(" ", Paragraph));
         Assert.DoesNotContain(editor.TextBlocks(0), b => b.Text.Contains("Something"));
+    }
+
+    [Fact]
+    public void TheEditorSaysWhyABlockCantBeEdited()
+    {
+        using var editor = new DocumentEditor(Outlined());
+        (string Message, string? Detail)? raised = null;
+        editor.ErrorRaised += (message, detail) => raised = (message, detail);
+
+        Assert.False(editor.ReplaceText(0, editor.TextBlocks(0).Single(), "Changed"));
+
+        Assert.Equal((Strings.EditText_Failed, Strings.EditText_InGraphic), raised);
+        Assert.False(editor.CanUndo);
+        Assert.Equal("Outlined words", editor.TextBlocks(0).Single().Text);
     }
 }
