@@ -3,8 +3,6 @@ using ObreVia.Foundation;
 
 namespace ObreVia.Tests;
 
-// Kept out of the build (see the project file) until SelfUpdate compiles: it waits for AppWindows,
-// which waits for DocumentWindow.
 public sealed class SelfUpdateTests
 {
     [Fact]
