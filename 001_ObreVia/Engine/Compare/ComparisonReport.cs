@@ -1,3 +1,4 @@
+using ObreVia.Engine.Fonts;
 namespace ObreVia.Engine.Compare;
 
 /// <summary>The colours of each kind of change, and the PDF report listing a comparison's changes.</summary>
@@ -21,10 +22,10 @@ public static class ComparisonReport
 
     /// <summary>
     /// The report as PDF bytes: the title, both names and the summary, then each change with its kind, pages
-    /// and text, on pages of <paramref name="paper" /> size, in the fonts <paramref name="fonts" /> gives (regular
-    /// or bold), else in the standard Helvetica.
+    /// and text, on pages of <paramref name="paper" /> size, in the fonts <paramref name="fonts" /> gives (its sans serif,
+    /// regular or bold), else in the standard Helvetica.
     /// </summary>
-    public static byte[] Write(Comparison comparison, PdfDocument left, PdfDocument right, ReportTexts texts, Func<bool, byte[]>? fonts,
+    public static byte[] Write(Comparison comparison, PdfDocument left, PdfDocument right, ReportTexts texts, Func<FontLibrary.Family, bool, bool, byte[]>? fonts,
         PdfSize paper, IProgress<double> progress, CancellationToken token)
     {
         using var report = new PdfDocument();
@@ -49,7 +50,7 @@ public static class ComparisonReport
         }
         void Flush()
         {
-            if (lines.Count > 0) report.Draw(report.PageCount - 1, lines, null, fonts);
+            if (lines.Count > 0) report.Draw(report.PageCount - 1, lines, null, fonts is null ? null : bold => fonts(FontLibrary.Family.Sans, bold, false));
             lines.Clear();
         }
 

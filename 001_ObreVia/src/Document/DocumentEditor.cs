@@ -73,9 +73,6 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     public string? DocumentPassword { get; private set; }
     public PdfDocument Pdf { get; private set; }
     public SearchState Search { get; }
-    /// <summary>The font text drawn for the person is set in (the bundled sans serif, regular or bold), so
-    /// the characters of any language print.</summary>
-    public static Func<bool, byte[]> Fonts { get; } = bold => Engine.Fonts.FontLibrary.Font(Engine.Fonts.FontLibrary.Family.Sans, bold, false);
     /// <summary>The page view on screen; it registers itself and is told of every change.</summary>
     public IEditorCanvas? Canvas { get; set; }
 

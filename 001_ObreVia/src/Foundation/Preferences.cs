@@ -193,7 +193,7 @@ public sealed class Preferences : INotifyPropertyChanged
     public string InstallId { get => _installId; set => Set(ref _installId, value); }
 
     /// <summary>
-    /// The count that came back, as the service wrote it.
+    /// The UTC day (yyyy-MM-dd) the install count was last sent.
     /// </summary>
     public string LastInstallCount { get => _lastInstallCount; set => Set(ref _lastInstallCount, value); }
 
