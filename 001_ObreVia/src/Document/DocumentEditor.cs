@@ -9,7 +9,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using ObreVia.Create;
 using ObreVia.Engine;
-using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
 using ObreVia.Resources;
 using ObreVia.Viewer;
@@ -50,12 +49,6 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         State = EditorState.Locked;
         Search = new SearchState(this);
     }
-
-    /// <summary>
-    /// The fonts shipped beside the program, by family, weight and slant: what text falls back to
-    /// where a document's own fonts can't show it, here and in the PDFs the program writes.
-    /// </summary>
-    public static Func<FontLibrary.Family, bool, bool, byte[]> Fonts { get; } = FontLibrary.Font;
 
     public event PropertyChangedEventHandler? PropertyChanged;
     /// <summary>IsEdited flipped.</summary>
