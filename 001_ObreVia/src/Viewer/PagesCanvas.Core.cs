@@ -66,6 +66,12 @@ public sealed partial class PagesCanvas
         editor.Canvas = this;
         // Placement, the tool and the like change the overlay; they tell the window, not the canvas.
         editor.PropertyChanged += (_, _) => InvalidateVisual();
+        // Leaving the Edit Text tool keeps what was typed in an open paragraph editor.
+        editor.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(DocumentEditor.IsEditingText) && !editor.IsEditingText)
+                EndParagraphEditor(commit: true);
+        };
         Layout();
     }
 
