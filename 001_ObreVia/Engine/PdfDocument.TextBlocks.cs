@@ -52,18 +52,18 @@ public sealed partial class PdfDocument
             var current = Blocks(pieces).FirstOrDefault(b => b.Objects.SequenceEqual(block.Objects) && b.Text == block.Text)
                 ?? throw new TextEditException(TextEditProblem.PageChanged);
             if (current.Problem is { } problem) throw new TextEditException(problem);
-            var first = pieces.First(piece => piece.Index == block.Objects[0]);
+            var main = Main(pieces.Where(piece => block.Objects.Contains(piece.Index)));
             var handle = Page(page);
             var old = block.Objects.Select(index => Native.FPDFPage_GetObject(handle, index)).ToList();
             IntPtr bundled = 0;
             try
             {
-                if (Place(handle, current, first, first.Font, text) is null)
+                if (Place(handle, current, main, main.Font, text) is null)
                 {
                     var program = FontLibrary.Font(current.Style.Family, current.Style.Bold, current.Style.Italic);
                     fixed (byte* data = program) bundled = Native.FPDFText_LoadFont(Handle, data, (uint)program.Length, Native.FontTrueType, 1);
                     if (bundled == 0) throw new TextEditException(TextEditProblem.NotDrawn);
-                    _ = Place(handle, current, first, bundled, text) ?? throw new TextEditException(TextEditProblem.UnsupportedCharacters);
+                    _ = Place(handle, current, main, bundled, text) ?? throw new TextEditException(TextEditProblem.UnsupportedCharacters);
                 }
                 foreach (var gone in old)
                 {
@@ -84,10 +84,10 @@ public sealed partial class PdfDocument
     /// Puts the new text on the page in the font, just above the block's objects, and reads it back; when the
     /// page reads other text (the font lacks a character) the new objects are taken off again and null returned.
     /// </summary>
-    private List<IntPtr>? Place(IntPtr handle, TextBlock block, Piece first, IntPtr font, string text)
+    private List<IntPtr>? Place(IntPtr handle, TextBlock block, Piece main, IntPtr font, string text)
     {
-        double scale = first.Matrix.A;
-        double Measure(string s) => s.Sum(c => Native.FPDFFont_GetGlyphWidth(font, c, first.RawSize, out float w) != 0 ? w : 0) * scale;
+        double scale = main.Matrix.A;
+        double Measure(string s) => s.Sum(c => Native.FPDFFont_GetGlyphWidth(font, c, main.RawSize, out float w) != 0 ? w : 0) * scale;
         double right = block.Lines.Max(line => line.Origin.X + line.Width);
         double left = Math.Min(block.LeftEdge, block.Lines[0].Origin.X);
         var (r, g, b, a) = block.Color.Bytes;
@@ -124,11 +124,11 @@ public sealed partial class PdfDocument
                 };
                 foreach (var (run, x) in runs.Where(run => run.Item1.Length > 0))
                 {
-                    var obj = Native.FPDFPageObj_CreateTextObj(Handle, font, first.RawSize);
+                    var obj = Native.FPDFPageObj_CreateTextObj(Handle, font, main.RawSize);
                     Native.FPDFText_SetText(obj, run);
                     Native.FPDFPageObj_SetFillColor(obj, r, g, b, a);
-                    Native.FPDFTextObj_SetTextRenderMode(obj, first.Mode);
-                    Native.FPDFPageObj_Transform(obj, first.Matrix.A, 0, 0, first.Matrix.D, x, y);
+                    Native.FPDFTextObj_SetTextRenderMode(obj, main.Mode);
+                    Native.FPDFPageObj_Transform(obj, main.Matrix.A, 0, 0, main.Matrix.D, x, y);
                     Native.FPDFPage_InsertObjectAtIndex(handle, obj, (nuint)(block.Objects[^1] + 1 + placed.Count));
                     placed.Add((obj, run));
                 }
@@ -198,7 +198,7 @@ public sealed partial class PdfDocument
 
     /// <summary>
     /// Pieces on one baseline close together make a line; lines of one size below each other at an even
-    /// spacing, overlapping sideways, make a paragraph.
+    /// spacing, overlapping sideways, make a paragraph; a bulleted line starts one.
     /// </summary>
     private static List<TextBlock> Blocks(List<Piece> pieces)
     {
@@ -217,9 +217,10 @@ public sealed partial class PdfDocument
             var paragraph = paragraphs.FirstOrDefault(p =>
             {
                 var above = p[^1];
-                double size = above[0].Size, dy = above[0].Y - head.Y;
+                double size = Main(above).Size, dy = above[0].Y - head.Y;
                 bool spaced = p.Count < 2 || Math.Abs(dy - (p[^2][0].Y - above[0].Y)) < 0.15 * size;
-                return Math.Abs(head.Size - size) < 0.1 * size && dy > 0.9 * size && dy < 1.8 * size && spaced
+                return Math.Abs(Main(line).Size - size) < 0.1 * size && dy > 0.9 * size && dy < 1.6 * size && spaced
+                    && !"•◦▪‣".Contains(head.Text.Trim()[0])
                     && head.X < above[^1].Right && line[^1].Right > above[0].X;
             });
             if (paragraph is null) paragraphs.Add([line]);
@@ -228,10 +229,14 @@ public sealed partial class PdfDocument
         return paragraphs.Select(Block).ToList();
     }
 
+    /// <summary>The piece that says the most: its font, size and colour stand for the line or block (not a bullet's).</summary>
+    private static Piece Main(IEnumerable<Piece> pieces) => pieces.MaxBy(piece => piece.Text.Trim().Length)!;
+
     private static TextBlock Block(List<List<Piece>> rows)
     {
-        var first = rows[0][0];
-        double size = first.Size, tolerance = 0.15 * size;
+        var all = rows.SelectMany(row => row).ToList();
+        var main = Main(all);
+        double size = main.Size, tolerance = 0.15 * size;
         var lines = rows.Select(row => new TextBlock.Line(LineText(row), new PdfPoint(row[0].X, row[0].Y), row[^1].Right - row[0].X)).ToList();
         bool Even(IEnumerable<double> values) => values.Max() - values.Min() < tolerance;
         var alignment = TextBlock.TextAlignment.Left;
@@ -246,11 +251,10 @@ public sealed partial class PdfDocument
             else if (!lefts && Even(lines.Select(l => l.Origin.X + l.Width))) alignment = TextBlock.TextAlignment.Right;
             else if (!lefts && Even(lines.Select(l => l.Origin.X + l.Width / 2))) alignment = TextBlock.TextAlignment.Center;
         }
-        var all = rows.SelectMany(row => row).ToList();
-        return new TextBlock(string.Join(" ", lines.Select(l => l.Text)), lines, first.Color, alignment, size,
+        return new TextBlock(string.Join(" ", lines.Select(l => l.Text)), lines, main.Color, alignment, size,
             lines.Count > 1 ? lines.Skip(1).Min(l => l.Origin.X) : lines[0].Origin.X,
             lines.Count > 1 ? (lines[0].Origin.Y - lines[^1].Origin.Y) / (lines.Count - 1) : 1.2 * size,
-            all.Select(p => p.Bounds).Aggregate((x, y) => x.Union(y)), Style(first.Font),
+            all.Select(p => p.Bounds).Aggregate((x, y) => x.Union(y)), Style(main.Font),
             all.Select(p => p.Problem).FirstOrDefault(p => p is not null))
         {
             Objects = all.Select(p => p.Index).Order().ToList()
@@ -284,7 +288,7 @@ public sealed partial class PdfDocument
         bool bold = Native.FPDFFont_GetWeight(font) >= 600 || name.Contains("Bold", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Black", StringComparison.OrdinalIgnoreCase);
         bool italic = Native.FPDFFont_GetItalicAngle(font, out int angle) != 0 && angle != 0
-            || name.Contains("Italic", StringComparison.OrdinalIgnoreCase) || name.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
+            || name.Contains("Ital", StringComparison.OrdinalIgnoreCase) || name.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
         return new TextBlock.TextStyle(FontLibrary.Nearest(name, flags), bold, italic);
     }
 

@@ -23,16 +23,16 @@ public static class FontLibrary
     }
 
     /// <summary>
-    /// The family a PDF font is nearest to, from its name and its descriptor flags (fixed pitch 1, serif 2):
+    /// The family a PDF font is nearest to, from its descriptor flags (fixed pitch 1, serif 2) or its name:
     /// Courier and other fixed-pitch fonts are Mono, Times and other serif fonts Serif, the rest Sans.
     /// </summary>
     internal static Family Nearest(string name, int flags)
     {
-        if ((flags > 0 && (flags & 1) != 0) || name.Contains("Mono", StringComparison.OrdinalIgnoreCase)
-            || name.Contains("Courier", StringComparison.OrdinalIgnoreCase))
+        bool Named(params string[] parts) => parts.Any(part => name.Contains(part, StringComparison.OrdinalIgnoreCase));
+        if (flags > 0 && (flags & 1) != 0 || Named("Mono", "Courier", "Consolas", "NimbusMon"))
             return Family.Mono;
-        if ((flags > 0 && (flags & 2) != 0) || name.Contains("Times", StringComparison.OrdinalIgnoreCase)
-            || name.Contains("Serif", StringComparison.OrdinalIgnoreCase) && !name.Contains("Sans", StringComparison.OrdinalIgnoreCase))
+        if (flags > 0 && (flags & 2) != 0 || Named("Times", "Roman", "NimbusRom", "Georgia", "Garamond", "Cambria", "Palatino")
+            || Named("Serif") && !Named("Sans"))
             return Family.Serif;
         return Family.Sans;
     }
