@@ -29,8 +29,9 @@ public sealed partial class PdfDocument
     {
         lock (Pdfium.Pdfium.Gate)
         {
-            if (block.Objects.Count == 0) return null;
-            var font = Native.FPDFTextObj_GetFont(Native.FPDFPage_GetObject(Page(page), block.Objects[0]));
+            var pieces = Pieces(page).Where(piece => block.Objects.Contains(piece.Index)).ToList();
+            if (pieces.Count == 0) return null;
+            var font = Main(pieces).Font;
             if (font == 0 || Native.FPDFFont_GetIsEmbedded(font) != 1) return null;
             if (Native.FPDFFont_GetFontData(font, null, 0, out nuint length) == 0 || length == 0) return null;
             var data = new byte[length];
