@@ -9,6 +9,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using ObreVia.Create;
 using ObreVia.Engine;
+using ObreVia.Engine.Fonts;
 using ObreVia.Engine.Text;
 using ObreVia.Resources;
 using ObreVia.Viewer;
@@ -50,6 +51,12 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
         Search = new SearchState(this);
     }
 
+    /// <summary>
+    /// The fonts shipped beside the program, by family, weight and slant: what text falls back to
+    /// where a document's own fonts can't show it, here and in the PDFs the program writes.
+    /// </summary>
+    public static Func<FontLibrary.Family, bool, bool, byte[]> Fonts { get; } = FontLibrary.Font;
+
     public event PropertyChangedEventHandler? PropertyChanged;
     /// <summary>IsEdited flipped.</summary>
     public event Action? EditedChanged;
@@ -66,9 +73,6 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     public string? DocumentPassword { get; private set; }
     public PdfDocument Pdf { get; private set; }
     public SearchState Search { get; }
-    /// <summary>The font text drawn for the person is set in (the bundled sans serif, regular or bold), so
-    /// the characters of any language print.</summary>
-    public static Func<bool, byte[]> Fonts { get; } = bold => Engine.Fonts.FontLibrary.Font(Engine.Fonts.FontLibrary.Family.Sans, bold, false);
     /// <summary>The page view on screen; it registers itself and is told of every change.</summary>
     public IEditorCanvas? Canvas { get; set; }
 
