@@ -197,7 +197,6 @@ public sealed partial class PdfDocument
     {
         var strokes = markup.Strokes.Where(stroke => stroke.Count > 0).ToList();
         if (strokes.Count == 0) throw new PdfException(PdfError.UnsupportedFeature, $"A {markup.Type} needs a stroke.");
-        var (r, g, b, a) = markup.Color.Bytes;
         var paths = new List<(VectorPath Path, bool Filled)>();
         if (markup.Type == Markup.Kind.Ink)
         {
@@ -243,19 +242,7 @@ public sealed partial class PdfDocument
         foreach (var (path, filled) in paths)
         {
             var pathObject = PathObject(path);
-            if (filled)
-            {
-                Native.FPDFPageObj_SetFillColor(pathObject, r, g, b, a);
-                Native.FPDFPath_SetDrawMode(pathObject, Native.FillWinding, 0);
-            }
-            else
-            {
-                Native.FPDFPageObj_SetStrokeColor(pathObject, r, g, b, a);
-                Native.FPDFPageObj_SetStrokeWidth(pathObject, (float)markup.LineWidth);
-                Native.FPDFPageObj_SetLineCap(pathObject, Native.LineCapRound);
-                Native.FPDFPageObj_SetLineJoin(pathObject, Native.LineJoinRound);
-                Native.FPDFPath_SetDrawMode(pathObject, 0, 1);
-            }
+            Paint(pathObject, filled, markup.LineWidth, markup.Color);
             if (Native.FPDFAnnot_AppendObject(annot, pathObject) == 0)
             {
                 Native.FPDFPageObj_Destroy(pathObject);
@@ -489,4 +476,21 @@ public sealed partial class PdfDocument
     private static double FontSize(string appearance) =>
         Regex.Match(appearance, @"([0-9.]+)\s+Tf") is { Success: true } match
             && double.TryParse(match.Groups[1].Value, CultureInfo.InvariantCulture, out var size) ? size : 12;
+
+    /// <summary>Fills a path object, or strokes it round at its ends and joins, in one colour.</summary>
+    private static void Paint(IntPtr path, bool filled, double lineWidth, Rgba color)
+    {
+        var (r, g, b, a) = color.Bytes;
+        if (filled)
+        {
+            Native.FPDFPageObj_SetFillColor(path, r, g, b, a);
+            Native.FPDFPath_SetDrawMode(path, Native.FillWinding, 0);
+            return;
+        }
+        Native.FPDFPageObj_SetStrokeColor(path, r, g, b, a);
+        Native.FPDFPageObj_SetStrokeWidth(path, (float)lineWidth);
+        Native.FPDFPageObj_SetLineCap(path, Native.LineCapRound);
+        Native.FPDFPageObj_SetLineJoin(path, Native.LineJoinRound);
+        Native.FPDFPath_SetDrawMode(path, 0, 1);
+    }
 }

@@ -8,7 +8,6 @@ public sealed partial class PdfDocument
     /// <summary>Draws paths given in page space in one colour: filled paths filled, the others stroked with round ends.</summary>
     public void DrawPaths(int page, IEnumerable<VectorPath> paths, Rgba color)
     {
-        var (r, g, b, a) = color.Bytes;
         lock (Pdfium.Pdfium.Gate)
         {
             var handle = Page(page);
@@ -17,19 +16,7 @@ public sealed partial class PdfDocument
                 foreach (var path in paths.Where(p => p.Elements.Count > 0))
                 {
                     var drawn = PathObject(path);
-                    if (path.Filled)
-                    {
-                        Native.FPDFPageObj_SetFillColor(drawn, r, g, b, a);
-                        Native.FPDFPath_SetDrawMode(drawn, Native.FillWinding, 0);
-                    }
-                    else
-                    {
-                        Native.FPDFPageObj_SetStrokeColor(drawn, r, g, b, a);
-                        Native.FPDFPageObj_SetStrokeWidth(drawn, (float)path.LineWidth);
-                        Native.FPDFPageObj_SetLineCap(drawn, Native.LineCapRound);
-                        Native.FPDFPageObj_SetLineJoin(drawn, Native.LineJoinRound);
-                        Native.FPDFPath_SetDrawMode(drawn, 0, 1);
-                    }
+                    Paint(drawn, path.Filled, path.LineWidth, color);
                     Native.FPDFPage_InsertObject(handle, drawn);
                 }
                 Native.FPDFPage_GenerateContent(handle);
