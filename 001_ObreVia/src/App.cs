@@ -320,7 +320,9 @@ public partial class App : Application
             catch (OperationCanceledException) { return; }
             catch
             {
-                // Undeliverable: keep listening.
+                // Undeliverable, or the pipe is still held by another copy: keep listening, a second
+                // later, so a pipe that can't be made doesn't spin.
+                await Task.Delay(1000);
             }
         }
     }
