@@ -29,7 +29,7 @@ public sealed partial class PdfDocument
     }
 
     /// <summary>Draws the BGRA pixels, transparency kept, stretched over <paramref name="rect" /> in page space.</summary>
-    public unsafe void DrawImage(int page, PdfRect rect, PixelBuffer pixels)
+    public void DrawImage(int page, PdfRect rect, PixelBuffer pixels)
     {
         lock (Pdfium.Pdfium.Gate)
         {
@@ -37,14 +37,7 @@ public sealed partial class PdfDocument
             try
             {
                 var image = Native.FPDFPageObj_NewImageObj(Handle);
-                bool loaded;
-                fixed (byte* data = pixels.Data)
-                {
-                    var bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, Native.BitmapBgra, (IntPtr)data, pixels.Stride);
-                    loaded = bitmap != 0 && Native.FPDFImageObj_SetBitmap(&handle, 1, image, bitmap) != 0;
-                    if (bitmap != 0) Native.FPDFBitmap_Destroy(bitmap);
-                }
-                if (!loaded)
+                if (!SetPixels(handle, image, pixels))
                 {
                     Native.FPDFPageObj_Destroy(image);
                     throw new PdfException(PdfError.PictureNotRead);

@@ -22,7 +22,7 @@ public sealed partial class PdfDocument
     /// A page of <paramref name="size" /> points filled by a picture: JPEG bytes go in as they are, otherwise
     /// the BGRA pixels become the image.
     /// </summary>
-    public unsafe void InsertImagePage(int index, PdfSize size, byte[]? jpeg, PixelBuffer? pixels)
+    public void InsertImagePage(int index, PdfSize size, byte[]? jpeg, PixelBuffer? pixels)
     {
         lock (Pdfium.Pdfium.Gate)
         {
@@ -33,20 +33,11 @@ public sealed partial class PdfDocument
             bool loaded = false;
             if (jpeg != null)
             {
-                fixed (byte* bytes = jpeg)
-                {
-                    var access = new Native.FileAccess { Length = new CULong((nuint)jpeg.Length), GetBlock = &ReadBlock, Param = (IntPtr)bytes };
-                    loaded = Native.FPDFImageObj_LoadJpegFileInline(&page, 1, image, &access) != 0;
-                }
+                loaded = SetJpeg(page, image, jpeg);
             }
             else if (pixels != null)
             {
-                fixed (byte* data = pixels.Data)
-                {
-                    var bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, Native.BitmapBgra, (IntPtr)data, pixels.Stride);
-                    loaded = bitmap != 0 && Native.FPDFImageObj_SetBitmap(&page, 1, image, bitmap) != 0;
-                    if (bitmap != 0) Native.FPDFBitmap_Destroy(bitmap);
-                }
+                loaded = SetPixels(page, image, pixels);
             }
             if (!loaded)
             {
@@ -60,6 +51,28 @@ public sealed partial class PdfDocument
             Native.FPDFPage_InsertObject(page, image);
             Native.FPDFPage_GenerateContent(page);
             Native.FPDF_ClosePage(page);
+        }
+    }
+
+    /// <summary>Makes the JPEG bytes, as they are, the picture of an image object on a page; false when PDFium refuses them.</summary>
+    private static unsafe bool SetJpeg(IntPtr page, IntPtr image, byte[] jpeg)
+    {
+        fixed (byte* bytes = jpeg)
+        {
+            var access = new Native.FileAccess { Length = new CULong((nuint)jpeg.Length), GetBlock = &ReadBlock, Param = (IntPtr)bytes };
+            return Native.FPDFImageObj_LoadJpegFileInline(&page, 1, image, &access) != 0;
+        }
+    }
+
+    /// <summary>Makes the BGRA pixels the picture of an image object on a page; false when PDFium refuses them.</summary>
+    private static unsafe bool SetPixels(IntPtr page, IntPtr image, PixelBuffer pixels)
+    {
+        fixed (byte* data = pixels.Data)
+        {
+            var bitmap = Native.FPDFBitmap_CreateEx(pixels.Width, pixels.Height, Native.BitmapBgra, (IntPtr)data, pixels.Stride);
+            bool loaded = bitmap != 0 && Native.FPDFImageObj_SetBitmap(&page, 1, image, bitmap) != 0;
+            if (bitmap != 0) Native.FPDFBitmap_Destroy(bitmap);
+            return loaded;
         }
     }
 

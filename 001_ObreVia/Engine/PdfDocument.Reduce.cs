@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using ObreVia.Engine.Pdfium;
 using StbImageWriteSharp;
 
@@ -9,7 +8,7 @@ public sealed partial class PdfDocument
 {
     /// <summary>Scales the pictures of a page that are finer than <paramref name="resolution"/> pixels an inch
     /// down to it and stores each as a JPEG of <paramref name="quality"/>.</summary>
-    internal unsafe void ReducePictures(int page, int resolution, int quality)
+    internal void ReducePictures(int page, int resolution, int quality)
     {
         lock (Pdfium.Pdfium.Gate)
         {
@@ -33,12 +32,7 @@ public sealed partial class PdfDocument
                     using var jpeg = new MemoryStream();
                     new ImageWriter().WriteJpg(rgb, w, h, ColorComponents.RedGreenBlue, jpeg, quality);
                     Native.FPDFPageObj_GetMatrix(image, out var matrix);
-                    var bytes = jpeg.ToArray();
-                    fixed (byte* data = bytes)
-                    {
-                        var access = new Native.FileAccess { Length = new CULong((nuint)bytes.Length), GetBlock = &ReadBlock, Param = (IntPtr)data };
-                        if (Native.FPDFImageObj_LoadJpegFileInline(&handle, 1, image, &access) == 0) continue;
-                    }
+                    if (!SetJpeg(handle, image, jpeg.ToArray())) continue;
                     Native.FPDFPageObj_SetMatrix(image, matrix);
                     changed = true;
                 }
