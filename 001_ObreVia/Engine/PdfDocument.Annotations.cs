@@ -265,7 +265,7 @@ public sealed partial class PdfDocument
         var lines = content?.Lines is { Count: > 0 } given ? given : FallbackLines(markup, geometry.ToDisplay(box));
         IntPtr font;
         if (content?.Font is { } program)
-            fixed (byte* data = program) font = Native.FPDFText_LoadFont(Handle, data, (uint)program.Length, Native.FontTrueType, 1);
+            font = LoadFont(program);
         else
             font = Native.FPDFText_LoadStandardFont(Handle, "Helvetica");
         if (font == 0) throw new PdfException(PdfError.UnsupportedFeature, "PDFium read no font for the text.");

@@ -61,8 +61,7 @@ public sealed partial class PdfDocument
             {
                 if (Place(handle, current, main, main.Font, text) is null)
                 {
-                    var program = FontLibrary.Font(current.Style.Family, current.Style.Bold, current.Style.Italic);
-                    fixed (byte* data = program) bundled = Native.FPDFText_LoadFont(Handle, data, (uint)program.Length, Native.FontTrueType, 1);
+                    bundled = LoadFont(FontLibrary.Font(current.Style.Family, current.Style.Bold, current.Style.Italic));
                     if (bundled == 0) throw new TextEditException(TextEditProblem.NotDrawn);
                     _ = Place(handle, current, main, bundled, text) ?? throw new TextEditException(TextEditProblem.UnsupportedCharacters);
                 }

@@ -11,8 +11,7 @@ public sealed class ReviewSender(HttpClient http)
 {
     private static Uri Address => BelsarelSite.Served("https://belsarel.example/api/v1/reviews");
 
-    public static HttpClient CreateClient() =>
-        new(InstallCounter.CreateHandler()) { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 64L * 1024 };
+    public static HttpClient CreateClient() => InstallCounter.CreateClient();
 
     /// <summary>Created is Sent; Conflict means this install has sent one already; the site
     /// names a field it refuses in <c>{"field": …}</c>; a busy site or no network is TryLater.</summary>

@@ -12,7 +12,7 @@ using Name = PdfObjectReader.Name;
 /// incremental update, so every earlier signature keeps covering the bytes it covered.</summary>
 public static class PdfSigner
 {
-    const string TimestampTokenOid = "1.2.840.113549.1.9.16.2.14";
+    internal const string TimestampTokenOid = "1.2.840.113549.1.9.16.2.14";
 
     /// <summary>A self-signed certificate for signing documents, its private key exportable as PKCS#12.</summary>
     public static X509Certificate2 MakeSelfSignedCertificate(string name, string email, string organization,

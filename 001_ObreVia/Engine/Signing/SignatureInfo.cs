@@ -10,7 +10,6 @@ using System.Text;
 /// <summary>One signature a PDF holds, read and checked against the bytes it covers.</summary>
 public sealed class SignatureInfo
 {
-    const string TimestampTokenOid = "1.2.840.113549.1.9.16.2.14";
 
     /// <summary>The common name of the signer's certificate, else the name the signature gives.</summary>
     public string SignerName { get; private init; } = "";
@@ -156,7 +155,7 @@ public sealed class SignatureInfo
     {
         foreach (var attribute in signer.UnsignedAttributes)
         {
-            if (attribute.Oid.Value == TimestampTokenOid && attribute.Values.Count > 0
+            if (attribute.Oid.Value == PdfSigner.TimestampTokenOid && attribute.Values.Count > 0
                 && Rfc3161TimestampToken.TryDecode(attribute.Values[0].RawData, out var token, out _))
             {
                 return token;
