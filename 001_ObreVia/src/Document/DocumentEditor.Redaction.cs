@@ -14,6 +14,7 @@ public sealed partial class DocumentEditor
 {
     private IReadOnlyList<RedactionCandidate> _redactionCandidates = [];
     private bool _isRedacting;
+    private (int Generation, long Stamp, IReadOnlyList<RedactionMark> Marks)? _marks;
 
     /// <summary>A mark was added or removed.</summary>
     public event Action? RedactionMarksChanged;
@@ -29,12 +30,21 @@ public sealed partial class DocumentEditor
         }
     }
 
-    /// <summary>Every redaction mark of the document, page by page.</summary>
-    public IReadOnlyList<RedactionMark> RedactionMarks =>
-        State != EditorState.Ready ? [] :
-        Enumerable.Range(0, PageCount).SelectMany(page => Pdf.Annotations(page)
-            .Where(annotation => annotation.Markup?.Type == Markup.Kind.Redact)
-            .Select(annotation => new RedactionMark(page, annotation.Rect))).ToList();
+    /// <summary>Every redaction mark of the document, page by page. Read from the pages again only once the
+    /// page set or a page has changed, since the window asks on every tool and state change.</summary>
+    public IReadOnlyList<RedactionMark> RedactionMarks
+    {
+        get
+        {
+            if (State != EditorState.Ready) return [];
+            if (_marks is { } read && read.Generation == Generation && read.Stamp == _lastStamp) return read.Marks;
+            var marks = Enumerable.Range(0, PageCount).SelectMany(page => Pdf.Annotations(page)
+                .Where(annotation => annotation.Markup?.Type == Markup.Kind.Redact)
+                .Select(annotation => new RedactionMark(page, annotation.Rect))).ToList();
+            _marks = (Generation, _lastStamp, marks);
+            return marks;
+        }
+    }
 
     /// <summary>True while the marks are being applied to a copy.</summary>
     public bool IsRedacting

@@ -18,6 +18,8 @@ public sealed partial class DocumentEditor
     private Signature? _placement;
     private CertificateSignJob? _certificatePlacement;
     private IReadOnlyList<SignatureInfo>? _signatures;
+    // Each signature's trust, judged once with the check, off the window's thread: a chain is built for each.
+    private Dictionary<SignatureInfo, SignatureTrust> _trust = [];
     private bool _signed;
 
     /// <summary>A drawn signature or initials waiting to be put on a page.</summary>
@@ -66,7 +68,8 @@ public sealed partial class DocumentEditor
         }
     }
 
-    public SignatureTrust TrustOf(SignatureInfo signature) => SignatureTrust.Evaluate(signature);
+    public SignatureTrust TrustOf(SignatureInfo signature) =>
+        _trust.TryGetValue(signature, out var trust) ? trust : SignatureTrust.Evaluate(signature);
 
     /// <summary>
     /// Signs the file as it is now with the job's certificate, on <paramref name="page"/>: in
@@ -142,29 +145,19 @@ public sealed partial class DocumentEditor
         }
     }
 
-    /// <summary>A picture signature's PNG as BGRA pixels.</summary>
-    private static PixelBuffer Pixels(byte[] png)
-    {
-        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(new MemoryStream(png),
-            System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
-        var bgra = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
-        var pixels = new PixelBuffer(bgra.PixelWidth, bgra.PixelHeight);
-        bgra.CopyPixels(pixels.Data, pixels.Stride, 0);
-        return pixels;
-    }
+    /// <summary>A picture signature's PNG as BGRA pixels, at its own size. A method of its own, so drawn
+    /// signatures never load the imaging types.</summary>
+    private static PixelBuffer Pixels(byte[] png) =>
+        Create.ImagePage.PixelsOf(System.Windows.Media.Imaging.BitmapDecoder.Create(new MemoryStream(png),
+            System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0], int.MaxValue);
 
     /// <summary>The signed bytes are the file now: shown, saved as they are, and checked.</summary>
     private void Signed(byte[] data)
     {
         Replace(Open(data));
         _data = data;
+        Edited();
         _changed = false;
-        if (!IsEdited)
-        {
-            IsEdited = true;
-            Raise(nameof(IsEdited));
-            EditedChanged?.Invoke();
-        }
         CheckSignatures(data);
     }
 
@@ -186,10 +179,14 @@ public sealed partial class DocumentEditor
             return;
         }
         Raise(nameof(IsCheckingSignatures));
-        Task.Run(() => SignatureInfo.Read(data)).ContinueWith(done =>
+        Task.Run(() =>
+        {
+            var found = SignatureInfo.Read(data);
+            return (found, found.ToDictionary(signature => signature, SignatureTrust.Evaluate));
+        }).ContinueWith(done =>
         {
             // A file whose structure the reader can't follow shows as holding no signature it could check.
-            _signatures = done.IsCompletedSuccessfully ? done.Result : [];
+            (_signatures, _trust) = done.IsCompletedSuccessfully ? done.Result : ([], []);
             _signed = _signatures.Count > 0;
             IsCheckingSignatures = false;
             Raise(nameof(Signatures));
