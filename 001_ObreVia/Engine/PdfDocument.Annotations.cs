@@ -219,8 +219,7 @@ public sealed partial class PdfDocument
             }
         }
         // The rectangle holds every point the drawing reaches, and the caps round past the ends.
-        var bounds = PdfRect.Bounds(paths.SelectMany(p => p.Path.Elements).Where(e => e.Type != PathElement.Kind.ClosePath)
-            .SelectMany(e => e.Type == PathElement.Kind.CurveTo ? new[] { e.P1, e.P2, e.P3 } : [e.P1]));
+        var bounds = paths.Aggregate(PdfRect.Null, (union, p) => union.Union(p.Path.Bounds));
         var rect = bounds.Inset(-markup.LineWidth - 1, -markup.LineWidth - 1);
         // A drawing given a rectangle is moved there, strokes and all; read back, it has none, so moving its
         // strokes moves it too.
@@ -366,8 +365,7 @@ public sealed partial class PdfDocument
     {
         int subtype = Native.FPDFAnnot_GetSubtype(annot);
         if (subtype is Native.AnnotWidget or Native.AnnotLink or Native.AnnotPopup) return null;
-        Native.FPDFAnnot_GetRect(annot, out var r);
-        var rect = PdfRect.Bounds([new(r.Left, r.Bottom), new(r.Right, r.Top)]);
+        var rect = Rect(annot);
         string contents = String(annot, "Contents"), kind = String(annot, KindKey);
         var color = Regex.Match(String(annot, ColorKey), "^#([0-9A-F]{8})$") is { Success: true } hex
             ? Rgba.FromBytes(Convert.ToUInt32(hex.Value[1..3], 16), Convert.ToUInt32(hex.Value[3..5], 16), Convert.ToUInt32(hex.Value[5..7], 16), Convert.ToUInt32(hex.Value[7..9], 16))
@@ -404,8 +402,7 @@ public sealed partial class PdfDocument
             if (annot == 0) return false;
             try
             {
-                Native.FPDFAnnot_GetRect(annot, out var r);
-                var rect = PdfRect.Bounds([new(r.Left, r.Bottom), new(r.Right, r.Top)]);
+                var rect = Rect(annot);
                 return Native.FPDFAnnot_GetSubtype(annot) == annotation.Subtype && Math.Abs(rect.X - annotation.Rect.X) < 0.01
                     && Math.Abs(rect.Y - annotation.Rect.Y) < 0.01 && Math.Abs(rect.Width - annotation.Rect.Width) < 0.01
                     && Math.Abs(rect.Height - annotation.Rect.Height) < 0.01;
@@ -463,14 +460,8 @@ public sealed partial class PdfDocument
     }
 
     /// <summary>A string entry of the annotation, empty when it has none.</summary>
-    private static string String(IntPtr annot, string key)
-    {
-        var length = Native.FPDFAnnot_GetStringValue(annot, key, null, new CULong(0));
-        if (length.Value <= 2) return "";
-        var buffer = new byte[length.Value];
-        Native.FPDFAnnot_GetStringValue(annot, key, buffer, length);
-        return Encoding.Unicode.GetString(buffer, 0, buffer.Length - 2);
-    }
+    private static string String(IntPtr annot, string key) =>
+        Utf16((buffer, length) => Native.FPDFAnnot_GetStringValue(annot, key, buffer, length)) ?? "";
 
     /// <summary>The type size a default appearance string ("/Helv 14 Tf") sets; 12 when it sets none.</summary>
     private static double FontSize(string appearance) =>
@@ -492,5 +483,12 @@ public sealed partial class PdfDocument
         Native.FPDFPageObj_SetLineCap(path, Native.LineCapRound);
         Native.FPDFPageObj_SetLineJoin(path, Native.LineJoinRound);
         Native.FPDFPath_SetDrawMode(path, 0, 1);
+    }
+
+    /// <summary>An annotation's rectangle in page space.</summary>
+    private static PdfRect Rect(IntPtr annot)
+    {
+        Native.FPDFAnnot_GetRect(annot, out var r);
+        return PdfRect.Bounds([new(r.Left, r.Bottom), new(r.Right, r.Top)]);
     }
 }

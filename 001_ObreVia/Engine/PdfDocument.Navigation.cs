@@ -74,7 +74,7 @@ public sealed partial class PdfDocument
         dest != 0 && Native.FPDFDest_GetDestPageIndex(Handle, dest) is var index and >= 0 ? index : null;
 
     /// <summary>A UTF-16LE string from a PDFium getter that reports the byte length it needs.</summary>
-    private static string? Utf16(Func<byte[]?, CULong, CULong> get)
+    internal static string? Utf16(Func<byte[]?, CULong, CULong> get)
     {
         int length = (int)get(null, default).Value;
         if (length <= 2) return length == 0 ? null : "";

@@ -128,8 +128,7 @@ public sealed partial class PdfDocument
         try
         {
             int width = Native.FPDFBitmap_GetWidth(bitmap), height = Native.FPDFBitmap_GetHeight(bitmap);
-            int stride = Native.FPDFBitmap_GetStride(bitmap), format = Native.FPDFBitmap_GetFormat(bitmap);
-            int bytes = format switch { 1 => 1, 2 => 3, _ => 4 };
+            int stride = Native.FPDFBitmap_GetStride(bitmap), bytes = BytesPerPixel(bitmap);
             Native.FPDFPageObj_GetMatrix(image, out var m);
             // The picture fills the unit square that its matrix maps onto the page; its first row is at the top.
             double det = m.A * m.D - m.B * m.C;
@@ -152,4 +151,7 @@ public sealed partial class PdfDocument
             Native.FPDFBitmap_Destroy(bitmap);
         }
     }
+
+    /// <summary>The bytes a pixel of a PDFium bitmap takes: grey, BGR, or BGR with a fourth byte.</summary>
+    private static int BytesPerPixel(IntPtr bitmap) => Native.FPDFBitmap_GetFormat(bitmap) switch { 1 => 1, 2 => 3, _ => 4 };
 }

@@ -51,8 +51,7 @@ public sealed partial class PdfDocument
     {
         var source = (byte*)Native.FPDFBitmap_GetBuffer(bitmap);
         int stride = Native.FPDFBitmap_GetStride(bitmap);
-        int format = Native.FPDFBitmap_GetFormat(bitmap);
-        int bytes = format switch { 1 => 1, 2 => 3, _ => 4 };
+        int bytes = BytesPerPixel(bitmap);
         var rgb = new byte[w * h * 3];
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)

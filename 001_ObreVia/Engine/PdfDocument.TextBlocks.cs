@@ -293,12 +293,6 @@ public sealed partial class PdfDocument
     }
 
     /// <summary>What a text object says, as the page's text reads it.</summary>
-    private static string ObjectText(IntPtr obj, IntPtr textPage)
-    {
-        ulong length = Native.FPDFTextObj_GetText(obj, textPage, null, new CULong(0)).Value;
-        if (length <= 2) return "";
-        var buffer = new byte[length];
-        Native.FPDFTextObj_GetText(obj, textPage, buffer, new CULong((nuint)length));
-        return Encoding.Unicode.GetString(buffer, 0, (int)length - 2);
-    }
+    private static string ObjectText(IntPtr obj, IntPtr textPage) =>
+        Utf16((buffer, length) => Native.FPDFTextObj_GetText(obj, textPage, buffer, length)) ?? "";
 }

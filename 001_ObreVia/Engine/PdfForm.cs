@@ -93,11 +93,7 @@ public sealed unsafe class PdfForm
         lock (Pdfium.Pdfium.Gate)
         {
             var handle = PageOf(page);
-            var length = Native.FORM_GetSelectedText(Handle, handle, null, new CULong(0));
-            if (length.Value <= 2) return "";
-            var buffer = new byte[length.Value];
-            Native.FORM_GetSelectedText(Handle, handle, buffer, length);
-            return Encoding.Unicode.GetString(buffer, 0, buffer.Length - 2);
+            return PdfDocument.Utf16((buffer, length) => Native.FORM_GetSelectedText(Handle, handle, buffer, length)) ?? "";
         }
     }
 
