@@ -52,7 +52,7 @@ public sealed class DirectTests(StandInSite standIn) : IClassFixture<StandInSite
     private static HttpResponseMessage Answer(HttpStatusCode status, string body = "") =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
-    private static string TempFolder() => Path.Combine(Path.GetTempPath(), "obrevia-" + Guid.NewGuid().ToString("N"));
+    internal static string TempFolder() => Path.Combine(Path.GetTempPath(), "obrevia-" + Guid.NewGuid().ToString("N"));
 
     // --- install count and id (002) ---
 

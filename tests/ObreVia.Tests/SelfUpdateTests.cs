@@ -8,7 +8,7 @@ public sealed class SelfUpdateTests
     [Fact]
     public void DocumentsToReopenAreTakenOnce()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "obrevia-" + Guid.NewGuid().ToString("N"));
+        var folder = DirectTests.TempFolder();
         Preferences.UseFolder(folder);
         Preferences.Shared.ReopenAfterUpdate = new(["/docs/a.pdf", "/docs/b.pdf"], DateTimeOffset.UtcNow);
 
