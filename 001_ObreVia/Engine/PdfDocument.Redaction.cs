@@ -12,6 +12,7 @@ public sealed partial class PdfDocument
     {
         lock (Pdfium.Pdfium.Gate)
         {
+            DropSignatures();
             int applied = 0;
             for (int page = 0, count = PageCount; page < count; page++)
             {

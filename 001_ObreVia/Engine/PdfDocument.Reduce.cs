@@ -12,6 +12,7 @@ public sealed partial class PdfDocument
     {
         lock (Pdfium.Pdfium.Gate)
         {
+            DropSignatures();
             var handle = Page(page);
             bool changed = false;
             for (int i = 0, n = Native.FPDFPage_CountObjects(handle); i < n; i++)

@@ -54,6 +54,7 @@ public sealed partial class PdfDocument
                 ?? throw new TextEditException(TextEditProblem.PageChanged);
             if (current.Problem is { } problem) throw new TextEditException(problem);
             var main = Main(pieces.Where(piece => block.Objects.Contains(piece.Index)));
+            DropSignatures();
             var handle = Page(page);
             var old = block.Objects.Select(index => Native.FPDFPage_GetObject(handle, index)).ToList();
             IntPtr bundled = 0;

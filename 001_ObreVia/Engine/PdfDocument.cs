@@ -14,6 +14,7 @@ public sealed partial class PdfDocument : IDisposable
     private IntPtr _handle;
     // PDFium reads an opened file from this copy for as long as the document lives.
     private IntPtr _bytes;
+    private bool _dropsSignatures;
     // Pages and their text stay loaded until an edit changes the page list or a page's content.
     private readonly Dictionary<int, IntPtr> _pages = [];
     private readonly Dictionary<int, IntPtr> _textPages = [];
@@ -72,17 +73,22 @@ public sealed partial class PdfDocument : IDisposable
         }
     }
 
-    /// <summary>The document as a complete PDF file.</summary>
+    /// <summary>
+    /// The document as a complete PDF file. A signed file keeps its signed bytes, with the changes appended as an
+    /// incremental update, unless an edit rewrote what its signatures cover (<see cref="DropSignatures" />).
+    /// </summary>
     public unsafe byte[] Data()
     {
         lock (Pdfium.Pdfium.Gate)
         {
+            int flags = !_dropsSignatures && _bytes != 0 && Native.FPDF_GetSignatureCount(Handle) > 0
+                ? Native.SaveIncremental : Native.SaveNoIncremental;
             using var stream = new MemoryStream();
             var handle = GCHandle.Alloc(stream);
             try
             {
                 var write = new Native.FileWrite { Version = 1, WriteBlock = &WriteBlock, Stream = GCHandle.ToIntPtr(handle) };
-                if (Native.FPDF_SaveAsCopy(Handle, &write, Native.SaveNoIncremental) == 0)
+                if (Native.FPDF_SaveAsCopy(Handle, &write, (uint)flags) == 0)
                     throw new PdfException(PdfError.SaveFailed);
             }
             finally
@@ -92,6 +98,10 @@ public sealed partial class PdfDocument : IDisposable
             return stream.ToArray();
         }
     }
+
+    /// <summary>Writes the whole file anew from now on: text, pictures or redactions were rewritten, so the
+    /// signatures can't stay valid and the signed bytes must not stay in the file.</summary>
+    internal void DropSignatures() => _dropsSignatures = true;
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static unsafe int WriteBlock(Native.FileWrite* self, byte* data, CULong size)

@@ -120,6 +120,34 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
     }
 
     [Fact]
+    public void SavingAfterMarkupKeepsTheSignatureAndTellsOfTheAddition()
+    {
+        var pdf = OnePage();
+        using var editor = new DocumentEditor(new PdfDocument(pdf), pdf);
+        editor.SignWithCertificate(Invisible(), 0, null);
+        editor.SigningFinished.Wait();
+        Assert.False(Assert.Single(Checked(editor)).ModifiedAfterSigning);
+        var box = new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] };
+
+        editor.Add(box, 0);
+        var saved = editor.FileData(true);
+        editor.MarkSaved();
+
+        using var reopened = new DocumentEditor(new PdfDocument(saved), saved);
+        foreach (var signature in new[] { Assert.Single(Checked(reopened)), Assert.Single(Checked(editor)) })
+        {
+            Assert.True(signature.Intact);
+            Assert.True(signature.ModifiedAfterSigning);
+        }
+
+        editor.Undo();
+        editor.Add(box with { Color = Palette.Yellow }, 0);
+        var again = Assert.Single(SignatureInfo.Read(editor.FileData(true)));
+        Assert.True(again.Intact);
+        Assert.True(again.ModifiedAfterSigning);
+    }
+
+    [Fact]
     public void VisibleSignatureShowsItsAppearance()
     {
         var box = new PdfRect(330, 690, 220, 60);
@@ -219,7 +247,8 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
             editor.SignWithCertificate(Invisible(timestamp: true), 0, null);
             editor.SigningFinished.Wait();
 
-            Assert.Equal(Strings.CertificateSign_SignedWithoutTimestamp, caution);
+            Assert.Equal(string.Format(Strings.CertificateSign_SignedWithoutTimestamp,
+                string.Format(Strings.Timestamp_NotTrusted, new Uri(authority.Url).Host)), caution);
             Assert.Null(Assert.Single(Checked(editor)).Timestamp);
         }
         finally

@@ -19,6 +19,7 @@ public class StringsTests
         { nameof(Strings.CertificateSign_RowSelfSigned), 2 },
         { nameof(Strings.CertificateSign_SavedSignature), 1 },
         { nameof(Strings.CertificateSign_Signing), 1 },
+        { nameof(Strings.CertificateSign_SignedWithoutTimestamp), 1 },
         { nameof(Strings.CertificateSign_TimestampDetail), 1 },
         { nameof(Strings.Close_SaveChanges), 1 },
         { nameof(Strings.Compare_CountOne), 1 },

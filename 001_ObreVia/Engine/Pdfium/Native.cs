@@ -76,7 +76,7 @@ internal static partial class Native
     [DllImport(Library)] public static extern int FPDF_ImportPagesByIndex(IntPtr destination, IntPtr source, int[]? indices, CULong count, int index);
 
     // fpdf_save.h
-    public const int SaveNoIncremental = 1 << 1;
+    public const int SaveIncremental = 1, SaveNoIncremental = 1 << 1;
 
     /// <summary>FPDF_FILEWRITE, followed by a handle of our own that the writer finds its stream by.</summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -88,6 +88,9 @@ internal static partial class Native
     }
 
     [DllImport(Library)] public static extern unsafe int FPDF_SaveAsCopy(IntPtr document, FileWrite* write, uint flags);
+
+    // fpdf_signature.h
+    [DllImport(Library)] public static extern int FPDF_GetSignatureCount(IntPtr document);
 
     // fpdf_text.h
     public const uint FindMatchCase = 0x1, FindWholeWord = 0x2;

@@ -2,8 +2,8 @@
  * Signing and checking signatures. A certificate signature is appended to the file's bytes as an
  * incremental update off the UI thread; the signed bytes then become the file itself, so saving writes
  * them byte for byte. The signatures a file holds are read and checked off the UI thread too, the
- * first time anyone asks about them and again after each signing. A drawn signature or initials go
- * into the page's own content.
+ * first time anyone asks about them and again after each signing and each save. A drawn signature or
+ * initials go into the page's own content.
  */
 using System.Security.Cryptography;
 using ObreVia.Engine;
@@ -21,6 +21,8 @@ public sealed partial class DocumentEditor
     // Each signature's trust, judged once with the check, off the window's thread: a chain is built for each.
     private Dictionary<SignatureInfo, SignatureTrust> _trust = [];
     private bool _signed;
+    // The bytes whose signatures are being checked.
+    private byte[]? _checking;
 
     /// <summary>A drawn signature or initials waiting to be put on a page.</summary>
     public Signature? Placement
@@ -96,12 +98,14 @@ public sealed partial class DocumentEditor
             page, box, appearance, job.Reason, job.Location, now, timestamp);
         SigningFinished = Task.Run(() =>
         {
-            if (!job.Timestamp) return (Signed: Sign(null), Stamped: false);
-            // An authority that can't be reached leaves the signature without a timestamp, not unsigned.
-            try { return (Signed: Sign(Timestamps.Answer), Stamped: true); }
+            if (!job.Timestamp) return (Signed: Sign(null), LeftOut: (string?)null);
+            // An authority that can't be reached, or isn't trusted, leaves the signature without a timestamp, not
+            // unsigned; the reason goes into the caution.
+            try { return (Signed: Sign(Timestamps.Answer), LeftOut: null); }
             catch (Exception ex) when (ex is InvalidOperationException or CryptographicException)
             {
-                return (Signed: Sign(null), Stamped: false);
+                return (Signed: Sign(null), LeftOut: ex is InvalidOperationException
+                    ? ex.Message : string.Format(Strings.Timestamp_NoAnswer, Timestamps.ServerHost));
             }
         }).ContinueWith(done =>
         {
@@ -109,7 +113,7 @@ public sealed partial class DocumentEditor
             if (done.IsCompletedSuccessfully)
             {
                 Signed(done.Result.Signed);
-                if (job.Timestamp && !done.Result.Stamped) Caution(Strings.CertificateSign_SignedWithoutTimestamp);
+                if (done.Result.LeftOut is { } reason) Caution(string.Format(Strings.CertificateSign_SignedWithoutTimestamp, reason));
                 else Notice(job.Timestamp ? Strings.CertificateSign_SignedWithTimestamp : Strings.CertificateSign_Signed);
             }
             else
@@ -169,6 +173,7 @@ public sealed partial class DocumentEditor
 
     private void CheckSignatures(byte[] data)
     {
+        _checking = data;
         // Signature dictionaries stand in the file's plain bytes, so this tells signed files apart at once.
         _signed = data.AsSpan().IndexOf("/ByteRange"u8) >= 0;
         IsCheckingSignatures = _signed;
@@ -185,6 +190,8 @@ public sealed partial class DocumentEditor
             return (found, found.ToDictionary(signature => signature, SignatureTrust.Evaluate));
         }).ContinueWith(done =>
         {
+            // A later check, of the bytes saved since, speaks instead.
+            if (_checking != data) return;
             // A file whose structure the reader can't follow shows as holding no signature it could check.
             (_signatures, _trust) = done.IsCompletedSuccessfully ? done.Result : ([], []);
             _signed = _signatures.Count > 0;

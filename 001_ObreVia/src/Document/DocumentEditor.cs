@@ -273,13 +273,14 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     /// <summary>Counts the document as changed, so closing asks to save it.</summary>
     public void MarkEdited() => Edited();
 
-    /// <summary>The file is on disk as it is now.</summary>
+    /// <summary>The file is on disk as it is now; a signed file's signatures are checked again on the bytes written.</summary>
     public void MarkSaved()
     {
         if (!IsEdited) return;
         IsEdited = false;
         Raise(nameof(IsEdited));
         EditedChanged?.Invoke();
+        if (_signed) CheckSignatures(FileData(true));
     }
 
     /// <summary>Finishes a form field still being typed in, so its value is part of the document.</summary>

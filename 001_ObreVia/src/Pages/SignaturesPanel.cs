@@ -30,7 +30,8 @@ public sealed class SignaturesPanel : UserControl
         }
         foreach (var signature in editor.Signatures)
         {
-            var status = SignatureStatus.Of(signature, editor.TrustOf(signature));
+            var trust = editor.TrustOf(signature);
+            var status = SignatureStatus.Of(signature, trust);
             var glyph = new TextBlock { Text = status.Glyph, FontSize = 16, Margin = new Thickness(0, 0, 8, 0) };
             glyph.SetResourceReference(TextBlock.FontFamilyProperty, "IconFont");
             glyph.SetResourceReference(TextBlock.ForegroundProperty, status.BrushKey);
@@ -39,9 +40,10 @@ public sealed class SignaturesPanel : UserControl
             text.Children.Add(Line(status.Detail));
             if (signature.SigningTime is { } time)
                 text.Children.Add(Line(time.LocalDateTime.ToString("g", CultureInfo.CurrentCulture)));
-            text.Children.Add(Line(signature.Timestamp is { } stamp && signature.TimestampMatches
-                ? string.Format(Strings.Signatures_Timestamp, stamp.LocalDateTime.ToString("g", CultureInfo.CurrentCulture))
-                : signature.Timestamp is not null ? Strings.Signatures_TimestampMismatch : Strings.Signatures_NoTimestamp));
+            text.Children.Add(Line(signature.Timestamp is not { } stamp ? Strings.Signatures_NoTimestamp
+                : !signature.TimestampMatches ? Strings.Signatures_TimestampMismatch
+                : !trust.TimestampIsTrusted ? Strings.Signatures_TimestampUntrusted
+                : string.Format(Strings.Signatures_Timestamp, stamp.LocalDateTime.ToString("g", CultureInfo.CurrentCulture))));
             if (signature.Reason.Length > 0)
                 text.Children.Add(Line(string.Format(Strings.Signatures_Reason, signature.Reason)));
             if (signature.SignerCertificate is { } certificate)
