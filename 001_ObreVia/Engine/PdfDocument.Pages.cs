@@ -19,8 +19,8 @@ public sealed partial class PdfDocument
     }
 
     /// <summary>
-    /// A page of <paramref name="size" /> points filled by a picture: JPEG bytes go in as they are, otherwise
-    /// the BGRA pixels become the image.
+    /// A page of <paramref name="size" /> points showing a picture in its own shape: JPEG bytes go in as they are,
+    /// otherwise the BGRA pixels become the image.
     /// </summary>
     public void InsertImagePage(int index, PdfSize size, byte[]? jpeg, PixelBuffer? pixels)
     {
@@ -46,8 +46,12 @@ public sealed partial class PdfDocument
                 Native.FPDFPage_Delete(Handle, index);
                 throw new PdfException(PdfError.PictureNotRead);
             }
-            // An image is drawn into the unit square; the matrix stretches it over the page.
-            Native.FPDFImageObj_SetMatrix(image, size.Width, 0, 0, size.Height, 0, 0);
+            // An image is drawn into the unit square; the matrix makes it as large as the page holds in its own
+            // shape, centred (a page at least half an inch across is wider than a thin picture).
+            Native.FPDFImageObj_GetImagePixelSize(image, out uint pixelWidth, out uint pixelHeight);
+            double scale = Math.Min(size.Width / pixelWidth, size.Height / pixelHeight);
+            double width = pixelWidth * scale, height = pixelHeight * scale;
+            Native.FPDFImageObj_SetMatrix(image, width, 0, 0, height, (size.Width - width) / 2, (size.Height - height) / 2);
             Native.FPDFPage_InsertObject(page, image);
             Native.FPDFPage_GenerateContent(page);
             Native.FPDF_ClosePage(page);

@@ -1,10 +1,12 @@
+using System.Runtime.InteropServices;
 using ObreVia.Engine.Pdfium;
 
 namespace ObreVia.Engine;
 
 // Applying redaction marks: what lies under a mark leaves the page content for good, and the area is painted
 // black. Text is taken out character by character (the rest of its line is written again where it stood),
-// pictures lose the pixels under the mark, and drawings inside it are removed.
+// pictures lose the pixels under the mark, and drawings inside it are removed. Form objects under a mark are
+// opened first, so what they hold is treated the same.
 public sealed partial class PdfDocument
 {
     /// <summary>Applies every redaction mark of the document and removes the marks; the number of areas.</summary>
@@ -31,6 +33,13 @@ public sealed partial class PdfDocument
     {
         var handle = Page(page);
         bool Covered(PdfRect box) => rects.Any(rect => rect.Intersects(box));
+        if (OpenForms(handle, Covered))
+        {
+            // The page is read again, so its text knows the objects in their new place.
+            Native.FPDFPage_GenerateContent(handle);
+            ForgetPages();
+            handle = Page(page);
+        }
 
         // Characters under a mark, by the text object they belong to.
         var text = TextPage(page);
@@ -85,6 +94,33 @@ public sealed partial class PdfDocument
         }
         Native.FPDFPage_GenerateContent(handle);
         ForgetPages();
+    }
+
+    /// <summary>Puts what each form object under a mark holds onto the page in its place, at any depth, so that
+    /// its text, pictures and drawings are redacted like the page's own; true when any was opened.</summary>
+    private static bool OpenForms(IntPtr page, Func<PdfRect, bool> covered)
+    {
+        bool opened = false;
+        for (int i = 0; i < Native.FPDFPage_CountObjects(page); i++)
+        {
+            var form = Native.FPDFPage_GetObject(page, i);
+            Native.FPDFPageObj_GetBounds(form, out float l, out float b, out float r, out float t);
+            if (Native.FPDFPageObj_GetType(form) != Native.ObjForm || !covered(new PdfRect(l, b, r - l, t - b))) continue;
+            Native.FPDFPageObj_GetMatrix(form, out var matrix);
+            int at = i;
+            while (Native.FPDFFormObj_CountObjects(form) > 0)
+            {
+                var item = Native.FPDFFormObj_GetObject(form, new CULong(0));
+                Native.FPDFFormObj_RemoveObject(form, item);
+                Native.FPDFPageObj_TransformF(item, matrix);
+                Native.FPDFPage_InsertObjectAtIndex(page, item, (nuint)at++);
+            }
+            Native.FPDFPage_RemoveObject(page, form);
+            Native.FPDFPageObj_Destroy(form);
+            i--; // what it held is looked at next: a form inside it opens too
+            opened = true;
+        }
+        return opened;
     }
 
     /// <summary>The characters of a text object that stay, as new text objects in its font, one a run, each

@@ -3,7 +3,8 @@ using StbImageWriteSharp;
 
 namespace ObreVia.Engine;
 
-// File reduction: a page's pictures brought down to a resolution and stored as JPEG.
+// File reduction: a page's pictures brought down to a resolution and stored as JPEG. Pictures that let what lies
+// under them show through stay as they are.
 public sealed partial class PdfDocument
 {
     /// <summary>Scales the pictures of a page that are finer than <paramref name="resolution"/> pixels an inch
@@ -28,6 +29,7 @@ public sealed partial class PdfDocument
                     // The size the picture is shown at, in inches, sets how many pixels it needs.
                     double scale = Math.Min(resolution * (r - l) / 72.0 / width, resolution * (t - b) / 72.0 / height);
                     if (scale >= 1) continue; // no finer than the preset asks
+                    if (SeeThrough(handle, image)) continue; // a JPEG can't keep what shows through it
                     int w = Math.Max(1, (int)Math.Round(width * scale)), h = Math.Max(1, (int)Math.Round(height * scale));
                     var rgb = Sample(bitmap, width, height, w, h);
                     using var jpeg = new MemoryStream();
@@ -44,6 +46,29 @@ public sealed partial class PdfDocument
             }
             if (changed) Native.FPDFPage_GenerateContent(handle);
             ForgetPages();
+        }
+    }
+
+    /// <summary>Whether a picture, drawn with its mask, lets what lies under it show through anywhere inside its
+    /// edges (which a picture drawn at a fraction of a point covers only in part).</summary>
+    private unsafe bool SeeThrough(IntPtr page, IntPtr image)
+    {
+        var shown = Native.FPDFImageObj_GetRenderedBitmap(Handle, page, image);
+        if (shown == 0) return true;
+        try
+        {
+            if (Native.FPDFBitmap_GetFormat(shown) != Native.BitmapBgra) return false;
+            var pixels = (byte*)Native.FPDFBitmap_GetBuffer(shown);
+            int width = Native.FPDFBitmap_GetWidth(shown), height = Native.FPDFBitmap_GetHeight(shown);
+            int stride = Native.FPDFBitmap_GetStride(shown);
+            for (int y = 1; y < height - 1; y++)
+                for (int x = 1; x < width - 1; x++)
+                    if (pixels[y * stride + x * 4 + 3] < 255) return true;
+            return false;
+        }
+        finally
+        {
+            Native.FPDFBitmap_Destroy(shown);
         }
     }
 

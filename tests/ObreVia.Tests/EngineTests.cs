@@ -74,6 +74,22 @@ public class EngineTests
     }
 
     [Fact]
+    public void AThinPictureKeepsItsShapeOnItsPage()
+    {
+        var black = new PixelBuffer(200, 30);
+        for (int i = 3; i < black.Data.Length; i += 4) black.Data[i] = 255;
+        var size = ImagePage.PageSizeFor(black.Width, black.Height, 96);
+        using var document = new PdfDocument();
+        document.InsertImagePage(0, size, null, black);
+
+        var pixels = document.Render(0, new PdfRect(0, 0, size.Width, size.Height), 2);
+        var dark = Enumerable.Range(0, pixels.Height).Where(y => Dark(pixels, pixels.Width / 2, y)).ToList();
+        var wide = Enumerable.Range(0, pixels.Width).Count(x => Dark(pixels, x, pixels.Height / 2));
+        Assert.InRange((double)wide / dark.Count, 6.3, 7.1);
+        Assert.InRange(dark[0] + dark[^1], pixels.Height - 3, pixels.Height + 1);
+    }
+
+    [Fact]
     public void EncryptedFileOpensAfterTheRightPasswordOnly()
     {
         var asked = new List<bool>();

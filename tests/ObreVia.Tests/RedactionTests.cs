@@ -73,6 +73,25 @@ public class RedactionTests
         Assert.DoesNotContain("Secret", Inflated(data));
     }
 
+    [Fact]
+    public async Task AppliedWordInAFlattenedTextBoxIsGoneWhileTheOthersStay()
+    {
+        using var editor = Editor();
+        editor.Add(new Markup(Markup.Kind.Text, Palette.Black) { Text = "Call Bob tonight", FontSize = 14, Rects = [new PdfRect(72, 600, 300, 40)] }, 0);
+        editor.Flatten();
+        var match = (await Find(editor, "Bob")).Single();
+        editor.AddRedactionMarks([(match.Page, match.Rects)]);
+
+        using var copy = new PdfDocument(editor.FileData(false));
+        copy.ApplyRedactions();
+
+        using var reopened = new PdfDocument(copy.Data());
+        string text = reopened.Text(0, new CharRange(0, reopened.CharacterCount(0)));
+        Assert.DoesNotContain("Bob", text);
+        Assert.Contains("Call", text);
+        Assert.Contains("tonight", text);
+    }
+
     /// <summary>The file's text with every Flate stream inflated.</summary>
     static string Inflated(byte[] data)
     {

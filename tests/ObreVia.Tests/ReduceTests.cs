@@ -47,6 +47,27 @@ public class ReduceTests
         Assert.Same(data, result.Data);
     }
 
+    [Fact]
+    public void ATransparentPictureStillShowsTheTextUnderIt()
+    {
+        // Clear (over colours that don't compress, so a JPEG would be smaller), with an opaque stroke across the middle.
+        var pixels = new PixelBuffer(600, 200);
+        new Random(7).NextBytes(pixels.Data);
+        for (int i = 3; i < pixels.Data.Length; i += 4) pixels.Data[i] = (byte)(i / pixels.Stride is >= 95 and < 105 ? 255 : 0);
+        using var document = new PdfDocument();
+        document.InsertBlankPage(0, PdfSize.A4);
+        document.Draw(0, [new PdfDocument.TextLine("Signed here", new PdfPoint(72, 700), 14)]);
+        document.DrawImage(0, new PdfRect(60, 690, 150, 50), pixels);
+
+        var result = FileReducer.Reduce(document.Data(), null, ReducePreset.Balanced, null, CancellationToken.None);
+
+        using var reduced = new PdfDocument(result.Data);
+        var geometry = reduced.Geometry(0)!.Value;
+        byte Darkest(PdfRect area) => reduced.Render(0, geometry.ToDisplay(area), 1).Data.Min();
+        Assert.True(Darkest(new PdfRect(72, 700, 60, 8)) < 100, "the text under the clear part is hidden");
+        Assert.True(Darkest(new PdfRect(150, 725, 50, 10)) > 200, "the clear part is not clear");
+    }
+
     /// <summary>Reports at once, on the reducing thread.</summary>
     sealed class Inline(List<ReduceProgress> steps) : IProgress<ReduceProgress>
     {

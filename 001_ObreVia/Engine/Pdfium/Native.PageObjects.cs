@@ -24,7 +24,12 @@ internal static partial class Native
     [DllImport(Library)] public static extern uint FPDFText_GetUnicode(IntPtr textPage, int index);
     [DllImport(Library)] public static extern int FPDFText_GetCharBox(IntPtr textPage, int index, out double left, out double right, out double bottom, out double top);
     [DllImport(Library)] public static extern int FPDFText_GetCharOrigin(IntPtr textPage, int index, out double x, out double y);
+    [DllImport(Library)] public static extern int FPDFPageObj_TransformF(IntPtr pageObject, in Matrix matrix);
+    [DllImport(Library)] public static extern int FPDFFormObj_CountObjects(IntPtr form);
+    [DllImport(Library)] public static extern IntPtr FPDFFormObj_GetObject(IntPtr form, CULong index);
+    [DllImport(Library)] public static extern int FPDFFormObj_RemoveObject(IntPtr form, IntPtr pageObject);
     [DllImport(Library)] public static extern IntPtr FPDFImageObj_GetBitmap(IntPtr image);
+    [DllImport(Library)] public static extern IntPtr FPDFImageObj_GetRenderedBitmap(IntPtr document, IntPtr page, IntPtr image);
     [DllImport(Library)] public static extern IntPtr FPDFBitmap_GetBuffer(IntPtr bitmap);
     [DllImport(Library)] public static extern int FPDFBitmap_GetWidth(IntPtr bitmap);
     [DllImport(Library)] public static extern int FPDFBitmap_GetHeight(IntPtr bitmap);

@@ -50,6 +50,7 @@ internal static partial class Native
     [DllImport(Library)] public static extern IntPtr FPDFPageObj_NewImageObj(IntPtr document);
     [DllImport(Library)] public static extern unsafe int FPDFImageObj_LoadJpegFileInline(IntPtr* pages, int count, IntPtr image, FileAccess* access);
     [DllImport(Library)] public static extern unsafe int FPDFImageObj_SetBitmap(IntPtr* pages, int count, IntPtr image, IntPtr bitmap);
+    [DllImport(Library)] public static extern int FPDFImageObj_GetImagePixelSize(IntPtr image, out uint width, out uint height);
     [DllImport(Library)] public static extern int FPDFImageObj_SetMatrix(IntPtr image, double a, double b, double c, double d, double e, double f);
     [DllImport(Library)] public static extern IntPtr FPDFText_LoadStandardFont(IntPtr document, [MarshalAs(UnmanagedType.LPStr)] string font);
     [DllImport(Library)] public static extern void FPDFFont_Close(IntPtr font);
