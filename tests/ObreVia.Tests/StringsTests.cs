@@ -1,8 +1,17 @@
+using System.Collections;
+using System.Globalization;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using ObreVia.Foundation;
 using ObreVia.Resources;
 
 namespace ObreVia.Tests;
 
+// One test sets Strings.Culture, which every test reads: these run alone.
+[CollectionDefinition(nameof(StringsTests), DisableParallelization = true)]
+public class StringsCollection;
+
+[Collection(nameof(StringsTests))]
 public class StringsTests
 {
     // The texts the app fills with string.Format, and how many values its callers pass.
@@ -98,5 +107,34 @@ public class StringsTests
         string formatted = string.Format(text, values);
 
         Assert.All(values, value => Assert.Contains((string)value, formatted));
+    }
+
+    [Fact]
+    public void EveryOfferedLanguageHasEveryTextWithItsPlaceholders()
+    {
+        static string Placeholders(string text) => string.Join(" ", Regex.Matches(text, @"\{[^}]*\}").Select(m => m.Value).Order());
+        var neutral = Strings.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, false)!;
+
+        foreach (var (code, _) in AppLanguage.Languages.Where(language => language.Culture != "en"))
+        {
+            var set = Strings.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo(code), true, false);
+            Assert.NotNull(set);
+            foreach (DictionaryEntry entry in neutral)
+            {
+                var text = set.GetString((string)entry.Key);
+                Assert.False(string.IsNullOrWhiteSpace(text), $"{code}: {entry.Key}");
+                Assert.Equal(Placeholders((string)entry.Value!), Placeholders(text));
+            }
+        }
+
+        Strings.Culture = CultureInfo.GetCultureInfo("de");
+        try
+        {
+            Assert.Equal("Abbrechen", Strings.Common_Cancel);
+        }
+        finally
+        {
+            Strings.Culture = null;
+        }
     }
 }
