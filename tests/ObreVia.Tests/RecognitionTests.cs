@@ -29,7 +29,7 @@ public class RecognitionTests
         Assert.False(editor.Pdf.IsScan(1));
         var known = new TaskCompletionSource();
         editor.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(DocumentEditor.IsScan)) known.TrySetResult(); };
-        Assert.False(editor.IsScan);
+        _ = editor.IsScan; // starts the look through the pages, which may be done before this line ends
         await known.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(editor.IsScan);
     }
