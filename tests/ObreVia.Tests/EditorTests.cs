@@ -212,7 +212,7 @@ public class EditorTests
         Assert.Same(data, editor.FileData(true));
         editor.InsertBlankPage(1);
         Assert.True(editor.IsEdited);
-        editor.MarkSaved();
+        editor.MarkSaved(editor.FileData(true));
         Assert.False(editor.IsEdited);
         Assert.Equal(2, flips);
         Assert.Equal(2, new PdfDocument(editor.FileData(true)).PageCount);

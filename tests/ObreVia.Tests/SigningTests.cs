@@ -131,7 +131,7 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
 
         editor.Add(box, 0);
         var saved = editor.FileData(true);
-        editor.MarkSaved();
+        editor.MarkSaved(saved);
 
         using var reopened = new DocumentEditor(new PdfDocument(saved), saved);
         foreach (var signature in new[] { Assert.Single(Checked(reopened)), Assert.Single(Checked(editor)) })

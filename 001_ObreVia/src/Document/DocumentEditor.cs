@@ -273,14 +273,14 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     /// <summary>Counts the document as changed, so closing asks to save it.</summary>
     public void MarkEdited() => Edited();
 
-    /// <summary>The file is on disk as it is now; a signed file's signatures are checked again on the bytes written.</summary>
-    public void MarkSaved()
+    /// <summary>The file is on disk as it is now, <paramref name="written"/>; a signed file's signatures are checked again on those bytes.</summary>
+    public void MarkSaved(byte[] written)
     {
         if (!IsEdited) return;
         IsEdited = false;
         Raise(nameof(IsEdited));
         EditedChanged?.Invoke();
-        if (_signed) CheckSignatures(FileData(true));
+        if (_signed) CheckSignatures(written);
     }
 
     /// <summary>Finishes a form field still being typed in, so its value is part of the document.</summary>

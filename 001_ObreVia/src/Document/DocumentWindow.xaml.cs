@@ -2186,7 +2186,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             File.SetAttributes(path, File.GetAttributes(path) & ~FileAttributes.Hidden);
             // The editor is marked saved only once the file is in place, so a failure keeps the
             // edits counted as unsaved.
-            Editor.MarkSaved();
+            Editor.MarkSaved(bytes);
             return true;
         }
         catch (Exception ex)
