@@ -140,6 +140,27 @@ public sealed partial class PdfDocument
         }
     }
 
+    /// <summary>Moves an annotation to <paramref name="rect" />'s corner with its own drawing, a text box's lines and font included.</summary>
+    public PageAnnotation MoveAnnotation(int page, PageAnnotation annotation, PdfRect rect)
+    {
+        lock (Pdfium.Pdfium.Gate)
+        {
+            var handle = Page(page);
+            int index = Find(handle, annotation);
+            var annot = Native.FPDFPage_GetAnnot(handle, index);
+            try
+            {
+                // The appearance keeps its box, and a reader fits that box into the rectangle: the drawing goes along.
+                SetRect(annot, annotation.Rect.Offset(rect.X - annotation.Rect.X, rect.Y - annotation.Rect.Y));
+                return Read(annot, index)!;
+            }
+            finally
+            {
+                Native.FPDFPage_CloseAnnot(annot);
+            }
+        }
+    }
+
     /// <summary>Makes every annotation and form field part of its page's content, looking as it did.</summary>
     public void Flatten()
     {

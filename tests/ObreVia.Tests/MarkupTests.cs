@@ -1,4 +1,5 @@
 using System.Text;
+using ObreVia.Document;
 using ObreVia.Engine;
 using ObreVia.Engine.Fonts;
 using ObreVia.MarkupTools;
@@ -64,8 +65,7 @@ public class MarkupTests
         Assert.NotNull(reopened.AnnotationAt(0, new PdfPoint(Box.MidX, Box.MidY)));
     }
 
-    [Fact]
-    public void TextOutsideWinAnsiIsDrawnWithTheEmbeddedOutlineFont()
+    private static byte[] OmegaFont()
     {
         // Omega as a filled square with a hole: one outer and one inner contour, the second one a curve.
         var outline = new VectorPath
@@ -78,7 +78,13 @@ public class MarkupTests
                 PathElement.MoveTo(new(200, 200)), PathElement.CurveTo(new(200, 500), new(500, 500), new(500, 200)), PathElement.ClosePath,
             ],
         };
-        var font = OutlineFont.Make("Test Outlines", 905, -212, new() { ['Ω'] = new(outline, 700) }, 1000).bytes;
+        return OutlineFont.Make("Test Outlines", 905, -212, new() { ['Ω'] = new(outline, 700) }, 1000).bytes;
+    }
+
+    [Fact]
+    public void TextOutsideWinAnsiIsDrawnWithTheEmbeddedOutlineFont()
+    {
+        var font = OmegaFont();
         var display = new PdfPoint(Box.X, 842 - Box.Y - 10);
         var content = new StampContent { Lines = [new("ΩΩΩ", display)], Font = font };
         using var document = new PdfDocument();
@@ -88,6 +94,24 @@ public class MarkupTests
 
         var pixels = document.Render(0, new PdfRect(Box.X, display.Y - 30, 3 * 21, 30), 1);
         Assert.True(Ink(pixels) > 3 * 21 * 30 / 3, $"ink {Ink(pixels)}");
+    }
+
+    [Fact]
+    public void AMovedTextBoxKeepsItsTextInItsOwnFont()
+    {
+        using var editor = new DocumentEditor(Page());
+        editor.Add(new Markup(Markup.Kind.Text, Palette.Black) { Text = "ΩΩΩ", FontSize = 30, Rects = [Box] }, 0,
+            new StampContent { Lines = [new("ΩΩΩ", new PdfPoint(Box.X, 842 - Box.Y - 10))], Font = OmegaFont() });
+        var box = Assert.Single(editor.Pdf.Annotations(0));
+
+        // As the canvas ends a drag.
+        editor.ReplaceAnnotation(box, 0, box.Markup! with { Rects = [box.Rect.Offset(0, -300)] });
+        Assert.True(Ink(editor.Pdf.Render(0, editor.Pdf.Geometry(0)!.Value.ToDisplay(Box.Offset(0, -300)), 1)) > 3 * 21 * 30 / 3);
+        editor.Flatten();
+
+        var found = Assert.Single(editor.Pdf.Search("ΩΩΩ", 0, true));
+        var drawn = editor.Pdf.TextRects(0, found)[0];
+        Assert.InRange(drawn.MidY, Box.MinY - 300, Box.MaxY - 300);
     }
 
     [Fact]

@@ -96,6 +96,13 @@ public sealed partial class DocumentEditor
         PageAnnotation? added = null;
         Edit(name, document =>
         {
+            // A text box only moved keeps its drawing: laid out again without its content, it would lose its font.
+            if (content is null && original.Markup is { Type: Markup.Kind.Text } box && replacement is { Rects.Count: 1 }
+                && replacement with { Rects = box.Rects } == box)
+            {
+                added = document.MoveAnnotation(page, original, replacement.Rects[0]);
+                return;
+            }
             document.RemoveAnnotation(page, original);
             if (replacement is not null) added = document.AddAnnotation(page, replacement, content);
         }, [page]);
