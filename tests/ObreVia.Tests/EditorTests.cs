@@ -192,6 +192,9 @@ public class EditorTests
         editor.Move([2], 0);
         await Settled(editor);
         Assert.Equal(0, Assert.Single(editor.Search.Hits).Page);
+        Assert.True(editor.ReplaceText(0, editor.TextBlocks(0).Single(), "haystack"));
+        await Settled(editor);
+        Assert.Empty(editor.Search.Hits);
     }
 
     static async Task Settled(DocumentEditor editor)

@@ -38,8 +38,14 @@ public sealed partial class DocumentEditor
     /// Replaces the paragraph's text as one undoable step; an unchanged text is no step. A block that can't be
     /// edited, or a change that fails, leaves the page as it was and raises the reason. True when it went in.
     /// </summary>
-    public bool ReplaceText(int page, TextBlock block, string text) =>
-        text == block.Text || Edit(Strings.Action_EditText, pdf => pdf.ReplaceText(page, block, text), [page], Strings.EditText_Failed);
+    public bool ReplaceText(int page, TextBlock block, string text)
+    {
+        if (text == block.Text) return true;
+        if (!Edit(Strings.Action_EditText, pdf => pdf.ReplaceText(page, block, text), [page], Strings.EditText_Failed)) return false;
+        // What the search found was in the old text.
+        Search.DocumentChanged();
+        return true;
+    }
 
     /// <summary>The sentence that tells the user why a text edit could not be made.</summary>
     public static string Describe(TextEditException error) => error.Problem switch
