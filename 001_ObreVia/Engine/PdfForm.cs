@@ -30,6 +30,7 @@ public sealed unsafe class PdfForm
         _info = (Native.FormFillInfo*)NativeMemory.AllocZeroed((nuint)sizeof(Native.FormFillInfo));
         _info->Version = 1;
         _info->OnChange = &OnChange;
+        _info->SetCursor = &SetCursor;
         _info->GetPage = &GetPage;
         _info->GetCurrentPage = &GetCurrentPage;
         _info->Session = GCHandle.ToIntPtr(_self);
@@ -40,6 +41,9 @@ public sealed unsafe class PdfForm
     }
 
     internal IntPtr Handle { get; private set; }
+
+    /// <summary>The field under the pointer asks for a cursor, by PDFium's kinds: 0 arrow, 1 and 2 diagonal sizing, 3 and 4 text, 5 hand.</summary>
+    public event Action<int>? CursorRequested;
 
     /// <summary>The type of the field at a point; null where there is none.</summary>
     public FieldKind? FieldType(int page, PdfPoint point)
@@ -154,6 +158,9 @@ public sealed unsafe class PdfForm
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static void OnChange(Native.FormFillInfo* info) => Of(info)._changed = true;
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
+    private static void SetCursor(Native.FormFillInfo* info, int kind) => Of(info).CursorRequested?.Invoke(kind);
 
     // PDFium asks for pages while a call of ours runs, so the gate is held; a page that can't be had is none.
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]

@@ -231,7 +231,7 @@ public class EditorTests
         public void EditorNeedsDisplay(int page, PdfRect rect) => Calls.Add("redraw " + page);
         public void EditorShow(int page, PdfRect? rect) => Calls.Add("show " + page);
         public void EditorOverlayChanged() { }
-        public void EditorCursorChanged(int kind) { }
+        public void EditorCursorChanged(int kind) => Calls.Add("cursor " + kind);
     }
 
     [Fact]
@@ -244,5 +244,13 @@ public class EditorTests
         canvas.Calls.Clear();
         editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [new PdfRect(100, 100, 80, 40)] }, 0);
         Assert.Equal(["redraw 0"], canvas.Calls);
+
+        // A text field in focus asks for the text cursor under the pointer.
+        using var form = new DocumentEditor(new PdfDocument(MarkupTests.FormPdf())) { Canvas = canvas };
+        var field = new PdfPoint(150, 710);
+        form.Pdf.Form!.MouseDown(0, field, KeyModifiers.None);
+        form.Pdf.Form.MouseUp(0, field, KeyModifiers.None);
+        form.Pdf.Form.MouseMoved(0, field, KeyModifiers.None);
+        Assert.Equal("cursor 3", canvas.Calls[^1]);
     }
 }

@@ -186,7 +186,7 @@ public class MarkupTests
     }
 
     /// <summary>A one-page PDF with one empty text field, written out with its cross-reference table.</summary>
-    private static byte[] FormPdf()
+    internal static byte[] FormPdf()
     {
         string[] objects =
         [

@@ -15,7 +15,9 @@ internal static partial class Native
     public unsafe struct FormFillInfo
     {
         public int Version;
-        public IntPtr Release, Invalidate, OutputSelectedRect, SetCursor, SetTimer, KillTimer, GetLocalTime;
+        public IntPtr Release, Invalidate, OutputSelectedRect;
+        public delegate* unmanaged[Cdecl]<FormFillInfo*, int, void> SetCursor;
+        public IntPtr SetTimer, KillTimer, GetLocalTime;
         public delegate* unmanaged[Cdecl]<FormFillInfo*, void> OnChange;
         public delegate* unmanaged[Cdecl]<FormFillInfo*, IntPtr, int, IntPtr> GetPage;
         public delegate* unmanaged[Cdecl]<FormFillInfo*, IntPtr, IntPtr> GetCurrentPage;

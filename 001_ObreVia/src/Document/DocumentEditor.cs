@@ -33,6 +33,7 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     private bool _changed;
     private IReadOnlySet<int> _selectedPages = new HashSet<int>();
     private IReadOnlyList<OutlineItem>? _outline;
+    private PdfDocument _pdf;
 
     /// <summary>A document opened from a file, with the file's bytes; or one made in memory.</summary>
     public DocumentEditor(PdfDocument document, byte[]? data = null)
@@ -71,7 +72,16 @@ public sealed partial class DocumentEditor : INotifyPropertyChanged, IDisposable
     public bool WrongPassword { get; private set; }
     /// <summary>The password the document was opened with, if it needed one.</summary>
     public string? DocumentPassword { get; private set; }
-    public PdfDocument Pdf { get; private set; }
+    public PdfDocument Pdf
+    {
+        get => _pdf;
+        private set
+        {
+            _pdf = value;
+            // A form field under the pointer asks the page view for its cursor.
+            if (value.Form is { } form) form.CursorRequested += kind => Canvas?.EditorCursorChanged(kind);
+        }
+    }
     public SearchState Search { get; }
     /// <summary>The page view on screen; it registers itself and is told of every change.</summary>
     public IEditorCanvas? Canvas { get; set; }
