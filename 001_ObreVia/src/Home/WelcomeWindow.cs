@@ -28,6 +28,7 @@ public sealed class WelcomeWindow : Window
                 s_shown.Owner = owner;
                 s_shown.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             }
+            AppWindows.Track(s_shown);
             s_shown.Show();
         }
         AppWindows.Activate(s_shown);
