@@ -185,17 +185,17 @@ public class MarkupTests
         Assert.NotEmpty(reopened.Search("Hello"));
     }
 
-    /// <summary>A one-page PDF with one empty text field, written out with its cross-reference table.</summary>
-    internal static byte[] FormPdf()
+    /// <summary>A one-page PDF with one empty text field.</summary>
+    internal static byte[] FormPdf() => Written(
+        "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R] /DA (/Helv 12 Tf 0 g) /DR << /Font << /Helv 5 0 R >> >> >> >>",
+        "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+        "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 800] /Annots [4 0 R] >>",
+        "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /Rect [50 700 250 720] /P 3 0 R /F 4 /DA (/Helv 12 Tf 0 g) >>",
+        "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+
+    /// <summary>A PDF of these objects, numbered from 1 and the first the catalog, written out with its classic cross-reference table.</summary>
+    internal static byte[] Written(params string[] objects)
     {
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R] /DA (/Helv 12 Tf 0 g) /DR << /Font << /Helv 5 0 R >> >> >> >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 300 800] /Annots [4 0 R] >>",
-            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /Rect [50 700 250 720] /P 3 0 R /F 4 /DA (/Helv 12 Tf 0 g) >>",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-        ];
         var pdf = new StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
         for (int i = 0; i < objects.Length; i++)

@@ -17,29 +17,11 @@ public class SigningTests(SigningTests.Authority authority) : IClassFixture<Sign
     static readonly X509Certificate2 Anna = PdfSigner.MakeSelfSignedCertificate("Anna Muster", "", "BelsaRel", "Engineering", 1);
 
     /// <summary>A one-page PDF with a classic cross-reference table.</summary>
-    static byte[] OnePage()
-    {
-        var objects = new[]
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 595 842] >>",
-            "<< /Type /Page /Parent 2 0 R /Contents 4 0 R >>",
-            "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 720 Td (Hi) Tj ET\nendstream",
-        };
-        var pdf = new StringBuilder("%PDF-1.7\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f\r\n");
-        offsets.ForEach(offset => pdf.Append($"{offset:D10} 00000 n\r\n"));
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
-    }
+    static byte[] OnePage() => MarkupTests.Written(
+        "<< /Type /Catalog /Pages 2 0 R >>",
+        "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 595 842] >>",
+        "<< /Type /Page /Parent 2 0 R /Contents 4 0 R >>",
+        "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 720 Td (Hi) Tj ET\nendstream");
 
     /// <summary>The stand-in timestamp authority (stubs/tsa), started on a free port for these tests.</summary>
     public sealed class Authority : IDisposable
