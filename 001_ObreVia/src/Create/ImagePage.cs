@@ -104,7 +104,7 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
         if (orientation == 1) return image;
         var transform = new TransformGroup();
         if (orientation is 2 or 4 or 5 or 7) transform.Children.Add(new ScaleTransform(-1, 1));
-        double angle = orientation switch { 3 or 4 => 180, 5 or 6 => 90, 7 or 8 => 270, _ => 0 };
+        double angle = orientation switch { 3 or 4 => 180, 6 or 7 => 90, 5 or 8 => 270, _ => 0 };
         if (angle != 0) transform.Children.Add(new RotateTransform(angle));
         var upright = new TransformedBitmap(image, transform);
         upright.Freeze();
