@@ -22,7 +22,7 @@ public sealed record SignatureTrust(
   public static SignatureTrust Evaluate(SignatureInfo signature)
   {
     bool time = signature.Timestamp.HasValue && signature.TimestampMatches &&
-      TrustsTimestampAuthority(signature.TimestampCertificates);
+      TrustsTimestampAuthority(signature.TimestampCertificates, at: signature.Timestamp);
     var (signer, why) = EvaluateSigner(signature, time ? signature.Timestamp : null);
     return new SignatureTrust(signer, why, time);
   }
@@ -74,7 +74,8 @@ public sealed record SignatureTrust(
   /// without a revocation check. The first certificate is the authority's, the rest help build the chain.
   /// </summary>
   /// <param name="online">Whether missing certificates of the chain may be downloaded.</param>
-  public static bool TrustsTimestampAuthority(IReadOnlyList<X509Certificate2> certificates, bool online = false)
+  /// <param name="at">The time the timestamp was given; without one the chain is judged at the moment it is checked.</param>
+  public static bool TrustsTimestampAuthority(IReadOnlyList<X509Certificate2> certificates, bool online = false, DateTimeOffset? at = null)
   {
     if (certificates.Count == 0)
     {
@@ -83,6 +84,7 @@ public sealed record SignatureTrust(
     using var chain = new X509Chain();
     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
     chain.ChainPolicy.DisableCertificateDownloads = !online;
+    chain.ChainPolicy.VerificationTime = (at ?? DateTimeOffset.Now).LocalDateTime;
     chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.8")); // id-kp-timeStamping
     foreach (var certificate in certificates.Skip(1))
     {
