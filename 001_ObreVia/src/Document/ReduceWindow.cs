@@ -153,9 +153,11 @@ public sealed partial class ReduceWindow : Window
         }
         // A result that arrives after a newer choice cancelled this run is dropped, not stored.
         if (cancel.IsCancellationRequested) return;
-        // A failure drops any parked save and unlocks the choices that SaveClicked locked.
+        // A failure drops any parked save and unlocks the choices that SaveClicked locked; one of a
+        // preset the user has moved away from leaves the shown result as it is.
         if (failed || result is null)
         {
+            if (preset != _preset) return;
             _progress.Visibility = Visibility.Collapsed;
             _after.Text = Strings.Reduce_Failed;
             _save.IsEnabled = false;
