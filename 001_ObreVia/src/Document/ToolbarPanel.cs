@@ -199,7 +199,7 @@ public sealed class ToolbarPanel : Panel
             switch (GetRole(child))
             {
                 // Show only restores a child this panel hid, which matters once a hidden command's
-                // role has become Fixed.
+                // role has become Fixed, Search or End.
                 case ToolbarRole.Fixed:
                     Show(child);
                     child.Arrange(new Rect(x, 0, width, height));
@@ -225,9 +225,11 @@ public sealed class ToolbarPanel : Panel
                     more = child;
                     break;
                 case ToolbarRole.Search:
+                    Show(child);
                     search = child;
                     break;
                 case ToolbarRole.End:
+                    Show(child);
                     endRow.Add(child);
                     break;
             }
