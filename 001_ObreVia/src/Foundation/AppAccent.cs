@@ -92,7 +92,7 @@ internal static class AppAccent
             resources[key] = selection;
         foreach (string key in new[] { "ListBoxItemSelectedBackgroundPointerOverThemeBrush", "ListViewItemBackgroundSelectedPointerOver" })
             resources[key] = Frozen(Color.FromArgb(0x3D, accent.R, accent.G, accent.B));
-        foreach (string key in new[] { "ListBoxItemSelectedBackgroundPressedThemeBrush", "ListBoxItemBackgroundSelectedPressedThemeBrush" })
+        foreach (string key in new[] { "ListBoxItemSelectedBackgroundPressedThemeBrush", "ListViewItemBackgroundSelectedPressed" })
             resources[key] = Frozen(Color.FromArgb(0x33, accent.R, accent.G, accent.B));
         resources["ListBoxItemSelectedForegroundThemeBrush"] = Frozen(dark ? Colors.White : Color.FromArgb(0xE4, 0, 0, 0));
         resources["AccentFillColorSelectedTextBackgroundBrush"] = Frozen(accent);
