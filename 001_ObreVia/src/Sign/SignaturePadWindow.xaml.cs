@@ -308,7 +308,7 @@ public partial class SignaturePadWindow : Window
                 Art = SignatureArt.FromText(Typed.Text.Trim(), family, 64)
             };
         }
-        else if (_picture != null)
+        else if (PictureMode.IsChecked == true && _picture != null)
         {
             // The picture is stored as PNG bytes, not as strokes.
             signature = new Signature { Type = _kind, Color = _ink, ImagePng = SignatureArt.Png(_picture) };
