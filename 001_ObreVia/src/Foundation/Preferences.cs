@@ -243,9 +243,11 @@ public sealed class Preferences : INotifyPropertyChanged
             if (File.Exists(FilePath))
                 return JsonSerializer.Deserialize<Preferences>(File.ReadAllText(FilePath), Json) ?? new();
         }
+        // A file another process holds stays as it is: this run keeps its settings in memory.
+        catch (IOException) { return InMemory(); }
         catch { /* a damaged file must not stop the app from starting */ }
         finally { s_loading = false; }
-        // Reached when the file is missing or reading it threw an exception.
+        // Reached when the file is missing or reading it threw another exception.
         return new();
     }
 
