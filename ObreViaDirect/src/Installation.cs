@@ -44,8 +44,8 @@ public static class Installation
             return hardware;
         if (!IsId(settings.Install))
             settings.Install = NewId();
-        var str = settings.Install;
-        return str != null && IsId(str) ? str : null;
+        var install = settings.Install;
+        return install != null && IsId(install) ? install : null;
     }
 
     public static string NewId() => Guid.NewGuid().ToString("D");

@@ -14,8 +14,8 @@ public static class WebIdea
     // Returns the address for the page answering as siteLanguage.
     public static Uri Address(string app, string siteLanguage, string install)
     {
-        var home = WebReview.Folder(siteLanguage);
-        var relative = home is null ? "ideas/new" : $"{home}/ideas/new";
+        var folder = WebReview.Folder(siteLanguage);
+        var relative = folder is null ? "ideas/new" : $"{folder}/ideas/new";
 
         return new Uri(BelsarelSite.Home,
             $"{relative}?app={Uri.EscapeDataString(app)}#install={Uri.EscapeDataString(install)}");

@@ -11,8 +11,8 @@ public static class WebReview
 {
     public static Uri Address(string page, string siteLanguage, string install)
     {
-        var home = Folder(siteLanguage);
-        var relative = home is null ? $"{page}/review" : $"{home}/{page}/review";
+        var folder = Folder(siteLanguage);
+        var relative = folder is null ? $"{page}/review" : $"{folder}/{page}/review";
 
         // For page "pdf" and folder "de" this gives "de/pdf/review#install=…"; without a folder it
         // gives "pdf/review#install=…".
