@@ -123,7 +123,7 @@ public sealed partial class PdfDocument
                     TextBlock.TextAlignment.Justify when i < lines.Count - 1 => Spread(lines[i], start, right, Measure),
                     _ => new List<(string Text, double X)> { (lines[i], start) }
                 };
-                foreach (var (run, x) in runs.Where(run => run.Item1.Length > 0))
+                foreach (var (run, x) in runs.Where(run => run.Text.Length > 0))
                 {
                     var obj = Native.FPDFPageObj_CreateTextObj(Handle, font, main.RawSize);
                     Native.FPDFText_SetText(obj, run);

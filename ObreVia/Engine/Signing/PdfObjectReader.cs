@@ -124,7 +124,7 @@ internal sealed class PdfObjectReader
                 break;
             }
 
-            var next = (Ref?)null;
+            Ref? next = null;
             foreach (var kid in kids.OfType<Ref>())
             {
                 var count = Dictionary(kid)?.GetValueOrDefault("Kids") is null ? 1
