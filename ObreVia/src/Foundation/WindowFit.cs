@@ -156,19 +156,19 @@ public static class WindowFit
         if (!shown)
         {
             Native.GetWindowRect(hwnd, out Native.RECT first);
-            double steps = Native.GetDpiForWindow(hwnd); // maps a dip into device px
+            double dpi = Native.GetDpiForWindow(hwnd); // maps a dip into device px
             // A DPI of 0 falls back to scale 1. At 144 DPI the scale is 1.5.
-            double scale = steps > 0 ? steps / 96 : 1;
+            double scale = dpi > 0 ? dpi / 96 : 1;
             // Each side is at least 1 so MonitorFromRect gets a non-empty rectangle even before
             // the window has a size.
             var firstRect = new Int32Rect(first.Left, first.Top,
                 Math.Max(1, first.Right - first.Left), Math.Max(1, first.Bottom - first.Top));
             // Takes the nearest monitor, so a window not yet on any monitor still gets an area.
             // Example: a 1920-pixel-wide area at scale 1.5 gives 1280 − 16 = 1264 units.
-            if ((WorkAreaForChecks ?? WorkArea(firstRect, nearest: true)) is { } scheduled)
+            if ((WorkAreaForChecks ?? WorkArea(firstRect, nearest: true)) is { } workArea)
             {
-                double availWidth = scheduled.Width / scale - 2 * InvisibleBorder;
-                double availHeight = scheduled.Height / scale - 2 * InvisibleBorder;
+                double availWidth = workArea.Width / scale - 2 * InvisibleBorder;
+                double availHeight = workArea.Height / scale - 2 * InvisibleBorder;
                 LowerMinimum(window, availWidth, availHeight);
                 // A window sized to its content is capped by the work area as well.
                 if (window.SizeToContent != SizeToContent.Manual)
@@ -200,20 +200,20 @@ public static class WindowFit
             Native.GetWindowRect(hwnd, out Native.RECT current); // device pixels
 
             // Fields the flags leave alone are taken from the current rect.
-            var window_ = new Int32Rect(
+            var bounds = new Int32Rect(
                 (wp.flags & Native.SWP_NOMOVE) != 0 ? current.Left : wp.x,
                 (wp.flags & Native.SWP_NOMOVE) != 0 ? current.Top : wp.y,
                 (wp.flags & Native.SWP_NOSIZE) != 0 ? current.Right - current.Left : wp.cx,
                 (wp.flags & Native.SWP_NOSIZE) != 0 ? current.Bottom - current.Top : wp.cy);
             // An empty or negative size is passed through unchanged.
-            if (window_.Width <= 0 || window_.Height <= 0)
+            if (bounds.Width <= 0 || bounds.Height <= 0)
                 return IntPtr.Zero;
 
-            uint steps = Native.GetDpiForWindow(hwnd);
-            double scale = steps > 0 ? steps / 96d : 1;
+            uint dpi = Native.GetDpiForWindow(hwnd);
+            double scale = dpi > 0 ? dpi / 96d : 1;
             // The hook uses the monitor the rectangle overlaps most. A rectangle that overlaps no
             // monitor gets null, and the message passes unchanged.
-            if ((WorkAreaForChecks ?? WorkArea(window_)) is not { } area)
+            if ((WorkAreaForChecks ?? WorkArea(bounds)) is not { } area)
                 return IntPtr.Zero;
             int margin = (int)double.Round(Margin * scale);
             // Converts the minimum to device pixels and caps it at the room inside the margins, so
@@ -230,9 +230,9 @@ public static class WindowFit
                     LowerMinimum(window, minimum.Width / scale, minimum.Height / scale));
             }
 
-            Int32Rect fitted = Fit(window_, area, minimum, scale);
+            Int32Rect fitted = Fit(bounds, area, minimum, scale);
             // If nothing changed, the message is left untouched.
-            if (fitted.Equals(window_))
+            if (fitted.Equals(bounds))
                 return IntPtr.Zero;
 
             wp.x = fitted.X;
