@@ -107,7 +107,7 @@ public static class SampleDocument
     {
         double maxWidth = size.Width - 128;
         double y = size.Height - 72;
-        var lines_to_draw = new List<PdfDocument.TextLine>();
+        var textLines = new List<PdfDocument.TextLine>();
 
         foreach ((string text, double fontSize, bool bold) in items)
         {
@@ -115,14 +115,14 @@ public static class SampleDocument
             foreach (string line in Wrap(text, fontSize, bold, maxWidth))
             {
                 y -= fontSize;
-                lines_to_draw.Add(new PdfDocument.TextLine(line, new PdfPoint(Left, y), fontSize, bold));
+                textLines.Add(new PdfDocument.TextLine(line, new PdfPoint(Left, y), fontSize, bold));
                 y -= fontSize * 0.25;
             }
             y -= fontSize > 16 ? fontSize * 0.7 : 7;
         }
         foreach ((string text, double x, double labelY) in labels ?? [])
-            lines_to_draw.Add(new PdfDocument.TextLine(text, new PdfPoint(x, labelY - 12), 10));
-        document.Draw(index, lines_to_draw, lines);
+            textLines.Add(new PdfDocument.TextLine(text, new PdfPoint(x, labelY - 12), 10));
+        document.Draw(index, textLines, lines);
     }
 
     /// <summary>Greedy wrap by widths measured in Arial, so each line fits the given width.</summary>
@@ -172,10 +172,10 @@ public static class SampleDocument
             var rects = RectsOf(step);
             if (rects.Count > 0) editor.Add(new Markup(kind, ToolStyles.Style(Tools.ForMarkup(kind)).Color) { Rects = rects });
         }
-        var sample_circle = RectsOf("Sample_Step4").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
-        if (!sample_circle.IsNull)
+        var circled = RectsOf("Sample_Step4").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
+        if (!circled.IsNull)
         {
-            var box = sample_circle.Inset(-16, -10);
+            var box = circled.Inset(-16, -10);
             var path = Enumerable.Range(0, 49).Select(i =>
             {
                 double angle = i / 48.0 * 2 * Math.PI;
@@ -183,10 +183,10 @@ public static class SampleDocument
             }).ToList();
             editor.Add(new Markup(Markup.Kind.Oval, Palette.Ink) { LineWidth = 2, Strokes = [path] });
         }
-        var sample_arrow = RectsOf("Sample_Step8").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
-        if (!sample_arrow.IsNull)
+        var boxed = RectsOf("Sample_Step8").Aggregate(PdfRect.Null, (union, rect) => union.Union(rect));
+        if (!boxed.IsNull)
         {
-            var box = sample_arrow.Inset(-6, -5);
+            var box = boxed.Inset(-6, -5);
             editor.Add(new Markup(Markup.Kind.Rectangle, Palette.Red) { Rects = [box] });
             editor.Add(new Markup(Markup.Kind.Arrow, Palette.Red)
             {
