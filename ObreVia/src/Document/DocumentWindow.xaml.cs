@@ -2075,7 +2075,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // Only answer 0, the confirm button, flattens. Index 1 is the cancel answer, so Escape
         // also leaves the document unchanged.
         if (MessageDialog.Ask(this, ObreVia.Resources.Strings.Flatten_Title, ObreVia.Resources.Strings.Flatten_Detail,
-            new[] { ObreVia.Resources.Strings.Flatten_Confirm, ObreVia.Resources.Strings.Common_Cancel }, default_: 0, cancel: 1,
+            new[] { ObreVia.Resources.Strings.Flatten_Confirm, ObreVia.Resources.Strings.Common_Cancel }, defaultButton: 0, cancel: 1,
             image: MessageBoxImage.Question) == 0)
             Editor.Flatten();
     }
@@ -2243,7 +2243,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             return true;
         var answer = MessageDialog.Ask(owner, string.Format(ObreVia.Resources.Strings.Close_SaveChanges, name),
             buttons: new[] { ObreVia.Resources.Strings.Close_Save, ObreVia.Resources.Strings.Close_DontSave, ObreVia.Resources.Strings.Common_Cancel },
-            default_: 0, cancel: 2, image: MessageBoxImage.Question);
+            defaultButton: 0, cancel: 2, image: MessageBoxImage.Question);
         // Answer 1 (Don't Save) closes, and answer 0 closes only if saving succeeded. Cancel, 2,
         // or a save whose dialog was dismissed keeps the document open.
         return answer == 1 || (answer == 0 && save());
