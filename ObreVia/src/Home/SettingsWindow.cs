@@ -286,10 +286,10 @@ public sealed class SettingsWindow : Window
             Row(Strings.Language_Label, language),
             restart));
 
-        var store = SettingsSyncService.Engine;
+        var engine = SettingsSyncService.Engine;
         // Sync cards appear only when both an engine and a state are available.
-        if (store is not null && SettingsSyncService.State is { } state)
-            foreach (var card in SettingsSyncSection.Build(this, store, state))
+        if (engine is not null && SettingsSyncService.State is { } state)
+            foreach (var card in SettingsSyncSection.Build(this, engine, state))
                 _page.Children.Add(card);
         UIElement defaultArea = DefaultPdfApp.IsDefault
             ? Secondary(Strings.Settings_DefaultAppIs)
