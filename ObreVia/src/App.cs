@@ -76,7 +76,7 @@ public partial class App : Application
         AppAccent.Install(this);
         MenuPlacement.UseStandardAlignment();
         // Every scroll viewer, template ones too, keeps its content clear of the bars drawn over it.
-        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.ScrollViewer), FrameworkElement.LoadedEvent,
+        EventManager.RegisterClassHandler(typeof(ScrollViewer), FrameworkElement.LoadedEvent,
             new RoutedEventHandler((viewer, _) => ScrollRoom.SetKeepsRoom((DependencyObject)viewer, true)));
         DispatcherUnhandledException += OnUnhandledException;
         AppIcons.Start();
@@ -200,18 +200,18 @@ public partial class App : Application
                 DrawingVisual background = new();
                 using (DrawingContext context = background.RenderOpen())
                 {
-                    var solid = window.Background as System.Windows.Media.SolidColorBrush;
-                    System.Windows.Media.Brush paint = solid?.Color.A == 255
+                    var solid = window.Background as SolidColorBrush;
+                    Brush paint = solid?.Color.A == 255
                         ? solid
-                        : window.TryFindResource("SolidBackgroundFillColorBaseBrush") as System.Windows.Media.Brush
-                            ?? System.Windows.Media.Brushes.White;
+                        : window.TryFindResource("SolidBackgroundFillColorBaseBrush") as Brush
+                            ?? Brushes.White;
 
                     context.DrawRectangle(paint, null, bounds);
                 }
 
                 var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(
                     (int)(bounds.Width * dpi.DpiScaleX), (int)(bounds.Height * dpi.DpiScaleY),
-                    96 * dpi.DpiScaleX, 96 * dpi.DpiScaleY, System.Windows.Media.PixelFormats.Pbgra32);
+                    96 * dpi.DpiScaleX, 96 * dpi.DpiScaleY, PixelFormats.Pbgra32);
                 bitmap.Render(background);
                 bitmap.Render(root);
 

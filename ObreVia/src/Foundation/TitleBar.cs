@@ -82,7 +82,7 @@ public static class TitleBar
             Width = ButtonWidth,
             Height = ButtonHeight,
             FontSize = 10,
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Focusable = false,
         };
