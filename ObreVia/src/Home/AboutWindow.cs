@@ -46,7 +46,7 @@ public sealed class AboutWindow : Window {
     }
 
     public static StackPanel Panel(Window owner, bool compact) {
-        System.Windows.HorizontalAlignment center = compact ? HorizontalAlignment.Left : HorizontalAlignment.Center;
+        HorizontalAlignment center = compact ? HorizontalAlignment.Left : HorizontalAlignment.Center;
         StackPanel stack = new() { Margin = compact ? new Thickness(0) : new Thickness(40, 32, 40, 28), MinWidth = 320 };
         stack.Children.Add(new Image { Source = AppIcons.Logo, Width = 96, Height = 96, HorizontalAlignment = center });
         stack.Children.Add(new TextBlock { Text = Strings.App_Name, FontSize = 22, FontWeight = FontWeights.SemiBold,
@@ -68,7 +68,7 @@ public sealed class AboutWindow : Window {
         return stack;
     }
 
-    static TextBlock Link(string text, Action action, System.Windows.HorizontalAlignment align) {
+    static TextBlock Link(string text, Action action, HorizontalAlignment align) {
         Hyperlink link = new(new Run(text));
         link.Click += (_, _) => action();
         return new TextBlock(link) { HorizontalAlignment = align, Margin = new Thickness(0, 3, 0, 3) };

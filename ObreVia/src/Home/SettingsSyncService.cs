@@ -20,7 +20,7 @@ internal static class SettingsSyncService
     public const string AppId = "pdf";
 
     /// <summary>Syncs the settings held by the preferences in <paramref name="preferences"/>.</summary>
-    public static void Start(Foundation.Preferences preferences)
+    public static void Start(Preferences preferences)
     {
         // Stopping first unhooks the old engine from its bridge and writes anything it still held,
         // so a second Start does not leave two engines reacting to the same preference changes.
@@ -45,7 +45,7 @@ internal static class SettingsSyncService
     {
         // Appearance is reapplied only when it is among the changed names and a WPF application is
         // running; Application.Current is null otherwise.
-        if (changed.Contains(nameof(Foundation.Preferences.Appearance)) && System.Windows.Application.Current is not null)
+        if (changed.Contains(nameof(Preferences.Appearance)) && Application.Current is not null)
             App.ApplyAppearance();
         // The settings window is refreshed for any applied change, not only appearance.
         SettingsWindow.SettingsApplied();

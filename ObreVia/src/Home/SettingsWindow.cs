@@ -88,7 +88,7 @@ public sealed class SettingsWindow : Window
     /// Holds only pages the panel has asked for; Refresh and SettingsApplied check it so that they
     /// never build a page that has not been opened.
     /// </summary>
-    readonly System.Collections.Generic.Dictionary<Section, StackPanel> _pages = [];
+    readonly Dictionary<Section, StackPanel> _pages = [];
     readonly SettingsPanel _panel;
     /// <summary>
     /// The page that Heading, Footer and the section methods add to; Fill points it at the right
@@ -113,7 +113,7 @@ public sealed class SettingsWindow : Window
         UseLayoutRounding = true;
         // The synced settings are read before the pages are built.
         SettingsSyncService.Read();
-        var sections = new System.Collections.Generic.List<SettingsPage>(
+        var sections = new List<SettingsPage>(
             Enum.GetValues<Section>().Select(section => new SettingsPage(
                 section.ToString(), SectionTitle(section), Glyph(section), () => Build(section))));
         _panel = new SettingsPanel(sections, Strings.Common_Close, new CoffeeLink(),
@@ -271,7 +271,7 @@ public sealed class SettingsWindow : Window
         restart.Visibility = Visibility.Collapsed;
         var names = new[] { Strings.Language_System }.Concat(AppLanguage.Languages.Select(l => l.Name)).ToArray();
         // A saved culture that is not in the list gives -1, which Max turns into the system entry.
-        var language = Choice(names, System.Math.Max(0, cultures.IndexOf(startedWith)), index =>
+        var language = Choice(names, Math.Max(0, cultures.IndexOf(startedWith)), index =>
         {
             // Example: started with "" and "de" chosen stores "de" and shows the restart row;
             // choosing the system entry again stores null and hides it.
@@ -361,7 +361,7 @@ public sealed class SettingsWindow : Window
         // Labels read "Name (host)". FindIndex gives -1 when the current URL is not in the list,
         // which leaves the box empty; a chosen index maps back to the same entry's URL.
         var server = Choice([.. Timestamps.Servers.Select(s => s.Name + " (" + new Uri(s.Url).Host + ")")],
-            System.Array.FindIndex(Timestamps.Servers, s => s.Url == Timestamps.ServerUrl), index => Timestamps.ServerUrl = Timestamps.Servers[index].Url);
+            Array.FindIndex(Timestamps.Servers, s => s.Url == Timestamps.ServerUrl), index => Timestamps.ServerUrl = Timestamps.Servers[index].Url);
         // The server box is enabled only while timestamps are on, and the toggle below updates
         // both settings together.
         server.IsEnabled = Timestamps.IsEnabled;
@@ -377,10 +377,10 @@ public sealed class SettingsWindow : Window
     /// left, and the date filling the rest and aligned right. The empty text appears only when
     /// nothing is saved, and the add button always ends the card.
     /// </summary>
-    void SavedSignatures(string heading, System.Collections.Generic.List<Signature> saved, string none, string newText, Signature.Kind kind, bool first = false)
+    void SavedSignatures(string heading, List<Signature> saved, string none, string newText, Signature.Kind kind, bool first = false)
     {
         _page.Children.Add(SettingsParts.GroupTitle(heading, first));
-        var rows = new System.Collections.Generic.List<UIElement>();
+        var rows = new List<UIElement>();
         if (saved.Count == 0) rows.Add(Secondary(none));
         foreach (var signature in saved)
         {
@@ -422,7 +422,7 @@ public sealed class SettingsWindow : Window
 
     void About()
     {
-        var links = new System.Collections.Generic.List<UIElement>
+        var links = new List<UIElement>
         {
             SettingsParts.LinkLine(Strings.About_Website, () => OpenLink("https://belsarel.com/pdf"), "https://belsarel.com/pdf", true, null, true),
             SettingsParts.LinkLine(Strings.Help_WelcomeGuide, WelcomeWindow.ShowSingle, null, true, null, false),
@@ -472,13 +472,13 @@ public sealed class SettingsWindow : Window
         try
         {
             // X509ContentType.Cert exports only the public certificate, without the private key.
-            System.IO.File.WriteAllBytes(dialog.FileName, identity.Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
+            File.WriteAllBytes(dialog.FileName, identity.Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
         }
-        catch (System.Exception error)
+        catch (Exception error)
         {
             // A write error is shown with the file's name and the exception message, and does not
             // propagate.
-            MessageDialog.Show(this, string.Format(Strings.Error_CouldNotSave, System.IO.Path.GetFileName(dialog.FileName)), error.Message, MessageBoxImage.Error);
+            MessageDialog.Show(this, string.Format(Strings.Error_CouldNotSave, Path.GetFileName(dialog.FileName)), error.Message, MessageBoxImage.Error);
         }
     }
 
@@ -502,7 +502,7 @@ public sealed class SettingsWindow : Window
     /// </summary>
     sealed class Command(Action action) : ICommand
     {
-        public event System.EventHandler CanExecuteChanged { add { } remove { } }
+        public event EventHandler CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object parameter) => true;
         public void Execute(object parameter) => action();
     }

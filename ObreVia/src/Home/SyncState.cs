@@ -10,7 +10,7 @@ using System;
 namespace ObreVia.Home;
 
 /// <summary>The sync engine's state, kept in the preferences.</summary>
-internal sealed class SyncState(Foundation.Preferences preferences) : ISettingsSyncState
+internal sealed class SyncState(Preferences preferences) : ISettingsSyncState
 {
     /// <summary>Whether syncing is switched on.</summary>
     public bool Enabled

@@ -36,14 +36,14 @@ internal sealed class SyncedPreferences : ISyncedSettings
     /// <summary>Every property name on <see cref="ObreVia.Foundation.Preferences"/> a write can change.</summary>
     public static readonly IReadOnlySet<string> Properties = new HashSet<string>
     {
-        nameof(Foundation.Preferences.Appearance),
-        nameof(Foundation.Preferences.ShowStartWindow),
-        nameof(Foundation.Preferences.OpenZoom),
-        nameof(Foundation.Preferences.ShowSidebar),
-        nameof(Foundation.Preferences.TimestampsEnabled),
-        nameof(Foundation.Preferences.TimestampServer),
-        nameof(Foundation.Preferences.ToolStyles),
-        nameof(Foundation.Preferences.CheckForUpdates),
+        nameof(Preferences.Appearance),
+        nameof(Preferences.ShowStartWindow),
+        nameof(Preferences.OpenZoom),
+        nameof(Preferences.ShowSidebar),
+        nameof(Preferences.TimestampsEnabled),
+        nameof(Preferences.TimestampServer),
+        nameof(Preferences.ToolStyles),
+        nameof(Preferences.CheckForUpdates),
     };
 
     /// <summary>The tools whose style the settings folder carries, each under its own key.</summary>
@@ -75,7 +75,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
     ];
 
     /// <summary>Bridges a set of preferences for the sync engine.</summary>
-    public SyncedPreferences(Foundation.Preferences preferences)
+    public SyncedPreferences(Preferences preferences)
     {
         _preferences = preferences;
         preferences.PropertyChanged += (_, e) =>
@@ -109,7 +109,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
         // Cleared at the start, so a change made during or after this export sets it again and is
         // written next time.
         Unwritten = false;
-        Foundation.Preferences preferences = _preferences;
+        Preferences preferences = _preferences;
         // Choice values are written as their key strings, e.g. Appearance.Dark as "dark" and
         // OpenZoom.FitPage as "fit_page"; booleans are written as JSON booleans.
         Dictionary<string, JsonNode?> shared = new(StringComparer.Ordinal)
@@ -131,7 +131,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
     /// <inheritdoc />
     public void Import(IReadOnlyDictionary<string, JsonElement> shared, IReadOnlyDictionary<string, JsonElement> system)
     {
-        Foundation.Preferences preferences = _preferences;
+        Preferences preferences = _preferences;
         HashSet<string> changed = new(StringComparer.Ordinal);
 
         void Recorded(object? _, PropertyChangedEventArgs e)
@@ -196,7 +196,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
     }
 
     /// <summary>The preferences' timestamp server when it is in the bundled list, else the first of the list.</summary>
-    private static string TimestampServer(Foundation.Preferences preferences)
+    private static string TimestampServer(Preferences preferences)
         => Timestamps.Servers.FirstOrDefault(s => s.Url == preferences.TimestampServer)?.Url
             ?? Timestamps.Servers[0].Url;
 
@@ -326,7 +326,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
     /// The same preferences object that Start also hands to SyncState; both export and import act
     /// on it.
     /// </summary>
-    private readonly Foundation.Preferences _preferences;
+    private readonly Preferences _preferences;
 
     /// <summary>A write from the folder's copy is underway, so the preferences' own change handler stays quiet.</summary>
     private bool _importing;
