@@ -31,7 +31,7 @@ public sealed class AlertDialog : Window
         int cancel, int defaultButton = 0)
     {
         SetResourceReference(StyleProperty, typeof(Window));
-        ObreVia.Foundation.WindowFit.Attach(this);
+        WindowFit.Attach(this);
         Title = "PDF";
         SizeToContent = SizeToContent.WidthAndHeight;
         ResizeMode = ResizeMode.NoResize;
@@ -46,9 +46,9 @@ public sealed class AlertDialog : Window
         var grid = new Grid { Margin = new Thickness(24, 22, 24, 22) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
-        var image = new System.Windows.Controls.Image
+        var image = new Image
         {
-            Source = ObreVia.Foundation.AppIcons.Logo,
+            Source = AppIcons.Logo,
             Width = 52, Height = 52,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 2, 18, 0)
@@ -72,12 +72,12 @@ public sealed class AlertDialog : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0)
         });
-        System.Windows.Controls.Grid.SetColumn(textPanel, 1);
+        Grid.SetColumn(textPanel, 1);
         grid.Children.Add(textPanel);
 
         var buttonRow = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right
         };
         for (int i = 0; i < buttons.Count; i++)
@@ -85,7 +85,7 @@ public sealed class AlertDialog : Window
             // Each handler captures its own copy; capturing i would make every button report
             // buttons.Count.
             int index = i;
-            var button = new System.Windows.Controls.Button
+            var button = new Button
             {
                 Content = buttons[i],
                 MinWidth = 96,
@@ -96,12 +96,12 @@ public sealed class AlertDialog : Window
             // The accent style applies only when the resource exists and the default button is not
             // also the cancel button.
             if (i == defaultButton && i != cancel
-                && System.Windows.Application.Current?.TryFindResource("AccentButtonStyle") is Style accent)
+                && Application.Current?.TryFindResource("AccentButtonStyle") is Style accent)
                 button.Style = accent;
             button.Click += (_, _) =>
             {
                 _result = index;
-                ObreVia.Foundation.WindowClosing.CloseSafely(this);
+                WindowClosing.CloseSafely(this);
             };
             buttonRow.Children.Add(button);
         }
@@ -110,7 +110,7 @@ public sealed class AlertDialog : Window
         {
             Child = buttonRow,
             Padding = new Thickness(24, 16, 24, 16),
-            Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0x12, 0x80, 0x80, 0x80))
+            Background = new SolidColorBrush(Color.FromArgb(0x12, 0x80, 0x80, 0x80))
         };
         // The footer is added first so it docks at the bottom, and the grid, as last child, fills
         // the rest.
@@ -131,10 +131,10 @@ public sealed class AlertDialog : Window
     /// Shows the window without blocking and returns Choice, so callers await the task rather than
     /// a modal loop.
     /// </summary>
-    public Task<int> Present(System.Windows.Window? owner = null)
+    public Task<int> Present(Window? owner = null)
     {
         // A host that owns the presentation decides on its own surface.
-        if (ObreVia.Foundation.MessageDialog.Answer is { } answer)
+        if (MessageDialog.Answer is { } answer)
             return Task.FromResult(answer(_heading, _buttons));
 
         // With no visible owner the window stays topmost and gets a taskbar entry so it cannot be
@@ -152,7 +152,7 @@ public sealed class AlertDialog : Window
 
         // Offscreen mode overrides the placement: the window still opens, far left of the screen,
         // unactivated and without a taskbar entry.
-        if (ObreVia.Foundation.AppWindows.Offscreen)
+        if (AppWindows.Offscreen)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = -20000; Top = 0;
@@ -161,7 +161,7 @@ public sealed class AlertDialog : Window
         }
 
         Show();
-        if (!ObreVia.Foundation.AppWindows.Offscreen) Activate();
+        if (!AppWindows.Offscreen) Activate();
         return Choice;
     }
 
@@ -173,6 +173,6 @@ public sealed class AlertDialog : Window
         if (WindowState == WindowState.Minimized)
             WindowState = WindowState.Normal;
         Show();
-        if (!ObreVia.Foundation.AppWindows.Offscreen) Activate();
+        if (!AppWindows.Offscreen) Activate();
     }
 }

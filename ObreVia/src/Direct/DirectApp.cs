@@ -88,7 +88,7 @@ public static class DirectApp
 
     private static bool CopyText(string text)
     {
-        try { System.Windows.Clipboard.SetText(text); return true; }
+        try { Clipboard.SetText(text); return true; }
         catch (Exception) { return false; }   // a busy clipboard is not an error to report
     }
 
@@ -102,11 +102,11 @@ public static class DirectApp
     public static IEnumerable<(string Title, Action Open)> MenuItems()
     {
         if (Updates?.Available != null)
-            yield return (ObreVia.Resources.Strings.Update_MenuItem, Updates.Show);
+            yield return (Strings.Update_MenuItem, Updates.Show);
     }
 
     /// <summary>Manually checks for updates.</summary>
-    public static void CheckForUpdates(System.Windows.Window owner) => Updates?.CheckFromMenu(owner);
+    public static void CheckForUpdates(Window owner) => Updates?.CheckFromMenu(owner);
 
     public static void Open(Uri page) => ObreVia.Document.LinkOpener.Open(page);
 
@@ -161,18 +161,18 @@ internal sealed class DirectSettings : IInstallCountSettings, IInstallationSetti
     /// Holds no state of its own: every property reads and writes straight through to the shared
     /// preferences.
     /// </summary>
-    public bool Enabled { get => ObreVia.Foundation.Preferences.Shared.CountInstallation;
-        set => ObreVia.Foundation.Preferences.Shared.CountInstallation = value; }
+    public bool Enabled { get => Preferences.Shared.CountInstallation;
+        set => Preferences.Shared.CountInstallation = value; }
 
-    public string? Install { get => ObreVia.Foundation.Preferences.Shared.InstallId;
-        set => ObreVia.Foundation.Preferences.Shared.InstallId = value; }
+    public string? Install { get => Preferences.Shared.InstallId;
+        set => Preferences.Shared.InstallId = value; }
 
-    public string? LastSentDay { get => ObreVia.Foundation.Preferences.Shared.LastInstallCount;
-        set => ObreVia.Foundation.Preferences.Shared.LastInstallCount = value; }
+    public string? LastSentDay { get => Preferences.Shared.LastInstallCount;
+        set => Preferences.Shared.LastInstallCount = value; }
 
-    public bool ReviewSent { get => ObreVia.Foundation.Preferences.Shared.ReviewSent;
-        set => ObreVia.Foundation.Preferences.Shared.ReviewSent = value; }
+    public bool ReviewSent { get => Preferences.Shared.ReviewSent;
+        set => Preferences.Shared.ReviewSent = value; }
 
-    public ReviewDraft? Draft { get => ObreVia.Foundation.Preferences.Shared.ReviewDraft;
-        set => ObreVia.Foundation.Preferences.Shared.ReviewDraft = value; }
+    public ReviewDraft? Draft { get => Preferences.Shared.ReviewDraft;
+        set => Preferences.Shared.ReviewDraft = value; }
 }

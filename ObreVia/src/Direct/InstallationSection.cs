@@ -18,11 +18,11 @@ public sealed class InstallationSection
     private readonly string _language;
     private readonly TextBlock _copyText = new()
     {
-        Text = Resources.Strings.Settings_Copy, HorizontalAlignment = HorizontalAlignment.Center,
+        Text = Strings.Settings_Copy, HorizontalAlignment = HorizontalAlignment.Center,
     };
     private readonly TextBlock _copiedText = new()
     {
-        Text = Resources.Strings.Settings_Copied, HorizontalAlignment = HorizontalAlignment.Center,
+        Text = Strings.Settings_Copied, HorizontalAlignment = HorizontalAlignment.Center,
         Visibility = Visibility.Hidden,
     };
     private readonly DispatcherTimer _copied;
@@ -49,7 +49,7 @@ public sealed class InstallationSection
         if (Application.Current?.TryFindResource("PlainTextBox") is Style plain) IdBox.Style = plain;
         IdBox.SetResourceReference(Control.ForegroundProperty, "TextFillColorPrimaryBrush");
         IdBox.SetResourceReference(TextBoxBase.CaretBrushProperty, "TextFillColorPrimaryBrush");
-        AutomationProperties.SetName(IdBox, Resources.Strings.Settings_InstallationId);
+        AutomationProperties.SetName(IdBox, Strings.Settings_InstallationId);
         // Copy docked to the ID row's right; "Copy" and "Copied" share one cell so the button
         // keeps its size when the label changes.
         var copyContent = new Grid();
@@ -58,7 +58,7 @@ public sealed class InstallationSection
         CopyButton = Home.SettingsWindow.Button("", CopyId);
         CopyButton.Content = copyContent;
         CopyButton.IsEnabled = Id is not null;
-        AutomationProperties.SetName(CopyButton, Resources.Strings.Settings_Copy);
+        AutomationProperties.SetName(CopyButton, Strings.Settings_Copy);
         _copied = new DispatcherTimer(DispatcherPriority.Normal)
         {
             Interval = CopiedFor,
@@ -72,21 +72,21 @@ public sealed class InstallationSection
         var idColumn = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         idColumn.Children.Add(new TextBlock
         {
-            Text = Resources.Strings.Settings_InstallationId, TextWrapping = TextWrapping.Wrap,
+            Text = Strings.Settings_InstallationId, TextWrapping = TextWrapping.Wrap,
         });
         idColumn.Children.Add(IdBox);
         idRow.Children.Add(idColumn);
-        WebReviewButton = Home.SettingsWindow.Button(Resources.Strings.Settings_WebReview, OpenReviewPage);
+        WebReviewButton = Home.SettingsWindow.Button(Strings.Settings_WebReview, OpenReviewPage);
         WebReviewButton.HorizontalAlignment = HorizontalAlignment.Left;
         WebReviewButton.IsEnabled = Id is not null;
         Note = Home.SettingsWindow.FooterText(NoteText(settings.Enabled));
         AutomationProperties.SetLiveSetting(Note, AutomationLiveSetting.Polite);
         Elements =
         [
-            Home.SettingsWindow.Card(Home.SettingsWindow.Row(Resources.Strings.Settings_CountInstallation,
+            Home.SettingsWindow.Card(Home.SettingsWindow.Row(Strings.Settings_CountInstallation,
                 CountSwitch, null))
                 .Also(e => e.Margin = new Thickness(0, 12, 0, 6)),
-            Home.SettingsWindow.FooterText(Resources.Strings
+            Home.SettingsWindow.FooterText(Strings
                 .Settings_CountInstallationNote),
             Home.SettingsWindow.Card(idRow, WebReviewButton),
             Note,
@@ -111,11 +111,11 @@ public sealed class InstallationSection
     /// counting when counting is off.</summary>
     public static string NoteText(bool counting, System.Globalization.CultureInfo? culture = null)
     {
-        culture ??= Resources.Strings.Culture;
-        string on = Resources.Strings.ResourceManager
+        culture ??= Strings.Culture;
+        string on = Strings.ResourceManager
             .GetString("Settings_InstallationIdNote", culture) ?? "";
         if (counting) return on;
-        string need = Resources.Strings.ResourceManager
+        string need = Strings.ResourceManager
             .GetString("Settings_InstallationIdNeedsCount", culture) ?? "";
         return on.EndsWith('。') ? on + need : on + " " + need;
     }
