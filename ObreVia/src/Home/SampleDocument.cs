@@ -128,13 +128,13 @@ public static class SampleDocument
     /// <summary>Greedy wrap by widths measured in Arial, so each line fits the given width.</summary>
     static IEnumerable<string> Wrap(string text, double fontSize, bool bold, double width)
     {
-        var typeface = new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Arial"),
-            System.Windows.FontStyles.Normal,
-            bold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal,
-            System.Windows.FontStretches.Normal);
-        static double measure(string s, System.Windows.Media.Typeface typeface, double fontSize) =>
-            new System.Windows.Media.FormattedText(s, CultureInfo.InvariantCulture,
-                System.Windows.FlowDirection.LeftToRight, typeface, fontSize, System.Windows.Media.Brushes.Black, 1).WidthIncludingTrailingWhitespace;
+        var typeface = new Typeface(new FontFamily("Arial"),
+            FontStyles.Normal,
+            bold ? FontWeights.Bold : FontWeights.Normal,
+            FontStretches.Normal);
+        static double measure(string s, Typeface typeface, double fontSize) =>
+            new FormattedText(s, CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, 1).WidthIncludingTrailingWhitespace;
 
         string line = "";
         foreach (string word in text.Split(' '))
@@ -197,12 +197,12 @@ public static class SampleDocument
         {
             const double fontSize = 14;
             var start = new PdfPoint(x, geometry.DisplaySize.Height - FieldsY - 6);
-            var typeface = new System.Windows.Media.Typeface(TextStamp.Family,
-                System.Windows.FontStyles.Normal,
-                System.Windows.FontWeights.Normal,
-                System.Windows.FontStretches.Normal);
-            double width = new System.Windows.Media.FormattedText(content, CultureInfo.InvariantCulture,
-                System.Windows.FlowDirection.LeftToRight, typeface, fontSize, System.Windows.Media.Brushes.Black, 1).Width;
+            var typeface = new Typeface(TextStamp.Family,
+                FontStyles.Normal,
+                FontWeights.Normal,
+                FontStretches.Normal);
+            double width = new FormattedText(content, CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black, 1).Width;
             double ascent = TextStamp.Family.Baseline * fontSize;
             double height = TextStamp.Family.LineSpacing * fontSize;
             var rect = geometry.ToPage(new PdfRect(x, start.Y - ascent, width, height));
@@ -218,32 +218,32 @@ public static class SampleDocument
     public static ImagePage ScannedPage(PdfSize size, (string Text, double Size, bool Bold)[] lines)
     {
         int width = (int)(size.Width / 72 * 200), height = (int)(size.Height / 72 * 200);
-        var visual = new System.Windows.Media.DrawingVisual();
+        var visual = new DrawingVisual();
         using (var context = visual.RenderOpen())
         {
-            context.DrawRectangle(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(247, 247, 247)),
-                null, new System.Windows.Rect(0, 0, width, height));
-            context.PushTransform(new System.Windows.Media.RotateTransform(-0.35, width / 2.0, height / 2.0));
-            context.PushTransform(new System.Windows.Media.ScaleTransform(200.0 / 72, 200.0 / 72));
+            context.DrawRectangle(new SolidColorBrush(Color.FromRgb(247, 247, 247)),
+                null, new Rect(0, 0, width, height));
+            context.PushTransform(new RotateTransform(-0.35, width / 2.0, height / 2.0));
+            context.PushTransform(new ScaleTransform(200.0 / 72, 200.0 / 72));
             double y = 72;
-            var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(31, 31, 31));
+            var brush = new SolidColorBrush(Color.FromRgb(31, 31, 31));
             foreach ((string text, double fontSize, bool bold) in lines)
             {
-                var typeface = new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Times New Roman"),
-                    System.Windows.FontStyles.Normal, bold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal,
-                    System.Windows.FontStretches.Normal);
-                var formatted = new System.Windows.Media.FormattedText(text, CultureInfo.CurrentUICulture,
-                    System.Windows.FlowDirection.LeftToRight, typeface, fontSize, brush, 1)
+                var typeface = new Typeface(new FontFamily("Times New Roman"),
+                    FontStyles.Normal, bold ? FontWeights.Bold : FontWeights.Normal,
+                    FontStretches.Normal);
+                var formatted = new FormattedText(text, CultureInfo.CurrentUICulture,
+                    FlowDirection.LeftToRight, typeface, fontSize, brush, 1)
                 { MaxTextWidth = size.Width - 128 };
-                context.DrawText(formatted, new System.Windows.Point(Left, y));
+                context.DrawText(formatted, new Point(Left, y));
                 y += fontSize > 16 ? fontSize * 2 : formatted.Height + 10;
             }
             context.Pop();
             context.Pop();
         }
-        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
         bitmap.Render(visual);
-        var grey = new System.Windows.Media.Imaging.FormatConvertedBitmap(bitmap, System.Windows.Media.PixelFormats.Gray8, null, 0);
+        var grey = new System.Windows.Media.Imaging.FormatConvertedBitmap(bitmap, PixelFormats.Gray8, null, 0);
         var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 80 };
         encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(grey));
         using var stream = new MemoryStream();
