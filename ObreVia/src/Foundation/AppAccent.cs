@@ -42,7 +42,7 @@ internal static class AppAccent
         Refresh();
         // Marshalled onto the app dispatcher at ApplicationIdle, so the check runs after
         // higher-priority queued work.
-        SystemEvents.UserPreferenceChanged += (_, _) => app.Dispatcher.BeginInvoke((Action)Refresh, DispatcherPriority.ApplicationIdle);
+        SystemEvents.UserPreferenceChanged += (_, _) => app.Dispatcher.BeginInvoke(Refresh, DispatcherPriority.ApplicationIdle);
         // Also re-checked whenever any window loads; the s_dark guard reduces repeated calls to a
         // resource lookup.
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((_, _) => Refresh()));

@@ -23,6 +23,6 @@ public sealed class CoffeeLink : TextBlock
         Hyperlink link = new(new Run("\u2615 " + Strings.Settings_BuyCoffee)) { ToolTip = Address };
         link.Click += (_, _) => LinkOpener.Open(new Uri(Address));
         Inlines.Add(link);
-        TextWrapping = System.Windows.TextWrapping.Wrap;
+        TextWrapping = TextWrapping.Wrap;
     }
 }
