@@ -229,8 +229,8 @@ public partial class App : Application
     {
         Application.Current.ThemeMode = Preferences.Shared.Appearance switch
         {
-            Foundation.Appearance.Light => ThemeMode.Light,
-            Foundation.Appearance.Dark => ThemeMode.Dark,
+            Appearance.Light => ThemeMode.Light,
+            Appearance.Dark => ThemeMode.Dark,
             _ => ThemeMode.System,
         };
     }

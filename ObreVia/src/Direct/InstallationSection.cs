@@ -41,8 +41,8 @@ public sealed class InstallationSection
         IdBox = new TextBox
         {
             Text = Id ?? "", IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
-            FontFamily = new System.Windows.Media.FontFamily("Cascadia Mono, Consolas"),
-            FontSize = 14, Background = System.Windows.Media.Brushes.Transparent,
+            FontFamily = new FontFamily("Cascadia Mono, Consolas"),
+            FontSize = 14, Background = Brushes.Transparent,
             BorderThickness = new Thickness(0), Padding = new Thickness(0),
             MinWidth = 0, MinHeight = 0, Margin = new Thickness(0, 4, 0, 0),
         };
