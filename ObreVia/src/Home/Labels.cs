@@ -6,9 +6,9 @@ namespace ObreVia.Home;
 /// </summary>
 public static class Labels
 {
-    public static string File_ => Strings.Menu_File;
-    public static string Help_Close => Strings.File_Close;
-    public static string Help_View => Strings.Menu_View;
+    public static string Menu_File => Strings.Menu_File;
+    public static string File_Close => Strings.File_Close;
+    public static string Menu_View => Strings.Menu_View;
     public static string Control_Cancel => Strings.Common_Cancel;
 
     public static string Compare_Run => Strings.Compare_Compare;
