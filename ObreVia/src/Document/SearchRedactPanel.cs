@@ -15,7 +15,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ObreVia.Engine;
 using ObreVia.Engine.Redaction;
-using AssetStrings = ObreVia.Resources.Strings;
+using Strings = ObreVia.Resources.Strings;
 
 namespace ObreVia.Document;
 
@@ -86,12 +86,12 @@ public sealed class SearchRedactPanel : Border
         Child = outer;
 
         // The close button opposite the title.
-        CloseButton = new Button { Content = "\uE711", FontSize = 11, ToolTip = AssetStrings.Common_Close };
+        CloseButton = new Button { Content = "\uE711", FontSize = 11, ToolTip = Strings.Common_Close };
         // The style is applied only when the application defines it, otherwise the button keeps
         // its default look.
-        if (System.Windows.Application.Current?.TryFindResource("GlyphButton") is Style closeStyle)
+        if (Application.Current?.TryFindResource("GlyphButton") is Style closeStyle)
             CloseButton.Style = closeStyle;
-        AutomationProperties.SetName(CloseButton, AssetStrings.Common_Close);
+        AutomationProperties.SetName(CloseButton, Strings.Common_Close);
         CloseButton.Click += (_, _) => CloseRequested?.Invoke();
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
         // The dock is set before adding, so the close button takes the right edge and the title,
@@ -115,12 +115,12 @@ public sealed class SearchRedactPanel : Border
             Padding = new Thickness(6, 0, 6, 0),
             MinHeight = 30
         };
-        AutomationProperties.SetName(WordsBox, AssetStrings.Redact_WordsPlaceholder);
+        AutomationProperties.SetName(WordsBox, Strings.Redact_WordsPlaceholder);
         // The placeholder lies over the text box in the same grid cell and ignores hit tests, so
         // clicks still reach the box.
         var hint = new TextBlock
         {
-            Text = AssetStrings.Redact_WordsPlaceholder,
+            Text = Strings.Redact_WordsPlaceholder,
             Margin = new Thickness(9, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false
@@ -148,7 +148,7 @@ public sealed class SearchRedactPanel : Border
         var kinds = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         kinds.Children.Add(new TextBlock
         {
-            Text = AssetStrings.Redact_Kinds,
+            Text = Strings.Redact_Kinds,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 4)
         });
@@ -178,8 +178,8 @@ public sealed class SearchRedactPanel : Border
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         CountText.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-        SelectAllButton = LinkButton(AssetStrings.Redact_SelectAll, () => CheckAll(true));
-        DeselectAllButton = LinkButton(AssetStrings.Redact_DeselectAll, () => CheckAll(false));
+        SelectAllButton = LinkButton(Strings.Redact_SelectAll, () => CheckAll(true));
+        DeselectAllButton = LinkButton(Strings.Redact_DeselectAll, () => CheckAll(false));
         var count = new DockPanel { Margin = new Thickness(0, 12, 0, 6) };
         // DeselectAll is added first, so it takes the far right, SelectAll sits left of it, and
         // the count text fills what is left.
@@ -198,7 +198,7 @@ public sealed class SearchRedactPanel : Border
             MinHeight = 32,
             IsEnabled = false
         };
-        if (System.Windows.Application.Current?.TryFindResource("AccentButtonStyle") is Style style)
+        if (Application.Current?.TryFindResource("AccentButtonStyle") is Style style)
             MarkButton.Style = style;
         MarkButton.Click += (_, _) => MarkChecked();
         // Docked to the bottom before the list is added, so the scroll viewer, added last, fills
@@ -208,7 +208,7 @@ public sealed class SearchRedactPanel : Border
 
         EmptyText = new TextBlock
         {
-            Text = AssetStrings.Redact_NoMatches,
+            Text = Strings.Redact_NoMatches,
             TextWrapping = TextWrapping.Wrap,
             Visibility = Visibility.Collapsed,
             Margin = new Thickness(0, 6, 0, 0)
@@ -256,7 +256,7 @@ public sealed class SearchRedactPanel : Border
         host.Children.Insert(host.Children.IndexOf(beside), panel);
     }
 
-    public static string Title => AssetStrings.Redact_Search.TrimEnd('.', '…', ' ');
+    public static string Title => Strings.Redact_Search.TrimEnd('.', '…', ' ');
 
     /// <summary>
     /// Kinds not listed here, such as Manual, get an empty name; Show adds a name only for kinds
@@ -264,11 +264,11 @@ public sealed class SearchRedactPanel : Border
     /// </summary>
     public static string KindName(SensitiveKind kind) => kind switch
     {
-        SensitiveKind.Email => AssetStrings.Redact_EmailAddresses,
-        SensitiveKind.PhoneNumber => AssetStrings.Redact_PhoneNumbers,
-        SensitiveKind.WebAddress => AssetStrings.Redact_WebAddresses,
-        SensitiveKind.Iban => AssetStrings.Redact_Ibans,
-        SensitiveKind.CardNumber => AssetStrings.Redact_CardNumbers,
+        SensitiveKind.Email => Strings.Redact_EmailAddresses,
+        SensitiveKind.PhoneNumber => Strings.Redact_PhoneNumbers,
+        SensitiveKind.WebAddress => Strings.Redact_WebAddresses,
+        SensitiveKind.Iban => Strings.Redact_Ibans,
+        SensitiveKind.CardNumber => Strings.Redact_CardNumbers,
         _ => ""
     };
 
@@ -384,8 +384,8 @@ public sealed class SearchRedactPanel : Border
             var page = new TextBlock
             {
                 Text = candidate.Kind is SensitiveKind.Manual
-                    ? string.Format(AssetStrings.Page_Number, candidate.Page + 1)
-                    : string.Format(AssetStrings.Page_Number, candidate.Page + 1) + ", " + KindName(candidate.Kind),
+                    ? string.Format(Strings.Page_Number, candidate.Page + 1)
+                    : string.Format(Strings.Page_Number, candidate.Page + 1) + ", " + KindName(candidate.Kind),
                 FontSize = 12,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
@@ -433,13 +433,13 @@ public sealed class SearchRedactPanel : Border
         CountText.Text = total switch
         {
             0 => "",
-            1 => string.Format(AssetStrings.Redact_MatchesOne, total),
-            _ => string.Format(AssetStrings.Redact_MatchesOther, total)
+            1 => string.Format(Strings.Redact_MatchesOne, total),
+            _ => string.Format(Strings.Redact_MatchesOther, total)
         };
         // Zero ticked rows uses the plural text with the button disabled, exactly one uses the
         // singular.
         MarkButton.Content = string.Format(checkedCount == 1
-            ? AssetStrings.Redact_MarkMatchesOne : AssetStrings.Redact_MarkMatchesOther, checkedCount);
+            ? Strings.Redact_MarkMatchesOne : Strings.Redact_MarkMatchesOther, checkedCount);
         MarkButton.IsEnabled = checkedCount > 0;
         // Select all stays usable while any row is unticked; with no rows both buttons are
         // disabled.
