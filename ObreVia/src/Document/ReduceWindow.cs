@@ -22,7 +22,7 @@ namespace ObreVia.Document;
 /// <summary>
 /// "Reduce file size": the comparison behind the command.  The editor receives the document's bytes
 /// and reports how small each preset gets them; this window shows the size and saves the copy that
-/// was shown - never over the open file (D051).
+/// was shown - never over the open file.
 /// </summary>
 /// <remarks>
 /// Each preset is run once when it is chosen and the result is kept beside its choice, so comparing
@@ -66,7 +66,7 @@ public sealed partial class ReduceWindow : Window
     /// <summary>The name the open file has, so saving offers it instead of suggesting a name that is taken.</summary>
     private readonly string _name;
     private readonly string? _folder;
-    /// <summary>What the window would write over: saving on top of the still-open document is refused, not overwritten (D051).</summary>
+    /// <summary>What the window would write over: saving on top of the still-open document is refused, not overwritten.</summary>
     private readonly string? _documentPath;
     /// <summary>A save that was asked for before the chosen preset had been reduced; done when it is.</summary>
     private string? _target;
@@ -187,7 +187,7 @@ public sealed partial class ReduceWindow : Window
         if (result.IsSmaller) Write(target, result);
     }
 
-    /// <summary>Asks where to save and, once a preset's copy exists, writes it; otherwise the save waits for the choice (D050).</summary>
+    /// <summary>Asks where to save and, once a preset's copy exists, writes it; otherwise the save waits for the choice.</summary>
     private void SaveClicked()
     {
         // The suggestion is the resource pattern filled with the open file's name, plus ".pdf".
