@@ -7,7 +7,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using ObreVia.Document;
 
 namespace ObreVia.Document;
 
