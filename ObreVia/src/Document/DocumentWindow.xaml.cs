@@ -137,8 +137,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         {
             ScanBarProgress.Visibility = Visibility.Collapsed;
             ScanBarGlyph.Visibility = Visibility.Visible;
-            ScanBarText.Text = ObreVia.Resources.Strings.Recognize_ScanHint;
-            ScanBarButton.Content = ObreVia.Resources.Strings.Tools_RecognizeText;
+            ScanBarText.Text = Strings.Recognize_ScanHint;
+            ScanBarButton.Content = Strings.Tools_RecognizeText;
             ScanBarButton.IsEnabled = Editor.CanRecognizeText;
             return;
         }
@@ -153,10 +153,10 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // The text names the page being read, one past Done, capped at Total. For example, Done 3
         // with Total 10 shows page 4 of 10, and Done 10 of 10 shows 10 rather than 11.
         ScanBarText.Text = recognition.Total == 0
-            ? ObreVia.Resources.Strings.Recognize_Looking
-            : string.Format(ObreVia.Resources.Strings.Recognize_Progress,
+            ? Strings.Recognize_Looking
+            : string.Format(Strings.Recognize_Progress,
                 Math.Min(recognition.Done + 1, recognition.Total), recognition.Total);
-        ScanBarButton.Content = ObreVia.Resources.Strings.Common_Cancel;
+        ScanBarButton.Content = Strings.Common_Cancel;
         // Once cancellation is requested the button is disabled, so a second Cancel cannot be sent
         // while the run winds down.
         ScanBarButton.IsEnabled = !recognition.IsCancelled;
@@ -174,7 +174,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         var panel = (DockPanel)OptionsBar.Child;
         _applyRedactButton = new Button
         {
-            Content = ObreVia.Resources.Strings.Redact_Apply,
+            Content = Strings.Redact_Apply,
             MinWidth = 72,
             Margin = new Thickness(8, 0, 0, 0),
             Visibility = Visibility.Collapsed
@@ -185,7 +185,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             _applyRedactButton.Style = accent;
         _searchRedactButton = new Button
         {
-            Content = ObreVia.Resources.Strings.Redact_Search,
+            Content = Strings.Redact_Search,
             MinWidth = 72,
             Margin = new Thickness(8, 0, 0, 0),
             Visibility = Visibility.Collapsed
@@ -273,19 +273,19 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // holds other entries. The leading separator sets it apart from them.
         var ready = editor.State == DocumentEditor.EditorState.Ready;
         items.Add(new Separator());
-        var searchItem = new MenuItem { Header = ObreVia.Resources.Strings.Redact_Search, IsEnabled = ready };
+        var searchItem = new MenuItem { Header = Strings.Redact_Search, IsEnabled = ready };
         searchItem.Click += (_, _) => search();
         items.Add(searchItem);
         // Apply uses the same CanApply test as the toolbar button, but without the redaction-tool
         // condition, so a menu can apply marks from any tool.
-        var applyItem = new MenuItem { Header = ObreVia.Resources.Strings.Redact_Apply, IsEnabled = CanApply(editor) };
+        var applyItem = new MenuItem { Header = Strings.Redact_Apply, IsEnabled = CanApply(editor) };
         applyItem.Click += (_, _) => apply();
         items.Add(applyItem);
         // Removing marks is offered whenever marks exist and no apply is running, without checking
         // the editor state.
         var removeItem = new MenuItem
         {
-            Header = ObreVia.Resources.Strings.Redact_RemoveAllMarks,
+            Header = Strings.Redact_RemoveAllMarks,
             IsEnabled = editor.RedactionMarks.Count > 0 && !editor.IsRedacting
         };
         removeItem.Click += (_, _) => editor.RemoveAllRedactionMarks();
@@ -349,7 +349,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             // RedactionFlow decides when it appears. ConfigureAwait(true) resumes on the UI
             // thread, which the finally block and the notice code after it need.
             outcome = await RedactionFlow.ApplyAsync(Editor, this, FilePath, DisplayName,
-                () => ShowNotice(ObreVia.Resources.Strings.Redact_Applying,
+                () => ShowNotice(Strings.Redact_Applying,
                     Tools.Glyph(Tool.Redact), "AccentFillColorDefaultBrush", stays: true),
                 cancel.Token).ConfigureAwait(true);
         }
@@ -360,7 +360,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             if (_redacting == cancel) _redacting = null;
             // The applying notice is hidden only if it is still the one on screen as a staying
             // notice. A notice that replaced it in the meantime is left alone.
-            if (_stateNotice && NoticeText.Text == ObreVia.Resources.Strings.Redact_Applying) HideNotice();
+            if (_stateNotice && NoticeText.Text == Strings.Redact_Applying) HideNotice();
         }
         // A null outcome means nothing was produced, for example after a cancel, so no success
         // notice is shown and nothing is opened.
@@ -387,14 +387,14 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             // ReduceWindow.Size into a timed success notice. A null result shows nothing.
             if (ReduceWindow.Ask(this, Editor, DisplayName, FilePath) is { } size)
                 ShowNotice(string.Format(CultureInfo.CurrentCulture,
-                    ObreVia.Resources.Strings.Reduce_Saved, ReduceWindow.Size(size)),
+                    Strings.Reduce_Saved, ReduceWindow.Size(size)),
                     "\uE930", "SystemFillColorSuccessBrush");
         }
         catch (PdfException ex)
         {
             // Only PdfException is caught here; it becomes an error dialog with the described
             // cause, and any other exception propagates.
-            MessageDialog.Show(this, ObreVia.Resources.Strings.Reduce_Failed,
+            MessageDialog.Show(this, Strings.Reduce_Failed,
                 ErrorText.Describe(ex), MessageBoxImage.Error);
         }
     }
@@ -492,7 +492,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // Signs page 0 at a fixed rectangle given in PDF coordinates, with the detailed visible
         // appearance.
         Editor.SignWithCertificate(job, 0,
-            new ObreVia.Engine.PdfRect(330, 690, 220, 60));
+            new PdfRect(330, 690, 220, 60));
         // The continuation of SigningFinished may run on a pool thread, so the sidebar work is
         // posted back to this window's dispatcher before any control is touched.
         Editor.SigningFinished.ContinueWith(_ => Dispatcher.BeginInvoke(() =>
@@ -523,13 +523,13 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // notice, so a timed notice runs out its own time.
         if (Editor.IsSigning)
             ShowNotice(string.Format(CultureInfo.CurrentCulture,
-                    ObreVia.Resources.Strings.CertificateSign_Signing, Editor.SigningAs),
+                    Strings.CertificateSign_Signing, Editor.SigningAs),
                 "\uE8D7", "AccentFillColorDefaultBrush", stays: true);
         else if (Editor.IsEditingText)
-            ShowNotice(ObreVia.Resources.Strings.EditText_Changing,
+            ShowNotice(Strings.EditText_Changing,
                 "\uE70F", "AccentFillColorDefaultBrush", stays: true);
         else if (Editor.CertificatePlacement != null)
-            ShowNotice(ObreVia.Resources.Strings.CertificateSign_PlaceHint,
+            ShowNotice(Strings.CertificateSign_PlaceHint,
                 "\uEB95", "AccentFillColorDefaultBrush", stays: true);
         else if (_stateNotice)
             HideNotice();
@@ -588,7 +588,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         {
             SignatureBarProgress.Visibility = Visibility.Visible;
             SignatureBarGlyph.Visibility = Visibility.Collapsed;
-            SignatureBarTitle.Text = ObreVia.Resources.Strings.Signatures_Checking;
+            SignatureBarTitle.Text = Strings.Signatures_Checking;
             SignatureBarDetail.Text = "";
             SignatureBar.SetResourceReference(Border.BackgroundProperty, "SolidBackgroundFillColorSecondaryBrush");
             return;
@@ -607,7 +607,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // With several signatures, the title names the worst and counts the rest. Three signatures
         // show the worst one's title with 2 more.
         SignatureBarTitle.Text = statuses.Count > 1
-            ? string.Format(ObreVia.Resources.Strings.Status_AndMore, worst.Title, statuses.Count - 1)
+            ? string.Format(Strings.Status_AndMore, worst.Title, statuses.Count - 1)
             : worst.Title;
         // Two spaces separate the plain detail run from the bold title run. Because the text is
         // trimmed with an ellipsis, the tooltip carries the full detail.
@@ -672,17 +672,17 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             return new ToolbarCommand?[] { null };
         if (ReferenceEquals(element, ZoomOutButton))
         {
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.View_ZoomOut, "\uE71F", "Ctrl+Minus",
+            return new ToolbarCommand?[] { new(Strings.View_ZoomOut, "\uE71F", "Ctrl+Minus",
                 _canvas.ZoomOut, ZoomOutButton.IsEnabled) };
         }
 
         // The zoom box becomes a submenu filled with the same fit and step choices the box offers.
         if (ReferenceEquals(element, ZoomBox))
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.Toolbar_Zoom, "\uE71E",
+            return new ToolbarCommand?[] { new(Strings.Toolbar_Zoom, "\uE71E",
                 IsEnabled: ZoomBox.IsEnabled, Fill: FillZoomMenu) };
         if (ReferenceEquals(element, ZoomInButton))
         {
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.View_ZoomIn, "\uE8A3", "Ctrl+Plus",
+            return new ToolbarCommand?[] { new(Strings.View_ZoomIn, "\uE8A3", "Ctrl+Plus",
                 _canvas.ZoomIn, ZoomInButton.IsEnabled) };
         }
 
@@ -690,13 +690,13 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         {
             // Rotate left shares the rotate-right glyph and is marked Mirrored, matching the
             // ScaleX -1 flip on the toolbar button.
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.Pages_RotateLeft, "\uE7AD", "Ctrl+L",
+            return new ToolbarCommand?[] { new(Strings.Pages_RotateLeft, "\uE7AD", "Ctrl+L",
                 () => Editor.Rotate(Editor.TargetPages, -1), RotateLeftButton.IsEnabled, Mirrored: true) };
         }
 
         if (ReferenceEquals(element, RotateRightButton))
         {
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.Pages_RotateRight, "\uE7AD", "Ctrl+R",
+            return new ToolbarCommand?[] { new(Strings.Pages_RotateRight, "\uE7AD", "Ctrl+R",
                 () => Editor.Rotate(Editor.TargetPages, 1), RotateRightButton.IsEnabled) };
         }
 
@@ -720,13 +720,13 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             return new ToolbarCommand?[] { ToolCommand(Tool.Redact, element) };
         if (ReferenceEquals(element, SignButton))
         {
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.Sign_Menu, "\uEC87",
+            return new ToolbarCommand?[] { new(Strings.Sign_Menu, "\uEC87",
                 IsEnabled: SignButton.IsEnabled, Fill: FillSignMenu) };
         }
 
         if (ReferenceEquals(element, PrintButton))
         {
-            return new ToolbarCommand?[] { new(ObreVia.Resources.Strings.File_Print, "\uE749", "Ctrl+P",
+            return new ToolbarCommand?[] { new(Strings.File_Print, "\uE749", "Ctrl+P",
                 Print, PrintButton.IsEnabled) };
         }
 
@@ -755,8 +755,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             items.Add(item);
         }
 
-        Zoom(ObreVia.Resources.Strings.Zoom_FitWidth, "Ctrl+2", false, _canvas.FitWidth);
-        Zoom(ObreVia.Resources.Strings.Zoom_FitPage, "Ctrl+0", false, _canvas.FitPage);
+        Zoom(Strings.Zoom_FitWidth, "Ctrl+2", false, _canvas.FitWidth);
+        Zoom(Strings.Zoom_FitPage, "Ctrl+0", false, _canvas.FitPage);
         items.Add(new Separator());
         // A step is checked when the current zoom is within 0.005 of it. For example, 0.752 checks
         // 75%, while a fitted zoom of 0.81 checks nothing.
@@ -792,7 +792,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             // The in-use state is also given as an item status, so a screen reader announces it
             // alongside the check mark.
             if (active)
-                AutomationProperties.SetItemStatus(item, ObreVia.Resources.Strings.Toolbar_InUse);
+                AutomationProperties.SetItemStatus(item, Strings.Toolbar_InUse);
             // An entry with Fill becomes a submenu and gets no Click handler; otherwise Run, if
             // any, is attached to Click.
             if (command.Fill is { } fill)
@@ -817,12 +817,12 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             // The flip is about the glyph's centre, so the mirrored icon stays in place instead of
             // moving left by its own width.
             icon.RenderTransformOrigin = new Point(0.5, 0.5);
-            icon.RenderTransform = new System.Windows.Media.ScaleTransform(-1, 1);
+            icon.RenderTransform = new ScaleTransform(-1, 1);
         }
 
         if (!inUse)
             return icon;
-        icon.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "AccentFillColorDefaultBrush");
+        icon.SetResourceReference(TextBlock.ForegroundProperty, "AccentFillColorDefaultBrush");
         // The accent bar is 10 by 3 with rounded ends. Its negative bottom margin pushes it just
         // below the glyph, like the mark under an active toolbar tool.
         var line = new Border
@@ -858,7 +858,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         NoteTool.ToolTip = Tools.Title(Tool.Note);
         // Text editing takes its tooltip from a toolbar string rather than from the tool title the
         // other tools use.
-        EditTextTool.ToolTip = ObreVia.Resources.Strings.Toolbar_EditText;
+        EditTextTool.ToolTip = Strings.Toolbar_EditText;
         SignButton.Click += (_, _) =>
         {
             // The sign menu is rebuilt on every press, so newly saved or removed signatures appear
@@ -980,12 +980,12 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         return menu;
     }
 
-    private static System.Windows.Controls.TextBlock MenuIcon(string glyph)
+    private static TextBlock MenuIcon(string glyph)
     {
-        var icon = new System.Windows.Controls.TextBlock { Text = glyph, FontSize = 14 };
+        var icon = new TextBlock { Text = glyph, FontSize = 14 };
         // The font is bound by resource key, so the glyph uses whatever IconFont the theme
         // provides.
-        icon.SetResourceReference(System.Windows.Controls.TextBlock.FontFamilyProperty, "IconFont");
+        icon.SetResourceReference(TextBlock.FontFamilyProperty, "IconFont");
         return icon;
     }
 
@@ -995,9 +995,9 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
     /// </summary>
     private static readonly (string Label, double Width)[] Widths =
     {
-        (ObreVia.Resources.Strings.Options_Thin, ToolStyles.LineWidths[0]),
-        (ObreVia.Resources.Strings.Options_Medium, ToolStyles.LineWidths[1]),
-        (ObreVia.Resources.Strings.Options_Thick, ToolStyles.LineWidths[2])
+        (Strings.Options_Thin, ToolStyles.LineWidths[0]),
+        (Strings.Options_Medium, ToolStyles.LineWidths[1]),
+        (Strings.Options_Thick, ToolStyles.LineWidths[2])
     };
 
     private static readonly int[] FontSizes = ToolStyles.FontSizes;
@@ -1012,7 +1012,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
     /// Holds exactly the entries HelpMenuOpened last added, so the next opening can remove them and
     /// leave the XAML entries untouched.
     /// </summary>
-    private readonly List<System.Windows.Controls.Control> _helpExtras = new();
+    private readonly List<Control> _helpExtras = new();
 
     /// <summary>
     /// These tool controls are enabled and disabled together, according to whether the document is
@@ -1073,8 +1073,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
                 // The hint tells how to edit further: double-click for editable text or for a
                 // note, and nothing for any other annotation.
                 OptionsHint.Text = annotation.Markup?.Type == Markup.Kind.Text
-                    ? ObreVia.Resources.Strings.Options_DoubleClickText
-                    : annotation.IsNote ? ObreVia.Resources.Strings.Options_DoubleClickNote : "";
+                    ? Strings.Options_DoubleClickText
+                    : annotation.IsNote ? Strings.Options_DoubleClickNote : "";
                 OptionsDelete.Visibility = Visibility.Visible;
                 // A locked annotation still shows the Delete button, but it is disabled.
                 OptionsDelete.IsEnabled = !annotation.IsLocked;
@@ -1146,8 +1146,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             {
                 Width = 16,
                 Height = 16,
-                Fill = new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)red, (byte)green, (byte)blue)),
-                Stroke = new SolidColorBrush(System.Windows.Media.Color.FromArgb(46, 128, 128, 128)),
+                Fill = new SolidColorBrush(Color.FromRgb((byte)red, (byte)green, (byte)blue)),
+                Stroke = new SolidColorBrush(Color.FromArgb(46, 128, 128, 128)),
                 StrokeThickness = 1
             });
             // The swatch is not focusable, so clicking it leaves keyboard focus where it was.
@@ -1156,7 +1156,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
                 Content = grid,
                 Padding = new Thickness(0),
                 Margin = new Thickness(1, 0, 1, 0),
-                Background = System.Windows.Media.Brushes.Transparent,
+                Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 Focusable = false,
                 ToolTip = Tools.ColorName(color)
@@ -1236,20 +1236,20 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             items.Add(new Separator());
         }
 
-        Section(Signature.Kind.Signature, ObreVia.Resources.Strings.Sign_Signatures);
-        Section(Signature.Kind.Initials, ObreVia.Resources.Strings.Sign_Initials);
+        Section(Signature.Kind.Signature, Strings.Sign_Signatures);
+        Section(Signature.Kind.Initials, Strings.Sign_Initials);
         // New signature and new initials are always listed and enabled on a ready document,
         // whether or not any are saved.
-        var newSignature = new MenuItem { Header = ObreVia.Resources.Strings.Sign_NewSignature, IsEnabled = ready };
+        var newSignature = new MenuItem { Header = Strings.Sign_NewSignature, IsEnabled = ready };
         newSignature.Click += (_, _) => create(Signature.Kind.Signature);
         items.Add(newSignature);
-        var newInitials = new MenuItem { Header = ObreVia.Resources.Strings.Sign_NewInitials, IsEnabled = ready };
+        var newInitials = new MenuItem { Header = Strings.Sign_NewInitials, IsEnabled = ready };
         newInitials.Click += (_, _) => create(Signature.Kind.Initials);
         items.Add(newInitials);
         items.Add(new Separator());
         var certificate = new MenuItem
         {
-            Header = ObreVia.Resources.Strings.Sign_WithCertificate,
+            Header = Strings.Sign_WithCertificate,
             Icon = MenuIcon("\uEB95"),
             IsEnabled = canSignWithCertificate
         };
@@ -1260,7 +1260,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // enabled even when the document is not ready.
         if (saved.Count > 0)
         {
-            var remove_ = new MenuItem { Header = ObreVia.Resources.Strings.Sign_Remove };
+            var remove_ = new MenuItem { Header = Strings.Sign_Remove };
             foreach (var signature in saved)
             {
                 var image = new Image { Source = signature.Thumbnail(110, 30), Width = 110, Height = 30 };
@@ -1268,7 +1268,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
                 // The picture names nothing for a reader, so say what it is and
                 // when it dates from.
                 AutomationProperties.SetName(item,
-                    $"{ObreVia.Resources.Strings.Sign_Remove} {signature.Created:d}");
+                    $"{Strings.Sign_Remove} {signature.Created:d}");
                 item.Click += (_, _) => remove(signature);
                 remove_.Items.Add(item);
             }
@@ -1280,7 +1280,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // The manage entry is optional, so callers that have no settings to open can leave it out.
         if (manage is not null)
         {
-            var open = new MenuItem { Header = ObreVia.Resources.Strings.Sign_Manage };
+            var open = new MenuItem { Header = Strings.Sign_Manage };
             open.Click += (_, _) => manage();
             items.Add(new Separator());
             items.Add(open);
@@ -1336,20 +1336,20 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             }
         }
         ToolsMenu.Items.Add(new Separator());
-        var signMenu = new MenuItem { Header = ObreVia.Resources.Strings.Sign_Menu, IsEnabled = ready };
+        var signMenu = new MenuItem { Header = Strings.Sign_Menu, IsEnabled = ready };
         // The sign submenu is filled now, when the Tools menu opens, with the same builder as the
         // toolbar's sign button.
         FillSignMenu(signMenu.Items);
         ToolsMenu.Items.Add(signMenu);
         ToolsMenu.Items.Add(new Separator());
         // Recognition is offered only when the editor allows it, as for the scan bar's button.
-        var recognize = new MenuItem { Header = ObreVia.Resources.Strings.Tools_RecognizeText, IsEnabled = Editor.CanRecognizeText };
+        var recognize = new MenuItem { Header = Strings.Tools_RecognizeText, IsEnabled = Editor.CanRecognizeText };
         recognize.Click += (_, _) => Editor.RecognizeText();
         ToolsMenu.Items.Add(recognize);
         ToolsMenu.Items.Add(new Separator());
         var highlightSelection = new MenuItem
         {
-            Header = ObreVia.Resources.Strings.Tools_HighlightSelection,
+            Header = Strings.Tools_HighlightSelection,
             InputGestureText = "Ctrl+Shift+H",
             IsEnabled = Editor.TextSelection != null
         };
@@ -1357,7 +1357,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         ToolsMenu.Items.Add(highlightSelection);
         var deleteAnnotation = new MenuItem
         {
-            Header = ObreVia.Resources.Strings.Tools_DeleteAnnotation,
+            Header = Strings.Tools_DeleteAnnotation,
             InputGestureText = "Delete",
             IsEnabled = Editor.SelectedAnnotation?.Annotation is { } annotation && !annotation.IsLocked
         };
@@ -1389,9 +1389,9 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // elements. The title bar reports its caption width so the top bar row can leave room for
         // it.
         InitializeComponent();
-        Foundation.WindowFit.Attach(this);
-        IconHost.Child = Foundation.AppIcons.TitleBarImage();
-        Foundation.TitleBar.Attach(this, Root, BarLead, width => TopBarRow.CaptionWidth = width);
+        WindowFit.Attach(this);
+        IconHost.Child = AppIcons.TitleBarImage();
+        TitleBar.Attach(this, Root, BarLead, width => TopBarRow.CaptionWidth = width);
         Editor = editor;
         FilePath = path;
         DisplayName = displayName;
@@ -1468,7 +1468,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             _renderer.Dispose();
             Editor.Dispose();
         };
-        Foundation.AppWindows.Track(this);
+        AppWindows.Track(this);
 
         // The first refresh draws the title, page box, lock state and search state before any
         // editor event has fired.
@@ -1501,7 +1501,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
     {
         // The title format depends on whether there are unsaved edits, and both formats take the
         // display name.
-        Title = string.Format(Editor.IsEdited ? ObreVia.Resources.Strings.App_WindowTitleEdited : ObreVia.Resources.Strings.App_WindowTitle, DisplayName);
+        Title = string.Format(Editor.IsEdited ? Strings.App_WindowTitleEdited : Strings.App_WindowTitle, DisplayName);
     }
 
     private void UpdatePageBox()
@@ -1511,7 +1511,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // no pages.
         if (!PageBox.IsKeyboardFocused)
             PageBox.Text = Editor.PageCount == 0 ? "" : (Editor.CurrentPage + 1).ToString(CultureInfo.CurrentCulture);
-        PageOf.Text = string.Format(ObreVia.Resources.Strings.Toolbar_PageOf, Editor.PageCount);
+        PageOf.Text = string.Format(Strings.Toolbar_PageOf, Editor.PageCount);
     }
 
     private void UpdateState()
@@ -1520,7 +1520,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // print and sidebar controls until it is unlocked.
         var locked = Editor.State == DocumentEditor.EditorState.Locked;
         PasswordPanel.Visibility = locked ? Visibility.Visible : Visibility.Collapsed;
-        PasswordPrompt.Text = string.Format(ObreVia.Resources.Strings.Password_Prompt, DisplayName);
+        PasswordPrompt.Text = string.Format(Strings.Password_Prompt, DisplayName);
         PasswordWrong.Visibility = Editor.WrongPassword ? Visibility.Visible : Visibility.Collapsed;
         PagesMenu.IsEnabled = !locked;
         foreach (UIElement element in new UIElement[] { PageBox, ZoomBox, SearchBox, RotateLeftButton, RotateRightButton, PrintButton, SidebarToggle })
@@ -1698,8 +1698,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
 
     private void SetUpZoomBox()
     {
-        ZoomBox.Items.Add(ObreVia.Resources.Strings.Zoom_FitWidth);
-        ZoomBox.Items.Add(ObreVia.Resources.Strings.Zoom_FitPage);
+        ZoomBox.Items.Add(Strings.Zoom_FitWidth);
+        ZoomBox.Items.Add(Strings.Zoom_FitPage);
         foreach (var step in ZoomSteps)
             ZoomBox.Items.Add(Percent(step));
         ZoomBox.SelectionChanged += (_, _) =>
@@ -1886,14 +1886,14 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // name without its extension and has the full path as tooltip.
         foreach (var path in RecentDocuments.Paths.Take(12))
         {
-            var item = new MenuItem { Header = System.IO.Path.GetFileNameWithoutExtension(path), ToolTip = path };
+            var item = new MenuItem { Header = Path.GetFileNameWithoutExtension(path), ToolTip = path };
             item.Click += (_, _) => DocumentOpener.Open(new[] { path });
             RecentMenu.Items.Add(item);
         }
         if (RecentMenu.Items.Count > 0)
             RecentMenu.Items.Add(new Separator());
         // Clear is always listed but disabled when there is nothing to clear.
-        var clear = new MenuItem { Header = ObreVia.Resources.Strings.File_ClearRecent, IsEnabled = RecentDocuments.Paths.Count > 0 };
+        var clear = new MenuItem { Header = Strings.File_ClearRecent, IsEnabled = RecentDocuments.Paths.Count > 0 };
         clear.Click += (_, _) => RecentDocuments.Clear();
         RecentMenu.Items.Add(clear);
     }
@@ -1903,9 +1903,9 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         if (!OpenedItself(sender, e)) return;
         // Undo and Redo name the action when the editor supplies a name, and fall back to the
         // plain word otherwise.
-        UndoItem.Header = Editor.UndoName is { } undo ? string.Format(ObreVia.Resources.Strings.Edit_UndoAction, undo) : ObreVia.Resources.Strings.Edit_Undo;
+        UndoItem.Header = Editor.UndoName is { } undo ? string.Format(Strings.Edit_UndoAction, undo) : Strings.Edit_Undo;
         UndoItem.IsEnabled = Editor.CanUndo;
-        RedoItem.Header = Editor.RedoName is { } redo ? string.Format(ObreVia.Resources.Strings.Edit_RedoAction, redo) : ObreVia.Resources.Strings.Edit_Redo;
+        RedoItem.Header = Editor.RedoName is { } redo ? string.Format(Strings.Edit_RedoAction, redo) : Strings.Edit_Redo;
         RedoItem.IsEnabled = Editor.CanRedo;
         CopyItem.IsEnabled = Editor.TextSelection != null;
         // Find next and previous depend on hits from the last search, like the toolbar's arrows.
@@ -1948,17 +1948,17 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
 
         // The actions read editor.TargetPages again when clicked, rather than using the snapshot
         // taken when the menu opened.
-        Command(ObreVia.Resources.Strings.Pages_RotateLeft, "Ctrl+L", ready, () => editor.Rotate(editor.TargetPages, -1));
-        Command(ObreVia.Resources.Strings.Pages_RotateRight, "Ctrl+R", ready, () => editor.Rotate(editor.TargetPages, 1));
+        Command(Strings.Pages_RotateLeft, "Ctrl+L", ready, () => editor.Rotate(editor.TargetPages, -1));
+        Command(Strings.Pages_RotateRight, "Ctrl+R", ready, () => editor.Rotate(editor.TargetPages, 1));
         items.Add(new Separator());
-        Command(ObreVia.Resources.Strings.Pages_InsertBlank, null, ready, () => editor.InsertBlankPage(after));
-        Command(ObreVia.Resources.Strings.Pages_InsertFromFile, null, ready, () => insertFromFile(after));
-        Command(ObreVia.Resources.Strings.Pages_Duplicate, null, ready, () => editor.Duplicate(editor.TargetPages));
-        Command(ObreVia.Resources.Strings.Pages_Extract, null, ready, () => extractPages(editor.TargetPages));
+        Command(Strings.Pages_InsertBlank, null, ready, () => editor.InsertBlankPage(after));
+        Command(Strings.Pages_InsertFromFile, null, ready, () => insertFromFile(after));
+        Command(Strings.Pages_Duplicate, null, ready, () => editor.Duplicate(editor.TargetPages));
+        Command(Strings.Pages_Extract, null, ready, () => extractPages(editor.TargetPages));
         items.Add(new Separator());
         // Delete is disabled when the targets cover every page, so a document always keeps at
         // least one page. With 4 pages all targeted, it is greyed out.
-        Command(ObreVia.Resources.Strings.Pages_Delete, "Delete", ready && target.Length < editor.PageCount, () => editor.Delete(editor.TargetPages));
+        Command(Strings.Pages_Delete, "Delete", ready && target.Length < editor.PageCount, () => editor.Delete(editor.TargetPages));
     }
 
     private ContextMenu PageContextMenu()
@@ -2023,24 +2023,24 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
 
     /// <summary>The Help menu's extra entries: the update check, the review
     /// (disabled and reworded once sent), a feature idea and any reminders.</summary>
-    internal static List<System.Windows.Controls.Control> HelpExtras(bool reviewSent,
+    internal static List<Control> HelpExtras(bool reviewSent,
         Action checkForUpdates, Action showReview, Action suggestFeature,
         IEnumerable<(string Header, Action Open)> reminders)
     {
         // The update check, review and idea entries are always present. The review entry is
         // disabled, with a different wording, once a review was sent.
-        var items = new List<System.Windows.Controls.Control>();
-        var check = new MenuItem { Header = ObreVia.Resources.Strings.Update_CheckForUpdates };
+        var items = new List<Control>();
+        var check = new MenuItem { Header = Strings.Update_CheckForUpdates };
         check.Click += (_, _) => checkForUpdates();
         items.Add(check);
         var review = new MenuItem
         {
-            Header = reviewSent ? ObreVia.Resources.Strings.Review_Sent : ObreVia.Resources.Strings.Review_Write,
+            Header = reviewSent ? Strings.Review_Sent : Strings.Review_Write,
             IsEnabled = !reviewSent
         };
         review.Click += (_, _) => showReview();
         items.Add(review);
-        var idea = new MenuItem { Header = ObreVia.Resources.Strings.Idea_Suggest };
+        var idea = new MenuItem { Header = Strings.Idea_Suggest };
         idea.Click += (_, _) => suggestFeature();
         items.Add(idea);
         var any = false;
@@ -2074,15 +2074,15 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
     {
         // Only answer 0, the confirm button, flattens. Index 1 is the cancel answer, so Escape
         // also leaves the document unchanged.
-        if (MessageDialog.Ask(this, ObreVia.Resources.Strings.Flatten_Title, ObreVia.Resources.Strings.Flatten_Detail,
-            new[] { ObreVia.Resources.Strings.Flatten_Confirm, ObreVia.Resources.Strings.Common_Cancel }, defaultButton: 0, cancel: 1,
+        if (MessageDialog.Ask(this, Strings.Flatten_Title, Strings.Flatten_Detail,
+            new[] { Strings.Flatten_Confirm, Strings.Common_Cancel }, defaultButton: 0, cancel: 1,
             image: MessageBoxImage.Question) == 0)
             Editor.Flatten();
     }
 
     private void InsertFromFile(int index)
     {
-        var files = DocumentOpener.AskForFiles(this, ObreVia.Resources.Strings.Dialog_InsertTitle, true, true);
+        var files = DocumentOpener.AskForFiles(this, Strings.Dialog_InsertTitle, true, true);
         // A cancelled file dialog returns null, and nothing is inserted.
         if (files != null)
             InsertFiles(files, index);
@@ -2107,8 +2107,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // Page numbers in the name are 1-based. One page at index 2 gives 3; several pages use the
         // first and last entries of the array as given, so indexes 1, 4 and 7 give 2 and 8.
         var name = pages.Length == 1
-            ? string.Format(ObreVia.Resources.Strings.Name_ExtractedPage, System.IO.Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1)
-            : string.Format(ObreVia.Resources.Strings.Name_ExtractedPages, System.IO.Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1, pages[^1] + 1);
+            ? string.Format(Strings.Name_ExtractedPage, Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1)
+            : string.Format(Strings.Name_ExtractedPages, Path.GetFileNameWithoutExtension(DisplayName), pages[0] + 1, pages[^1] + 1);
         // The extracted pages open as a new, unsaved document.
         DocumentOpener.OpenNew(extracted, name, true);
     }
@@ -2138,12 +2138,12 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
     {
         var dialog = new SaveFileDialog
         {
-            Filter = ObreVia.Resources.Strings.Dialog_PdfFilter + "|*.pdf",
+            Filter = Strings.Dialog_PdfFilter + "|*.pdf",
             DefaultExt = ".pdf",
             AddExtension = true,
-            FileName = System.IO.Path.GetFileNameWithoutExtension(DisplayName) + ".pdf",
+            FileName = Path.GetFileNameWithoutExtension(DisplayName) + ".pdf",
             InitialDirectory = FilePath != null
-                ? System.IO.Path.GetDirectoryName(FilePath)
+                ? Path.GetDirectoryName(FilePath)
                 : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             OverwritePrompt = true
         };
@@ -2152,7 +2152,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         if (dialog.ShowDialog(this) != true || !WriteTo(dialog.FileName))
             return false;
         FilePath = dialog.FileName;
-        DisplayName = System.IO.Path.GetFileName(dialog.FileName);
+        DisplayName = Path.GetFileName(dialog.FileName);
         UpdateTitle();
         // UpdateState refreshes the password prompt, which shows the display name that has just
         // changed.
@@ -2166,8 +2166,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // The temporary file sits beside the target, so the final replace or move stays on the
         // same volume. Its name is the target's name with a dot in front and eight random hex
         // characters plus .tmp at the end.
-        var temp = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path) ?? ".",
-            "." + System.IO.Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
+        var temp = Path.Combine(Path.GetDirectoryName(path) ?? ".",
+            "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
         try
         {
             var bytes = Editor.FileData(true);
@@ -2194,7 +2194,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
             // On any failure the temporary file is removed if possible. The error names the target
             // file, and false tells callers such as MayClose that nothing was saved.
             try { File.Delete(temp); } catch { /* best effort */ }
-            MessageDialog.Show(this, string.Format(ObreVia.Resources.Strings.Error_CouldNotSave, System.IO.Path.GetFileName(path)), ErrorText.Describe(ex), MessageBoxImage.Error);
+            MessageDialog.Show(this, string.Format(Strings.Error_CouldNotSave, Path.GetFileName(path)), ErrorText.Describe(ex), MessageBoxImage.Error);
             return false;
         }
     }
@@ -2220,7 +2220,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         WindowClosing.CloseSafely(this);
     }
 
-    private void AskBeforeClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void AskBeforeClosing(object? sender, CancelEventArgs e)
     {
         if (_closeWithoutAsking)
             return;
@@ -2241,8 +2241,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         editor.CommitFormInput();
         if (!editor.IsEdited)
             return true;
-        var answer = MessageDialog.Ask(owner, string.Format(ObreVia.Resources.Strings.Close_SaveChanges, name),
-            buttons: new[] { ObreVia.Resources.Strings.Close_Save, ObreVia.Resources.Strings.Close_DontSave, ObreVia.Resources.Strings.Common_Cancel },
+        var answer = MessageDialog.Ask(owner, string.Format(Strings.Close_SaveChanges, name),
+            buttons: new[] { Strings.Close_Save, Strings.Close_DontSave, Strings.Common_Cancel },
             defaultButton: 0, cancel: 2, image: MessageBoxImage.Question);
         // Answer 1 (Don't Save) closes, and answer 0 closes only if saving succeeded. Cancel, 2,
         // or a save whose dialog was dismissed keeps the document open.
