@@ -102,8 +102,8 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // object it starts one, otherwise it asks the running one to stop.
         ScanBarButton.Click += (_, _) =>
         {
-            if (Editor.Recognition is null) Editor.RecognizeText();else
-                Editor.CancelRecognition();
+            if (Editor.Recognition is null) Editor.RecognizeText();
+            else Editor.CancelRecognition();
         };
         // Recognition reports its progress as editor property changes, so the bar is redrawn from
         // those events instead of being polled.
@@ -1260,7 +1260,7 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
         // enabled even when the document is not ready.
         if (saved.Count > 0)
         {
-            var remove_ = new MenuItem { Header = Strings.Sign_Remove };
+            var removeMenu = new MenuItem { Header = Strings.Sign_Remove };
             foreach (var signature in saved)
             {
                 var image = new Image { Source = signature.Thumbnail(110, 30), Width = 110, Height = 30 };
@@ -1270,11 +1270,11 @@ public partial class DocumentWindow : Window, ObreVia.Direct.IUpdateDocument
                 AutomationProperties.SetName(item,
                     $"{Strings.Sign_Remove} {signature.Created:d}");
                 item.Click += (_, _) => remove(signature);
-                remove_.Items.Add(item);
+                removeMenu.Items.Add(item);
             }
 
             items.Add(new Separator());
-            items.Add(remove_);
+            items.Add(removeMenu);
         }
 
         // The manage entry is optional, so callers that have no settings to open can leave it out.
