@@ -111,13 +111,13 @@ public sealed class ToolbarPanel : Panel
         // The maximum never falls below the minimum.
         searchMax = Math.Max(searchMin, searchMax);
         double all = commands.Sum(command => command.Width);
-        double commandRoom = fixedWidth + all + searchMax + endWidth;
+        double fullWidth = fixedWidth + all + searchMax + endWidth;
         // Step one, everything at full size. With fixed 40, commands 100+100+8+100, search 120 to
         // 200 and end 60, the row needs 608. An unbounded or NaN width always lands here and
         // reports 608 as the width; the 0.01 slack keeps rounding in the summed doubles from
         // turning an exact fit into a miss.
-        if (double.IsInfinity(width) || double.IsNaN(width) || commandRoom <= width + 0.01)
-            return new Layout(searchMax, commands.Count, false, commandRoom);
+        if (double.IsInfinity(width) || double.IsNaN(width) || fullWidth <= width + 0.01)
+            return new Layout(searchMax, commands.Count, false, fullWidth);
 
         // Step two, only the search box shrinks: with the same parts at width 540, room is 440,
         // the commands take 308 and search gets 132, which stays below its maximum because step
@@ -130,12 +130,12 @@ public sealed class ToolbarPanel : Panel
         // when even that leaves no room. At width 500, room 400 gives search 120 and 250 for
         // commands; 100, 100 and the separator fit (208), the last 100 does not.
         double searchWidth = Math.Max(0, Math.Min(searchMin, room - moreWidth));
-        double commandRoom2 = room - searchWidth - moreWidth;
+        double commandRoom = room - searchWidth - moreWidth;
         int fitting = 0;
         double cut = 0;
         // Greedy from the left, stopping at the first command that misses, so the kept commands
         // are always a prefix and Overflow keeps the original order.
-        while (fitting < commands.Count && cut + commands[fitting].Width <= commandRoom2 + 0.01)
+        while (fitting < commands.Count && cut + commands[fitting].Width <= commandRoom + 0.01)
             cut += commands[fitting++].Width;
         // A separator left at the end would sit alone beside the marker; in the example, fitting
         // drops from 3 to 2.
