@@ -319,11 +319,11 @@ public sealed partial class ReduceWindow : Window
             unit++;
         }
         // Below 10 shows up to two decimals, below 100 shows one, and larger sizes show none.
-        var text = size < 10 ? "0.##" : size < 100 ? "0.#" : "0";
+        var format = size < 10 ? "0.##" : size < 100 ? "0.#" : "0";
         // A non-zero size never prints as zero: 5 bytes shows as 0.01 KB.
         if (bytes > 0 && size < 0.01) size = 0.01;
         // The culture picks the decimal mark, and a non-breaking space keeps the number and its
         // unit on one line.
-        return size.ToString(text, culture) + "\u00A0" + units[unit];
+        return size.ToString(format, culture) + "\u00A0" + units[unit];
     }
 }
