@@ -23,10 +23,10 @@ using MessageBox = ObreVia.Foundation.MessageDialog;
 
 namespace ObreVia.Compare;
 
-/// <summary>Компарация двух PDF.</summary>
+/// <summary>Comparison of two PDFs.</summary>
 public partial class CompareWindow : System.Windows.Window
 {
-    /// <summary>Какой выбранный документ показывается в одной области.</summary>
+    /// <summary>Which chosen document one pane shows.</summary>
     internal sealed record ChosenDocument(string Name, string? Path, PdfDocument Document);
 
     /// <summary>
@@ -75,7 +75,7 @@ public partial class CompareWindow : System.Windows.Window
     /// </summary>
     private bool _syncing;
 
-    /// <summary>Показать пустой режим сравнения или сразу заданные файлы.</summary>
+    /// <summary>Shows an empty comparison or the given files at once.</summary>
     public static CompareWindow Open(string? first = null, string? second = null)
     {
         CompareWindow window = new();
@@ -152,31 +152,31 @@ public partial class CompareWindow : System.Windows.Window
         UpdateState();
     }
 
-    /// <summary>Выбранный оригинал.</summary>
+    /// <summary>The chosen original.</summary>
     internal ChosenDocument? LeftDocument => _left;
 
-    /// <summary>Выбранная новая версия.</summary>
+    /// <summary>The chosen revised version.</summary>
     internal ChosenDocument? RightDocument => _right;
 
-    /// <summary>Результат последней компарации.</summary>
+    /// <summary>The result of the last comparison.</summary>
     internal Comparison? Result => _comparison;
 
-    /// <summary>Список изменений в том порядке, который показывает статус.</summary>
+    /// <summary>The changes in the order the status shows them.</summary>
     internal IReadOnlyList<ChangeItem> Items => _items;
 
-    /// <summary>Левая область сравнения для проверки окна в тестах.</summary>
+    /// <summary>The left comparison pane, for checking the window in tests.</summary>
     internal ComparePane LeftPane => _leftPane;
 
-    /// <summary>Правая область сравнения для проверки окна в тестах.</summary>
+    /// <summary>The right comparison pane, for checking the window in tests.</summary>
     internal ComparePane RightPane => _rightPane;
 
-    /// <summary>Есть ли выполняющиеся работы компарации или экспорта.</summary>
+    /// <summary>Whether comparison or export work is running.</summary>
     internal bool IsWorking => _work != null;
 
-    /// <summary>Ждать завершения всех фоновых работ.</summary>
+    /// <summary>Waits until all background work has finished.</summary>
     internal System.Threading.Tasks.Task WhenIdle() => System.Threading.Tasks.Task.WhenAll(_running.ToArray());
 
-    /// <summary>Вести новую версию за оригиналом по согласованным местам.</summary>
+    /// <summary>Makes the revised version follow the original at matching places.</summary>
     public bool ScrollTogether
     {
         // The toolbar toggle holds the state; the menu item is only kept in step by the setter.
@@ -194,7 +194,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void ChooseRightClicked(object sender, System.Windows.RoutedEventArgs e) => Choose(CompareSide.Revised);
 
-    /// <summary>Показать диалог выбора PDF для одной стороны.</summary>
+    /// <summary>Shows the PDF open dialog for one side.</summary>
     internal void Choose(CompareSide side)
     {
         string? path;
@@ -231,8 +231,8 @@ public partial class CompareWindow : System.Windows.Window
     private static Func<string, string?>? t_saveFile;
 
     /// <summary>
-    /// Выбрать файл вместо диалога. Нужен тестам: они проверяют выбор без настоящего окна.
-    /// Обычная работа — null.
+    /// Chooses a file in place of the dialog. Tests need it: they check the choice without a real window.
+    /// In normal use it is null.
     /// </summary>
     internal static Func<CompareSide, string?>? ChooseFile
     {
@@ -241,9 +241,9 @@ public partial class CompareWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Выбрать имя файла отчета вместо диалога. Тестам нужен путь без настоящего окна;
-    /// обычная работа оставляет null.
-    /// Отдельно от файлового диалога оригинала и новой версии, которые выбирает ChooseFile.
+    /// Chooses the report file name in place of the dialog. Tests need a path without a real window;
+    /// normal use leaves it null.
+    /// Separate from the file dialog for the original and the revised version, which ChooseFile replaces.
     /// </summary>
     internal static Func<string, string?>? SaveFile
     {
@@ -251,7 +251,7 @@ public partial class CompareWindow : System.Windows.Window
         set => t_saveFile = value;
     }
 
-    /// <summary>Открыть выбранный PDF в указанной стороне сравнения.</summary>
+    /// <summary>Opens the chosen PDF on the given side of the comparison.</summary>
     internal bool Load(CompareSide side, string path)
     {
         // The full path is kept so the name tooltip and later dialogs use an absolute location.
@@ -296,7 +296,7 @@ public partial class CompareWindow : System.Windows.Window
         return true;
     }
 
-    /// <summary>Поставить уже открытый документ в сторону сравнения.</summary>
+    /// <summary>Puts an already open document on a side of the comparison.</summary>
     internal void Use(CompareSide side, ChosenDocument loaded)
     {
         ChosenDocument? previous = side == CompareSide.Original ? _left : _right;
@@ -318,7 +318,7 @@ public partial class CompareWindow : System.Windows.Window
         if (_left != null && _right != null) _ = CompareAsync();
     }
 
-    /// <summary>Уничтожить документ только после завершения фоновых работ.</summary>
+    /// <summary>Disposes a document only after the background work has finished.</summary>
     private async void Retire(PdfDocument document)
     {
         // Failures of the awaited tasks are ignored here because the job that ran each task
@@ -338,7 +338,7 @@ public partial class CompareWindow : System.Windows.Window
         List<string> paths = all.Where(File.Exists).Where(ImportSource.IsPdf).ToList();
         if (paths.Count >= 2)
         {
-            // Два брошенных файла становятся оригиналом и новой версией.
+            // Two dropped files become the original and the revised version.
             Load(CompareSide.Original, paths[0]);
             Load(CompareSide.Revised, paths[1]);
             return;
@@ -362,10 +362,10 @@ public partial class CompareWindow : System.Windows.Window
 
     private void CancelClicked(object sender, System.Windows.RoutedEventArgs e) => StopWork();
 
-    /// <summary>Отменить выполняющуюся компарацию; для тестов.</summary>
+    /// <summary>Cancels the running comparison; for tests.</summary>
     internal void Cancel() => StopWork();
 
-    /// <summary>Сравнить выбранные PDF; для тестов.</summary>
+    /// <summary>Compares the chosen PDFs; for tests.</summary>
     internal async System.Threading.Tasks.Task CompareAsync()
     {
         // Snapshots both sides so the background work keeps one consistent pair even if a side is
@@ -423,7 +423,7 @@ public partial class CompareWindow : System.Windows.Window
         }
     }
 
-    /// <summary>Остановить и забыть работу, которая еще идет. Старый результат больше не нужен.</summary>
+    /// <summary>Stops and forgets work that is still running. Its old result is no longer needed.</summary>
     private void StopWork()
     {
         // _work is cleared before Cancel, so code that runs on cancellation already sees no
@@ -437,7 +437,7 @@ public partial class CompareWindow : System.Windows.Window
         UpdateState();
     }
 
-    /// <summary>Показать готовый разбор: раскладку, список изменений и отметки в обеих областях.</summary>
+    /// <summary>Shows a finished result: the layout, the change list and the marks in both panes.</summary>
     private void ShowResult(Comparison comparison)
     {
         // Must be set before ShowLayout so the layout uses the comparison's aligned rows instead
@@ -453,7 +453,7 @@ public partial class CompareWindow : System.Windows.Window
         UpdateState();
     }
 
-    /// <summary>Построить общую раскладку по страницам обеих версий.</summary>
+    /// <summary>Builds the shared layout from the pages of both versions.</summary>
     private void ShowLayout()
     {
         // A side without a document contributes no pages.
@@ -471,7 +471,7 @@ public partial class CompareWindow : System.Windows.Window
         if (_fitWidth) FitWidth();
     }
 
-    /// <summary>Привести кнопки и меню в соответствие с текущим состоянием сравнения.</summary>
+    /// <summary>Brings the buttons and menus in line with the current comparison state.</summary>
     private void UpdateState()
     {
         bool working = _work != null;
@@ -512,7 +512,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void NextClicked(object sender, System.Windows.RoutedEventArgs e) => Step(1);
 
-    /// <summary>Перейти на предыдущее или следующее изменение.</summary>
+    /// <summary>Goes to the previous or the next change.</summary>
     internal void Step(int direction)
     {
         if (_items.Count == 0) return;
@@ -526,7 +526,7 @@ public partial class CompareWindow : System.Windows.Window
         ChangesList.ScrollIntoView(_items[index]);
     }
 
-    /// <summary>Выбранное в списке изменение подсветить в обех областях и показать в центре.</summary>
+    /// <summary>Highlights the change chosen in the list in both panes and shows it in the centre.</summary>
     private void ChangeChosen()
     {
         // A cleared selection passes null to both panes, which removes the highlight without
@@ -537,7 +537,7 @@ public partial class CompareWindow : System.Windows.Window
         if (change != null) Reveal(change);
     }
 
-    /// <summary>Прокрутить обе области к изменению.</summary>
+    /// <summary>Scrolls both panes to the change.</summary>
     internal void Reveal(Change change)
     {
         // Either area may be null when that side has neither a placeable mark nor an anchor.
@@ -584,7 +584,7 @@ public partial class CompareWindow : System.Windows.Window
         return rects.Count > 0 ? rects.Aggregate((a, b) => a.Union(b)) : pane.LayoutRect(side.Anchor);
     }
 
-    /// <summary>Горизонтальное смещение области, при котором видно выбранное место.</summary>
+    /// <summary>The pane's horizontal offset at which the chosen place is visible.</summary>
     private double Across(ComparePane pane, PdfRect? area)
         => _layout.RevealAcross(pane.Side, area, Math.Max(1, pane.Viewport.Width / pane.Scale), pane.HorizontalOffset / pane.Scale) * pane.Scale;
 
@@ -596,7 +596,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void ScrollTogetherItemClicked(object sender, System.Windows.RoutedEventArgs e) => ScrollTogether = ScrollTogetherItem.IsChecked;
 
-    /// <summary>Оригинал ведет новую версию или наоборот в текущем режиме сравнения прокрутки.</summary>
+    /// <summary>The original leads the revised version, or the other way round, while scrolling together.</summary>
     private void PaneScrolled(ComparePane source)
     {
         // Ignored while the window itself is moving the panes and while the panes scroll
@@ -628,7 +628,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void FitWidthClicked(object sender, System.Windows.RoutedEventArgs e) => FitWidth();
 
-    /// <summary>По умолчанию включено, пока пользователь сам не выбрал другой масштаб.</summary>
+    /// <summary>On by default, until the user chooses another zoom.</summary>
     internal void FitWidth()
     {
         // Set even when the panes have no width yet, so the first Resized event applies the fit.
@@ -640,7 +640,7 @@ public partial class CompareWindow : System.Windows.Window
         Apply(zoom, null, null);
     }
 
-    /// <summary>Новый масштаб области, который вызван пользователем, отключает подгонку по ширине.</summary>
+    /// <summary>A new pane zoom asked for by the user turns fit-width off.</summary>
     private void SetZoom(double zoom, ComparePane? around = null, System.Windows.Point? at = null)
     {
         _fitWidth = false;
@@ -671,7 +671,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void WindowKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Alt+стрелки проходит через обработку клавиатуры системного меню — его там нет.
+        // Alt+arrow keys come through the system menu's key handling, so the key is not in e.Key.
         Key key = e.Key == Key.System ? e.SystemKey : e.Key;
         // Matches exact modifier sets, so Ctrl+Shift+W, for example, does nothing here.
         Action? action = (Keyboard.Modifiers, key) switch
@@ -696,7 +696,7 @@ public partial class CompareWindow : System.Windows.Window
 
     private void ExportClicked(object sender, System.Windows.RoutedEventArgs e) => _ = ExportAsync();
 
-    /// <summary>Сохранить PDF-отчет компаратора; для тестов.</summary>
+    /// <summary>Saves the comparison's PDF report; for tests.</summary>
     internal async System.Threading.Tasks.Task<bool> ExportAsync()
     {
         // Snapshot of the state the report is built from, so a side changed later does not affect
@@ -758,12 +758,12 @@ public partial class CompareWindow : System.Windows.Window
             if (ReferenceEquals(_work, work)) Progress.Value = value;
         });
         PdfSize paper = PaperSize.Standard;
-        // Отчет пишется рядом во временный файл и только готовый встает на место.
+        // The report is written to a temporary file beside the target and put in place only when complete.
         string temporary = Path.Combine(Path.GetDirectoryName(path) ?? ".", "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp");
         System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(() =>
         {
-            // Готовый документ пока только в памяти. Отмена до записи не оставляет файл,
-            // а запись идет во временный файл и только после проверки встает на место.
+            // The finished document is only in memory so far. A cancel before writing leaves no file,
+            // and writing goes to a temporary file that is put in place only after the check.
             byte[] document = ComparisonReport.Write(comparison, left.Document, right.Document, texts, DocumentEditor.Fonts, paper, latest, work.Token);
             work.Token.ThrowIfCancellationRequested();
             File.WriteAllBytes(temporary, document);
@@ -812,7 +812,7 @@ public partial class CompareWindow : System.Windows.Window
         }
     }
 
-    /// <summary>Имя файла из заголовка: пробелы с краев и символы, недопустимые в имени файла, убраны.</summary>
+    /// <summary>File name from a title: outer spaces and characters not allowed in file names removed.</summary>
     internal static string FileName(string title)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
@@ -836,7 +836,7 @@ public partial class CompareWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Название вида изменения; при visual замена называется измененной областью.
+    /// Name of a change kind; with visual a change is called a changed area.
     /// </summary>
     internal static string KindName(ChangeKind kind, bool visual)
         => visual && kind == ChangeKind.Changed ? Strings.Compare_ChangedArea : kind switch
