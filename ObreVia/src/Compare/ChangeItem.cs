@@ -27,7 +27,7 @@ public sealed class ChangeItem
         bool showLeft = change.Kind is ChangeKind.Removed or ChangeKind.Moved;
         var page = showLeft ? change.Left.Page : change.Right.Page;
         page ??= showLeft ? change.Right.Page : change.Left.Page;
-        Location = page is { } number1 ? PageName(number1) : "";
+        Location = page is { } index ? PageName(index) : "";
         OldText = change.Kind is ChangeKind.Removed or ChangeKind.Changed ? change.Left.Text : "";
         NewText = change.Kind switch
         {

@@ -350,9 +350,8 @@ public partial class CompareWindow : System.Windows.Window
             // list, it fills the original if empty and otherwise replaces the revised.
             System.Windows.Point point = e.GetPosition(LeftSide);
             bool left = point.X >= 0 && point.X <= LeftSide.ActualWidth;
-            bool right = false;
             System.Windows.Point rightPoint = e.GetPosition(RightSide);
-            right = rightPoint.X >= 0 && rightPoint.X <= RightSide.ActualWidth;
+            bool right = rightPoint.X >= 0 && rightPoint.X <= RightSide.ActualWidth;
             CompareSide side = left ? CompareSide.Original : right ? CompareSide.Revised : _left == null ? CompareSide.Original : CompareSide.Revised;
             Load(side, paths[0]);
         }
@@ -718,7 +717,7 @@ public partial class CompareWindow : System.Windows.Window
         {
             // The dialog defaults to the revised file's folder, or to Documents when that document
             // has no path.
-            Microsoft.Win32.SaveFileDialog dialog = new()
+            SaveFileDialog dialog = new()
             {
                 Filter = Strings.Dialog_PdfFilter + "|*.pdf",
                 DefaultExt = ".pdf",
