@@ -73,9 +73,9 @@ public sealed record ImagePage(byte[]? Jpeg, PixelBuffer? Pixels, PdfSize PageSi
     /// </summary>
     public static PdfSize PageSizeFor(int pixelWidth, int pixelHeight, double dpi) {
         double width = pixelWidth * 72 / (dpi >= 50 ? dpi : 72), height = pixelHeight * 72 / (dpi >= 50 ? dpi : 72);
-        var a4 = new PdfSize(842, 1191);
+        var a3 = new PdfSize(842, 1191);
         bool landscape = width > height;
-        if (landscape ? width > a4.Height || height > a4.Width : width > a4.Width || height > a4.Height) {
+        if (landscape ? width > a3.Height || height > a3.Width : width > a3.Width || height > a3.Height) {
             var page = PaperSize.Standard;
             var limit = landscape ? new PdfSize(page.Height, page.Width) : page;
             double scale = Math.Min(limit.Width / width, limit.Height / height);

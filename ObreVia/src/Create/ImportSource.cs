@@ -46,9 +46,9 @@ public sealed class ImportSource : IDisposable {
     /// </summary>
     public int Insert(PdfDocument document, int index) {
         if (_pdf != null) {
-            int before = _pdf.PageCount;
+            int count = _pdf.PageCount;
             document.ImportPages(_pdf, null, index);
-            return before;
+            return count;
         }
         document.InsertImagePage(index, _image!.PageSize, _image.Jpeg, _image.Pixels);
         return 1;
