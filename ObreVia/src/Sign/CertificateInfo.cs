@@ -71,7 +71,7 @@ public sealed record CertificateInfo
                      (keyUsage.KeyUsages & (X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature)) != 0;
 
         X509EnhancedKeyUsageExtension? eku = certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().FirstOrDefault();
-        bool documentUsage = eku is null || eku.EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>()
+        bool documentUsage = eku is null || eku.EnhancedKeyUsages.Cast<Oid>()
             .Any(oid => oid.Value is { } value && DocumentUsages.Contains(value));
 
         // The emailAddress attribute of the subject, or else the email name the platform

@@ -75,8 +75,8 @@ public partial class CertificateSignWindow : Window {
     private CertificateSignJob.Look Look => (CertificateSignJob.Look)Math.Max(LookBox.SelectedIndex, 0);
 
     private void UpdateLook() {
-        var parts = Look == CertificateSignJob.Look.SignatureAndDetails;
-        DrawingLabel.Visibility = DrawingRow.Visibility = parts ? Visibility.Visible : Visibility.Collapsed;
+        var withDrawing = Look == CertificateSignJob.Look.SignatureAndDetails;
+        DrawingLabel.Visibility = DrawingRow.Visibility = withDrawing ? Visibility.Visible : Visibility.Collapsed;
         var shown = Look != CertificateSignJob.Look.Invisible;
         DepartmentLabel.Visibility = DepartmentRow.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
         SignButton.Content = shown ? Strings.CertificateSign_Place : Strings.CertificateSign_Sign;

@@ -68,14 +68,14 @@ public static class SignatureAppearanceBuilder
 
         var inset = Math.Min(size.Width, size.Height) * 0.06;
         var sheet = new PdfRect(0, 0, size.Width, size.Height).Inset(inset, inset);
-        var pages = new List<VectorPath>();
+        var drawing = new List<VectorPath>();
         var textBox = sheet;
         if (job.Appearance == CertificateSignJob.Look.SignatureAndDetails
             && job.Drawing?.Art is { } art)
         {
-            var picture = sheet.Width * 0.48;
-            pages = art.Fitted(new PdfRect(sheet.MinX, sheet.MinY, picture - inset, sheet.Height));
-            textBox = new PdfRect(sheet.MinX + picture, sheet.MinY, sheet.Width - picture, sheet.Height);
+            var pictureWidth = sheet.Width * 0.48;
+            drawing = art.Fitted(new PdfRect(sheet.MinX, sheet.MinY, pictureWidth - inset, sheet.Height));
+            textBox = new PdfRect(sheet.MinX + pictureWidth, sheet.MinY, sheet.Width - pictureWidth, sheet.Height);
         }
 
         var widest = lines.Max(line => Width(line, 10));
@@ -90,12 +90,12 @@ public static class SignatureAppearanceBuilder
         var tint = job.Drawing?.Color ?? Palette.Ink;
         if (lines.All(TextStamp.FitsHelvetica))
         {
-            return new SignatureAppearance(size, pages, tint, placed, ink, Array.Empty<VectorPath>());
+            return new SignatureAppearance(size, drawing, tint, placed, ink, Array.Empty<VectorPath>());
         }
 
         var outlined = new List<VectorPath>();
         outlined.AddRange(placed.Select(Outline));
-        return new SignatureAppearance(size, pages, tint, Array.Empty<AppearanceLine>(), ink, outlined);
+        return new SignatureAppearance(size, drawing, tint, Array.Empty<AppearanceLine>(), ink, outlined);
     }
 
     /// <summary>The date with seconds and the zone as an offset, e.g.

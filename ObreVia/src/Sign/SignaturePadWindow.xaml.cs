@@ -248,7 +248,7 @@ public partial class SignaturePadWindow : Window
         var picture = ReadPicture(path);
         if (picture == null)
         {
-            MessageDialog.Show(this, Strings.Error_PictureNotRead, null, System.Windows.MessageBoxImage.Warning);
+            MessageDialog.Show(this, Strings.Error_PictureNotRead, null, MessageBoxImage.Warning);
             return;
         }
         // _original is replaced only after a successful read, so a failed read keeps the previous
@@ -281,7 +281,7 @@ public partial class SignaturePadWindow : Window
         // through Update.
         _picture = SignatureArt.Clean(_original, _ink);
         PictureImage.Source = _picture;
-        if (_picture == null) { MessageDialog.Show(this, Strings.SignaturePad_NoInkFound, null, System.Windows.MessageBoxImage.Warning); }
+        if (_picture == null) { MessageDialog.Show(this, Strings.SignaturePad_NoInkFound, null, MessageBoxImage.Warning); }
         Update();
     }
 

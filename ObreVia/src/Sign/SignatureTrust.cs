@@ -21,10 +21,10 @@ public sealed record SignatureTrust(
   /// <summary>Judges a signature by the certificate it was signed with and the time it carries.</summary>
   public static SignatureTrust Evaluate(SignatureInfo signature)
   {
-    bool time = signature.Timestamp.HasValue && signature.TimestampMatches &&
+    bool timestampTrusted = signature.Timestamp.HasValue && signature.TimestampMatches &&
       TrustsTimestampAuthority(signature.TimestampCertificates, at: signature.Timestamp);
-    var (signer, why) = EvaluateSigner(signature, time ? signature.Timestamp : null);
-    return new SignatureTrust(signer, why, time);
+    var (signerTrusted, why) = EvaluateSigner(signature, timestampTrusted ? signature.Timestamp : null);
+    return new SignatureTrust(signerTrusted, why, timestampTrusted);
   }
 
   /// <summary>
