@@ -63,10 +63,10 @@ public static class SignatureArt
         int k = y * stride + x * 4;
         double a = pixels[k + 3] / 255.0;
         double luminance = (0.299 * pixels[k + 2] + 0.587 * pixels[k + 1] + 0.114 * pixels[k]) / 255;
-        double darkness = a * luminance + (1 - a); // over white
+        double lightness = a * luminance + (1 - a); // over white
         // Lighter than 0.72 is paper or scanner noise. Full ink from 0.3 down, so a faint pencil
         // stroke is kept visible rather than half-erased.
-        byte alpha = (byte)(Math.Clamp((0.72 - darkness) / 0.42, 0, 1) * 255);
+        byte alpha = (byte)(Math.Clamp((0.72 - lightness) / 0.42, 0, 1) * 255);
         pixels[k] = (byte)b; pixels[k + 1] = (byte)g; pixels[k + 2] = (byte)r; pixels[k + 3] = alpha;
         if (alpha > 30) { left = Math.Min(left, x); right = Math.Max(right, x); top = Math.Min(top, y); bottom = Math.Max(bottom, y); }
       }
