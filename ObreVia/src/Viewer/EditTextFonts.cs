@@ -13,10 +13,10 @@ using TextBlock = ObreVia.Engine.Text.TextBlock;
 
 namespace ObreVia.Viewer;
 
-/// <summary>Гарнитура правки: внедренный шрифт исходника первым, иначе семейство слова из шрифтов программы.</summary>
+/// <summary>Typeface for editing: the source's embedded font first, otherwise the word's family from the program's fonts.</summary>
 internal static class EditTextFonts
 {
-    /// <summary>Семейство и стили правки: внедренный в исходник шрифт страницы (<paramref name="embedded"/>) прежде всех.</summary>
+    /// <summary>Family and styles for editing: the page font embedded in the source (<paramref name="embedded"/>) before all others.</summary>
     public static (System.Windows.Media.FontFamily Family, System.Windows.FontWeight Weight, System.Windows.FontStyle Style) For(TextBlock block, byte[]? embedded)
     {
         // An embedded font is always used with normal weight and style, whatever the block's bold
@@ -38,7 +38,7 @@ internal static class EditTextFonts
                 block.Style.Italic ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal);
     }
 
-    /// <summary>Внедренный шрифт документа, сохраненный в папку правки под именем по хешу; <c>null</c>, если шрифт не читается.</summary>
+    /// <summary>The document's embedded font, saved to the editing folder under a name from its hash; <c>null</c> if the font can't be read.</summary>
     private static System.Windows.Media.FontFamily FromData(byte[] data)
     {
         try

@@ -28,13 +28,13 @@ partial class PagesCanvas
         public sealed record Form(int Page) : Drag;
     }
 
-    /// <summary>Зачистка текста от символа-якоря до символа под курсором.</summary>
+    /// <summary>Redacting text from the anchor character to the character under the cursor.</summary>
     private sealed record RedactingText(int Page, int Anchor) : Drag;
 
-    /// <summary>Область зачистки, протянутая от начальной точки до текущей.</summary>
+    /// <summary>A redaction area dragged from the start point to the current one.</summary>
     private sealed record RedactingArea(int Page, PdfPoint Start, PdfPoint Current) : Drag;
 
-    /// <summary>Поле ввода текста на странице.</summary>
+    /// <summary>A text input box on a page.</summary>
     private sealed class PageTextBox : System.Windows.Controls.TextBox
     {
         /// <summary>
@@ -47,7 +47,7 @@ partial class PagesCanvas
         public required Rgba Ink { get; init; }
 
         /// <summary>
-        /// Заметка, которую поле правит и заменяет при закрытии.
+        /// The annotation the box edits and replaces when it closes.
         /// </summary>
         public PageAnnotation? Replacing { get; init; }
     }
@@ -56,7 +56,7 @@ partial class PagesCanvas
 
 partial class PagesCanvas
 {
-    /// <summary>Зажатые клавиши-модификаторы прямо сейчас - передаются форме вместе с движением курсора.</summary>
+    /// <summary>The modifier keys held right now; passed to a form along with the cursor movement.</summary>
     private static KeyModifiers Modifiers()
     {
         // Shift and Ctrl held together yield Shift | Control; other keys, such as Windows, are not
