@@ -33,7 +33,7 @@ public static class ToolStyles
     /// unreached and Standard applies instead.
     /// </summary>
     public static ToolStyle Style(Preferences preferences, Tool tool) =>
-        preferences.ToolStyles.TryGetValue(tool.ToString(), out var fixed_) ? fixed_ : Standard(tool);
+        preferences.ToolStyles.TryGetValue(tool.ToString(), out var saved) ? saved : Standard(tool);
 
     /// <summary>Applies a change to a tool's current style and stores the result.</summary>
     public static void Update(Tool tool, Func<ToolStyle, ToolStyle> change)

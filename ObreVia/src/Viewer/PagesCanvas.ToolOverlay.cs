@@ -24,7 +24,7 @@ using ObreVia.Sign;
 
 namespace ObreVia.Viewer;
 
-public sealed partial class PagesCanvas : FrameworkElement, System.Windows.Controls.Primitives.IScrollInfo, IEditorCanvas
+public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditorCanvas
 {
     /// <summary>
     /// Paints the active tool's live feedback on one page: the stroke, shape or area being
