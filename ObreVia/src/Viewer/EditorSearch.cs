@@ -26,7 +26,7 @@ public sealed record SearchHit(int Page, CharRange Range, IReadOnlyList<PdfRect>
 public sealed class SearchState : INotifyPropertyChanged
 {
     private DocumentEditor _editor;
-    private CancellationTokenSource? _task; // the scan in flight
+    private CancellationTokenSource? _scanCancel; // the scan in flight
 
     public SearchState(DocumentEditor editor)
     {
@@ -46,7 +46,7 @@ public sealed class SearchState : INotifyPropertyChanged
     public async void Run(string query, bool matchCase)
     {
         Query = query;
-        _task?.Cancel();
+        _scanCancel?.Cancel();
         Hits = [];
         Current = null;
         string text = query.Trim();
@@ -58,7 +58,7 @@ public sealed class SearchState : INotifyPropertyChanged
         }
 
         CancellationTokenSource cancel = new();
-        _task = cancel;
+        _scanCancel = cancel;
         IsSearching = true;
         Changed();
         PdfDocument document = _editor.Pdf;
@@ -148,7 +148,7 @@ public sealed class SearchState : INotifyPropertyChanged
     /// <summary>Clears the query and the scan.</summary>
     public void Clear()
     {
-        _task?.Cancel();
+        _scanCancel?.Cancel();
         Query = "";
         Hits = [];
         Current = null;
