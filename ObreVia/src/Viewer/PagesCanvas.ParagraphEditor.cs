@@ -165,7 +165,7 @@ public sealed partial class PagesCanvas
             // The font size is the block's size times the zoom, with a floor of 1: a 10 pt block
             // at scale 1.5 gives 15.
             Box.Document.FontSize = Math.Max(block.FontSize * scale, 1);
-            bool centre = block.Alignment is TextBlock.TextAlignment.Left or TextBlock.TextAlignment.Justify;
+            bool leftAligned = block.Alignment is TextBlock.TextAlignment.Left or TextBlock.TextAlignment.Justify;
             // Needs at least one line. With LeftEdge 100 and the first line at 120, the margin is
             // 0 and the indent is 30 at scale 1.5. With the first line at 90 instead, the margin
             // is 15 and the indent is -15, which gives a hanging first line.
@@ -179,7 +179,7 @@ public sealed partial class PagesCanvas
                     paragraph.LineHeight = block.LineSpacing * scale;
                     paragraph.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
                 }
-                if (centre)
+                if (leftAligned)
                 {
                     paragraph.Margin = new Thickness((block.LeftEdge - shared) * scale, 0, 0, 0);
                     paragraph.TextIndent = (block.Lines[0].Origin.X - block.LeftEdge) * scale;

@@ -273,7 +273,7 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
             FontFamily = TextStamp.Family,
             Foreground = BrushOf(ink),
             CaretBrush = BrushOf(ink),
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             BorderBrush = AccentBrush,
             BorderThickness = new Thickness(1),
             Padding = new Thickness(2),
@@ -293,7 +293,7 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
                 EndTextBox(commit: false);
                 e.Handled = true;
             }
-            else if (e.Key == Key.Return && System.Windows.Input.Keyboard.Modifiers == ModifierKeys.Control)
+            else if (e.Key == Key.Return && Keyboard.Modifiers == ModifierKeys.Control)
             {
                 EndTextBox(commit: true);
                 e.Handled = true;
@@ -388,8 +388,8 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
         // The page's frame is subtracted from every position, so the lines are page-relative.
         PdfRect frame = _frames[box.Page];
         double scale = Scale;
-        var typeface = new System.Windows.Media.Typeface(TextStamp.Family, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal,
-            System.Windows.FontStretches.Normal);
+        var typeface = new Typeface(TextStamp.Family, FontStyles.Normal, FontWeights.Normal,
+            FontStretches.Normal);
         double baselineOffset = TextStamp.Family.Baseline * box.PointSize;
         double lineHeight = TextStamp.Family.LineSpacing * box.PointSize;
 
@@ -418,8 +418,8 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
                 if (hardLines[index].Length > 0)
                 {
                     lines.Add(new StampContent.Line(hardLines[index], new PdfPoint(lineLeft, lineTop + baselineOffset)));
-                    maxWidth = Math.Max(maxWidth, new FormattedText(hardLines[index], CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight,
-                        typeface, box.PointSize, System.Windows.Media.Brushes.Black, 1).WidthIncludingTrailingWhitespace);
+                    maxWidth = Math.Max(maxWidth, new FormattedText(hardLines[index], CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                        typeface, box.PointSize, Brushes.Black, 1).WidthIncludingTrailingWhitespace);
                 }
             }
             // Width and height are at least 1, and the height counts every hard line, blank ones
@@ -432,7 +432,7 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
             // pixels, and dividing by scale gives page units.
             int start = box.GetCharacterIndexFromLineIndex(index);
             string lineText = box.GetLineText(index).TrimEnd('\r', '\n');
-            System.Windows.Rect characters = box.GetRectFromCharacterIndex(start);   // caret at the line's start
+            Rect characters = box.GetRectFromCharacterIndex(start);   // caret at the line's start
             // A line without a caret rectangle is skipped entirely and cannot set top or left.
             if (characters.IsEmpty)
             {
@@ -447,8 +447,8 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
                 // The baseline sits Family.Baseline times the point size below the top of the
                 // line.
                 lines.Add(new StampContent.Line(lineText, new PdfPoint(lineLeft, lineTop + baselineOffset)));
-                var measured = new FormattedText(lineText, CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight,
-                    typeface, box.PointSize, System.Windows.Media.Brushes.Black, 1);
+                var measured = new FormattedText(lineText, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                    typeface, box.PointSize, Brushes.Black, 1);
                 maxWidth = Math.Max(maxWidth, measured.WidthIncludingTrailingWhitespace);
             }
         }
@@ -495,26 +495,26 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
             Text = existing?.Contents ?? "",
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Width = 260,
             Height = 140,
         };
-        var border = new System.Windows.Controls.Border
+        var border = new Border
         {
             Child = text,
             Padding = new Thickness(8),
-            CornerRadius = new System.Windows.CornerRadius(8),
+            CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1),
         };
         // Resource references keep the popup's background and border in step with the current
         // theme brushes.
-        border.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
-        border.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "CardStrokeColorDefaultBrush");
+        border.SetResourceReference(Border.BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
+        border.SetResourceReference(Border.BorderBrushProperty, "CardStrokeColorDefaultBrush");
         var popup = new Popup
         {
             Child = border,
             PlacementTarget = this,
-            Placement = System.Windows.Controls.Primitives.PlacementMode.Right,
+            Placement = PlacementMode.Right,
             PlacementRectangle = anchor,
             StaysOpen = false,
             AllowsTransparency = true,
@@ -561,7 +561,7 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
         };
         // If the left button is still down, opening is stored in `_pendingNote` and the mouse is
         // captured, leaving the popup for whatever later runs that action.
-        if (System.Windows.Input.Mouse.LeftButton != MouseButtonState.Pressed)
+        if (Mouse.LeftButton != MouseButtonState.Pressed)
         {
             popup.IsOpen = true;
             return;

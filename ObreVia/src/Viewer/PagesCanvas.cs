@@ -80,7 +80,7 @@ public sealed partial class PagesCanvas : FrameworkElement, IScrollInfo, IEditor
             EditTextHover(PageAt(view).HasValue ? view : default(Point?));
             // The I-beam is shown only when the hovered block has no `Problem`, so blocks that
             // cannot be edited show an arrow.
-            Cursor = _hoverBlock?.Item2 is { Problem: null } ? Cursors.IBeam : Cursors.Arrow;
+            Cursor = _hoverBlock?.Block is { Problem: null } ? Cursors.IBeam : Cursors.Arrow;
             return;
         }
         if (Editor.State != DocumentEditor.EditorState.Ready
