@@ -72,7 +72,7 @@ public sealed class EditTextWindow : Window
 
         var actions = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
         actions.Children.Add(change);

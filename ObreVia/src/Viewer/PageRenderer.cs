@@ -81,7 +81,7 @@ public sealed class PageRenderer : IDisposable
             lock (_gate) _running.Remove(job.Key);
             if (_stopped) return;
 
-            _ui.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
+            _ui.BeginInvoke(DispatcherPriority.Background,
                 new Action(() => job.Done(result)));
         }
     }
